@@ -1,0 +1,24 @@
+namespace BelneDor.Services.Social;
+
+public sealed class SafeCommunityLinkLauncher : ICommunityLinkLauncher
+{
+    public bool Open(string type, Uri uri)
+    {
+        // Only URIs passing the Telegram or Discord invite policy reach the shell. Any start
+        // failure is reported as false rather than thrown.
+        if (!SocialUriPolicy.IsAllowedCommunityLink(type, uri)) return false;
+        try
+        {
+            using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+            {
+                FileName = uri.AbsoluteUri,
+                UseShellExecute = true
+            });
+            return process is not null;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+}
