@@ -144,7 +144,7 @@ public sealed class GameLaunchPolicy
   /// <summary>
   /// The port must match exactly. The host is compared without case.
   /// </summary>
-  public static bool IsBriroBexDayZEndpoint(string host, int port)
+  public static bool IsParsSafeDayZEndpoint(string host, int port)
     => BriroBexDayZEndpoints.Any(endpoint =>
       endpoint.Port == port &&
       string.Equals(endpoint.Host, host, StringComparison.OrdinalIgnoreCase));
