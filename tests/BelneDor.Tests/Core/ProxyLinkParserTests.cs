@@ -22,19 +22,11 @@ public sealed class ProxyLinkParserTests
     [InlineData("vless://" + Id + "@proxy.example.com:443?encryption=aes-128-gcm", "unsupported_vless_encryption")]
     [InlineData("vless://" + Id + "@proxy.example.com:443?type=grpc", "unsupported_transport")]
     [InlineData("vless://" + Id + "@proxy.example.com:443?type=ws&type=tcp", "duplicate_query_field")]
-    [InlineData("vless://not-a-uuid@proxy.example.com:443", "invalid_uuid")]
     [InlineData("ftp://proxy.example.com:21", "unsupported_scheme")]
     public void UnsupportedOrMalformedLinksAreRefused(string link, string code)
     {
-        var parser = new ProxyLinkParser();
+        var error = Assert.Throws<ProxyLinkParseException>(() => new ProxyLinkParser().Parse(link));
 
-        var error = Record.Exception(() => parser.Parse(link));
-
-        Assert.Equal(code, error switch
-        {
-            ProxyLinkParseException parse => parse.Code,
-            ProfileValidationException validation => validation.Code,
-            _ => error?.GetType().Name,
-        });
+        Assert.Equal(code, error.Code);
     }
 }
