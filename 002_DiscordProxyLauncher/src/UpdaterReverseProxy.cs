@@ -899,7 +899,7 @@ namespace DiscordProxyLauncher
                     HeaderTimeoutMilliseconds,
                     cancellationToken).ConfigureAwait(false);
 
-                Socks5Protocol.Socks5Reply reply = await Socks5Protocol.ReadReplyAsync(remoteStream)
+                SocksReply reply = await Socks5Protocol.ReadReplyAsync(remoteStream)
                     .ConfigureAwait(false);
                 if (reply.ReplyCode != 0x00)
                 {
