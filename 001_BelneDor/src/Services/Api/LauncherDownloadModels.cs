@@ -19,7 +19,8 @@ public enum LauncherDownloadArtifactKind
 {
     GamePackage,
     ServerMod,
-    GameAddon
+    GameAddon,
+    BaseInstallation
 }
 
 [JsonConverter(typeof(LauncherDownloadTrustStateJsonConverter))]
@@ -28,7 +29,9 @@ public enum LauncherDownloadTrustState
     Verified,
     OperatorTrusted,
     TrustAnchorUnavailable,
-    InvalidManifest
+    InvalidManifest,
+    Available,
+    LocalFallback
 }
 
 /// <summary>
@@ -43,5 +46,10 @@ public enum LauncherRemoteState
     ProfileRequired,
     Stale,
     Offline,
-    Error
+    Error,
+    Ready,
+    Empty,
+    ActionRequired,
+    Failed,
+    Unavailable
 }

@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using BelneDor.Core.Distribution;
 using BelneDor.Core.Games;
-using BelneDor.Core.Support;
 using BelneDor.Core.Sync;
 
 namespace BelneDor.Services.Api;

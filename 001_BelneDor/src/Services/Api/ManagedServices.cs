@@ -1,20 +1,5 @@
 namespace BelneDor.Services.Api;
 
-public interface ILauncherManagedApplicationCatalogApi
-{
-    Task<LauncherManagedApplicationCatalogPage> GetPublicPageAsync(
-        int page,
-        CancellationToken cancellationToken);
-
-    /// <summary>
-    /// Member pages need an access token; public pages are read without one.
-    /// </summary>
-    Task<LauncherManagedApplicationCatalogPage> GetMemberPageAsync(
-        int page,
-        string accessToken,
-        CancellationToken cancellationToken);
-}
-
 internal interface ILauncherManagedApplicationMediaTransport
 {
     Task DownloadManagedApplicationMediaAsync(

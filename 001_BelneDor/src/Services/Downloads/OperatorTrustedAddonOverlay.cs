@@ -130,7 +130,7 @@ internal static partial class OperatorTrustedAddonOverlay
             foreach(var entry in Directory.EnumerateFileSystemEntries(directory)){LibraryPathPolicy.RejectExistingReparsePoints(entry);if(Directory.Exists(entry))pending.Push(entry);else if(++count>maximum)throw new DownloadEngineException("zip_entry_limit_exceeded");else{var relative=Path.GetRelativePath(root,entry).Replace('\\', '/');Resolve(root,relative);yield return relative;}}
         }
     }
-    private static string Resolve(string root,string relative){var value=LibraryPathPolicy.ResolveWithinRoot(root,relative,false,true);LibraryPathPolicy.RejectExistingReparsePoints(value);return value;}
+    private static string Resolve(string root,string relative){var value=LibraryPathPolicy.ResolveWithinRoot(root,relative);LibraryPathPolicy.RejectExistingReparsePoints(value);return value;}
     private static long CheckedFileSize(string path){LibraryPathPolicy.RejectExistingReparsePoints(path);return new FileInfo(path).Length;}
     /// <summary>
     /// CreateNew never overwrites and throws if the destination exists.

@@ -193,7 +193,7 @@ internal sealed class OperatorTrustedZipInstaller
         var root = LibraryPathPolicy.ValidateRoot(libraryRoot);
         Directory.CreateDirectory(root);
         LibraryPathPolicy.RejectExistingReparsePoints(root);
-        var installPath = LibraryPathPolicy.ResolveWithinRoot(root, installRelativePath, allowRoot: false, create: false);
+        var installPath = LibraryPathPolicy.ResolveWithinRoot(root, installRelativePath);
         // An existing directory at the target is allowed and becomes the rollback copy. A plain
         // file at that path is not allowed.
         if (File.Exists(installPath)) throw new DownloadEngineException("install_target_is_file");
@@ -207,7 +207,7 @@ internal sealed class OperatorTrustedZipInstaller
         // Directory.Move cannot cross volumes. The GUID segment keeps concurrent installs of one
         // artifact apart.
         var stagingRelativePath = $".psplay-staging/{package.ArtifactId:N}/{Guid.NewGuid():N}";
-        var stagingPath = LibraryPathPolicy.ResolveWithinRoot(root, stagingRelativePath, allowRoot: false, create: false);
+        var stagingPath = LibraryPathPolicy.ResolveWithinRoot(root, stagingRelativePath);
         Directory.CreateDirectory(stagingPath);
         LibraryPathPolicy.RejectExistingReparsePoints(stagingPath);
         // Set only after Activate returns. A failure anywhere earlier, including cancellation,
@@ -225,7 +225,7 @@ internal sealed class OperatorTrustedZipInstaller
                 (done, total) => progress?.Report(new PackageTransferProgress(package.ArtifactId,
                     PackageTransferStage.Extracting, "payload.zip", done, total, done, total, 0))).ConfigureAwait(false);
             var executableRelativePath = package.ExecutableRelativePath;
-            var executablePath = LibraryPathPolicy.ResolveWithinRoot(stagingPath, executableRelativePath, allowRoot: false, create: false);
+            var executablePath = LibraryPathPolicy.ResolveWithinRoot(stagingPath, executableRelativePath);
             if (!File.Exists(executablePath)) throw new DownloadEngineException("game_executable_missing_after_install");
             // The path is checked through the policy and again through the file's own attributes.
             // A reparse point at the executable is rejected either way.
@@ -273,7 +273,7 @@ internal sealed class OperatorTrustedZipInstaller
         var extractedBytes = _extractor.Inspect(archivePath);
         PackageFileSafety.EnsureAvailableSpace(_diskSpace, gameRoot, extractedBytes, _options.DiskReserveBytes);
         var stagingRelativePath = $".psplay-addon-staging/{package.ArtifactId:N}/{Guid.NewGuid():N}";
-        var stagingPath = LibraryPathPolicy.ResolveWithinRoot(gameRoot, stagingRelativePath, allowRoot: false, create: false);
+        var stagingPath = LibraryPathPolicy.ResolveWithinRoot(gameRoot, stagingRelativePath);
         Directory.CreateDirectory(stagingPath);
         LibraryPathPolicy.RejectExistingReparsePoints(stagingPath);
         try
@@ -289,7 +289,7 @@ internal sealed class OperatorTrustedZipInstaller
             // case-insensitively.
             var targetParts = package.AddonTargetRelativePath!.Split('/');
             var targetName = targetParts[^1];
-            var addonPath = LibraryPathPolicy.ResolveWithinRoot(stagingPath, targetName, allowRoot: false, create: false);
+            var addonPath = LibraryPathPolicy.ResolveWithinRoot(stagingPath, targetName);
             // An addon root that already contains an addon receipt is rejected, so the archive
             // cannot ship its own receipt.
             if (!Directory.Exists(addonPath) || File.Exists(Path.Combine(addonPath, AddonReceiptFileName)))
@@ -342,7 +342,7 @@ internal sealed class OperatorTrustedZipInstaller
     private static async Task WriteReceiptAsync(string stagingPath, OperatorTrustedZipPackage package,
         string executableRelativePath, CancellationToken cancellationToken)
     {
-        var receiptPath = LibraryPathPolicy.ResolveWithinRoot(stagingPath, ReceiptFileName, allowRoot: false, create: false);
+        var receiptPath = LibraryPathPolicy.ResolveWithinRoot(stagingPath, ReceiptFileName);
         // CreateNew fails if a receipt already exists, and the claim at 197 keeps the archive from
         // writing one. WriteThrough plus Flush(flushToDisk: true) put the receipt on disk before
         // the directory is moved into place.
@@ -380,7 +380,7 @@ internal sealed class OperatorTrustedZipInstaller
                 // Repeated installs of the same artifact therefore never reuse a rollback folder.
                 // The folder is left in place and its path is returned to the caller.
                 rollbackPath = LibraryPathPolicy.ResolveWithinRoot(root, $".psplay-rollback/{artifactId:N}/" +
-                    $"{DateTimeOffset.UtcNow:yyyyMMddHHmmssfff}-{Guid.NewGuid():N}", allowRoot: false, create: false);
+                    $"{DateTimeOffset.UtcNow:yyyyMMddHHmmssfff}-{Guid.NewGuid():N}");
                 Directory.CreateDirectory(Path.GetDirectoryName(rollbackPath)!);
                 LibraryPathPolicy.RejectExistingReparsePoints(Path.GetDirectoryName(rollbackPath)!);
                 // Order matters. The old install is moved aside first, so the staging move at 334
@@ -429,9 +429,7 @@ internal sealed class OperatorTrustedZipInstaller
                 LibraryPathPolicy.RejectExistingReparsePoints(targetPath);
                 rollbackPath = LibraryPathPolicy.ResolveWithinRoot(
                     gameRoot,
-                    $".psplay-addon-rollback/{artifactId:N}/{DateTimeOffset.UtcNow:yyyyMMddHHmmssfff}-{Guid.NewGuid():N}",
-                    allowRoot: false,
-                    create: false);
+                    $".psplay-addon-rollback/{artifactId:N}/{DateTimeOffset.UtcNow:yyyyMMddHHmmssfff}-{Guid.NewGuid():N}");
                 Directory.CreateDirectory(Path.GetDirectoryName(rollbackPath)!);
                 LibraryPathPolicy.RejectExistingReparsePoints(Path.GetDirectoryName(rollbackPath)!);
                 Directory.Move(targetPath, rollbackPath);

@@ -70,7 +70,7 @@ internal static class DayZ130Installation
     private static GuardProtectedFile RuntimeFile(string root)
     {
         string path = LibraryPathPolicy.ResolveWithinRoot(root, CopiedRuntime.Path,
-            allowMissing: false, allowFinalReparsePoint: false);
+            allowReparsePoint: false);
         LibraryPathPolicy.RejectExistingReparsePoints(path);
         // Relies on CriticalFiles[3] being the steam_api64.dll entry.
         return new FileInfo(path).Length == CopiedRuntime.SizeBytes
@@ -165,7 +165,7 @@ internal static class DayZ130Installation
             {
                 token.ThrowIfCancellationRequested();
                 string path = LibraryPathPolicy.ResolveWithinRoot(
-                    normalized, file.Path, allowMissing: false, allowFinalReparsePoint: false);
+                    normalized, file.Path, allowReparsePoint: false);
                 LibraryPathPolicy.RejectExistingReparsePoints(path);
                 using FileStream stream = new(path, FileMode.Open,
                     FileAccess.Read, FileShare.Read);
@@ -214,7 +214,7 @@ internal static class DayZ130Installation
         {
             GuardProtectedFile file = targets[index];
             string path = LibraryPathPolicy.ResolveWithinRoot(root, file.Path,
-                allowMissing: false, allowFinalReparsePoint: false);
+                allowReparsePoint: false);
             LibraryPathPolicy.RejectExistingReparsePoints(path);
             FileInfo info = new(path);
             if (!info.Exists || info.Length != file.SizeBytes ||

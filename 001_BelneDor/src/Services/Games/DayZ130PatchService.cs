@@ -42,8 +42,8 @@ internal sealed class DayZ130PatchService : IDayZCoreScriptsRepair
     /// </summary>
     internal static bool Matches(string root, GuardProtectedFile file)
     {
-        string path = LibraryPathPolicy.ResolveWithinRoot(root, file.Path, allowMissing: false,
-            allowFinalReparsePoint: false);
+        string path = LibraryPathPolicy.ResolveWithinRoot(root, file.Path,
+            allowReparsePoint: false);
         LibraryPathPolicy.RejectExistingReparsePoints(path);
         if (!File.Exists(path) || new FileInfo(path).Length != file.SizeBytes) return false;
         using FileStream stream = new(path, FileMode.Open, FileAccess.Read, FileShare.Read);

@@ -158,8 +158,8 @@ internal sealed partial class EmbeddedDayZModIdentityRepair : IDayZModIdentityRe
     {
         var game=LibraryPathPolicy.ValidateRoot(gameRoot);
         var mod=LibraryPathPolicy.ValidateRoot(modRoot);
-        var managed=LibraryPathPolicy.ResolveWithinRoot(game,"Resource/"+folder,mustExist:false,directory:true);
-        var legacy=LibraryPathPolicy.ResolveWithinRoot(game,folder,mustExist:false,directory:true);
+        var managed=LibraryPathPolicy.ResolveWithinRoot(game,"Resource/"+folder,mustExist:false);
+        var legacy=LibraryPathPolicy.ResolveWithinRoot(game,folder,mustExist:false);
         // Inspection accepts either the managed or the legacy folder, and repair accepts only the
         // managed one; both comparisons ignore case.
         if(!string.Equals(mod,managed,StringComparison.OrdinalIgnoreCase) &&
@@ -174,7 +174,7 @@ internal sealed partial class EmbeddedDayZModIdentityRepair : IDayZModIdentityRe
         // This throws if two binaries share a name that differs only in case.
         var expected=definition.Binaries.ToDictionary(static file=>file.Relative,StringComparer.OrdinalIgnoreCase);
         var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var addons=LibraryPathPolicy.ResolveWithinRoot(root,"addons",mustExist:false,directory:true);
+        var addons=LibraryPathPolicy.ResolveWithinRoot(root,"addons",mustExist:false);
         if(!System.IO.Directory.Exists(addons))
             throw new DayZModManagerException("dayz_mod_identity_source_mismatch");
         RejectReparse(addons);

@@ -868,7 +868,7 @@ public sealed partial class GameLibraryService : IGameLibraryOperations, IOperat
             try
             {
                 var modPath = DayZResourceLayout.ResolveModReadOnly(installPath, mod);
-                var addonsPath = LibraryPathPolicy.ResolveWithinRoot(modPath, "Addons", false, true);
+                var addonsPath = LibraryPathPolicy.ResolveWithinRoot(modPath, "Addons");
                 if (!Directory.Exists(modPath) || !Directory.Exists(addonsPath))
                     throw new GameLibraryException("game_server_mod_missing");
                 LibraryPathPolicy.RejectExistingReparsePoints(modPath);

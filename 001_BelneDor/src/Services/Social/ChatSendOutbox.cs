@@ -2,7 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using BelneDor.Services.Api;
-using PSPlay.Services.Social;
+using BelneDor.Services;
 
 namespace BelneDor.Services.Social;
 
