@@ -174,7 +174,7 @@ public sealed class LauncherBeshkanViewModel : ObservableObject, IAsyncDisposabl
     {
         if (!CanSelect || !_auth.IsSignedIn || _disposed) return;
         // Captured before the await. Results that arrive after an account change are dropped.
-        var generation = _auth.CaptureAccount().AccountGeneration;
+        var generation = _auth.CaptureAccount().Generation;
         IsBusy = true;
         try
         {
@@ -195,7 +195,7 @@ public sealed class LauncherBeshkanViewModel : ObservableObject, IAsyncDisposabl
     {
         if (!CanConnect || SelectedInstance is null) return;
         await EnterTransitionAsync();
-        _sessionGeneration = _auth.CaptureAccount().AccountGeneration;
+        _sessionGeneration = _auth.CaptureAccount().Generation;
         var generation = _sessionGeneration;
         _connection?.Dispose();
         _connection = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
@@ -539,12 +539,12 @@ public sealed class LauncherBeshkanViewModel : ObservableObject, IAsyncDisposabl
     /// file name. An empty list is always false.
     /// </summary>
     internal static bool HasRequired(IReadOnlyList<string> paths, IReadOnlyList<BeshkanExecutable> approved) => paths.Count > 0 && approved.Any(e => e.Role == "primary" && paths.Any(path => string.Equals(e.FileName, Path.GetFileName(path), StringComparison.OrdinalIgnoreCase))) && approved.Where(e => e.Required && e.Role == "child").All(e => paths.Any(path => string.Equals(e.FileName, Path.GetFileName(path), StringComparison.OrdinalIgnoreCase)));
-    private bool Current(long generation) => !_disposed && _auth.IsSignedIn && _auth.CaptureAccount().AccountGeneration == generation;
+    private bool Current(long generation) => !_disposed && _auth.IsSignedIn && _auth.CaptureAccount().Generation == generation;
     private void AccountChanged(object? sender, EventArgs e)
     {
         // Nothing happens while the same account is still signed in. Otherwise cancel immediately,
         // on any thread, and run the reset on the UI thread, because it touches bound collections.
-        if (_sessionGeneration == _auth.CaptureAccount().AccountGeneration && _auth.IsSignedIn) return;
+        if (_sessionGeneration == _auth.CaptureAccount().Generation && _auth.IsSignedIn) return;
         _connection?.Cancel();
         var dispatcher = System.Windows.Application.Current?.Dispatcher;
         if (dispatcher is not null && !dispatcher.CheckAccess())

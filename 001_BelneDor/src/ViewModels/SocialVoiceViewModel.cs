@@ -107,7 +107,7 @@ public sealed class SocialVoiceViewModel : ObservableObject, IAsyncDisposable
         _clock = clock ?? (() => DateTimeOffset.UtcNow);
         // This is the baseline for SessionChanged; only a different later generation triggers a
         // reset.
-        _observedAccountGeneration = _auth.CaptureAccount().generation;
+        _observedAccountGeneration = _auth.CaptureAccount().Generation;
         TeamSpeak = new VoiceLobbyViewModel(localizer, teamSpeak);
         Chat = new ChatHubViewModel(localizer, auth, nativeChatApi);
         RefreshCommand = new AsyncRelayCommand(_ => RefreshAsync(), _ => CanUseSocial && !IsBusy);
@@ -612,14 +612,14 @@ public sealed class SocialVoiceViewModel : ObservableObject, IAsyncDisposable
     public async Task<bool> StartEmbeddedCommunityAsync(string userAgent)
     {
         if (!CanUseSocial || IsBusy) return false;
-        var generation = _auth.CaptureAccount().generation;
+        var generation = _auth.CaptureAccount().Generation;
         var issued = false;
         await RunAsync(async cancellationToken =>
         {
             var ticket = await _auth.ExecuteAuthorizedAsync(
                 (accessToken, token) => _api.CreateCommunityLauncherTicketAsync(userAgent, accessToken, token),
                 cancellationToken).ConfigureAwait(true);
-            if (CanUseSocial && _auth.CaptureAccount().generation == generation)
+            if (CanUseSocial && _auth.CaptureAccount().Generation == generation)
             {
                 VoiceTicketIssued?.Invoke(this, new VoiceTicketIssuedEventArgs(ticket));
                 issued = true;
@@ -744,11 +744,11 @@ public sealed class SocialVoiceViewModel : ObservableObject, IAsyncDisposable
     /// </summary>
     private async Task RefreshCoreAsync(CancellationToken token)
     {
-        var expectedAccountGeneration = _auth.CaptureAccount().generation;
+        var expectedAccountGeneration = _auth.CaptureAccount().Generation;
         void EnsureCurrentSession()
         {
             token.ThrowIfCancellationRequested();
-            if (!IsSignedIn || _auth.CaptureAccount().generation != expectedAccountGeneration)
+            if (!IsSignedIn || _auth.CaptureAccount().Generation != expectedAccountGeneration)
                 throw new LauncherApiException("auth_required", null, null, null, null);
         }
 
@@ -791,7 +791,7 @@ public sealed class SocialVoiceViewModel : ObservableObject, IAsyncDisposable
     {
         var ownId = CurrentPublicId();
         if (_disposed || !IsSignedIn || ownId is null || _ownProfileImagesLoading || (!force && _clock() - _ownProfileCheckedAt < TimeSpan.FromSeconds(60))) return;
-        var generation = _auth.CaptureAccount().generation;
+        var generation = _auth.CaptureAccount().Generation;
         // Uploads and ClearSocialData bump the revision. A fetch that started before either
         // returns without applying its result.
         var revision = _ownProfileRevision;
@@ -808,7 +808,7 @@ public sealed class SocialVoiceViewModel : ObservableObject, IAsyncDisposable
         {
             var profile = await _auth.ExecuteAuthorizedAsync((access, token) => _api.GetProfileAsync(ownId.Value, access, token), timeout.Token).ConfigureAwait(true);
             timeout.Token.ThrowIfCancellationRequested();
-            if (_disposed || !IsSignedIn || generation != _auth.CaptureAccount().generation || revision != _ownProfileRevision) return;
+            if (_disposed || !IsSignedIn || generation != _auth.CaptureAccount().Generation || revision != _ownProfileRevision) return;
             // A profile returned for another id counts as a failure and only sets the failed flag.
             if (profile.PublicId != ownId.Value)
                 throw new LauncherApiException("social_profile_identity_mismatch", null, null, null, null);
@@ -822,7 +822,7 @@ public sealed class SocialVoiceViewModel : ObservableObject, IAsyncDisposable
         {
             // Only a call for the current account and revision may mark the refresh as failed. A
             // superseded call fails without a message.
-            if (!_disposed && generation == _auth.CaptureAccount().generation && revision == _ownProfileRevision && IsSignedIn)
+            if (!_disposed && generation == _auth.CaptureAccount().Generation && revision == _ownProfileRevision && IsSignedIn)
                 _ownProfileRefreshFailed = true;
         }
         finally
@@ -853,7 +853,7 @@ public sealed class SocialVoiceViewModel : ObservableObject, IAsyncDisposable
     internal async Task RefreshFriendsAsync()
     {
         if (_disposed || !IsSignedIn || IsBusy) return;
-        var generation = _auth.CaptureAccount().generation;
+        var generation = _auth.CaptureAccount().Generation;
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
         timeout.CancelAfter(TimeSpan.FromSeconds(12));
         await RunAsync(async token =>
@@ -861,7 +861,7 @@ public sealed class SocialVoiceViewModel : ObservableObject, IAsyncDisposable
             var snapshot = await _auth.ExecuteAuthorizedAsync(
                 (accessToken, inner) => _api.GetFriendsAsync(accessToken, inner), token).ConfigureAwait(true);
             token.ThrowIfCancellationRequested();
-            if (_disposed || !IsSignedIn || _auth.CaptureAccount().generation != generation) return;
+            if (_disposed || !IsSignedIn || _auth.CaptureAccount().Generation != generation) return;
             ApplyFriends(snapshot);
         }, timeout.Token).ConfigureAwait(true);
     }
@@ -872,12 +872,12 @@ public sealed class SocialVoiceViewModel : ObservableObject, IAsyncDisposable
     /// </summary>
     private async Task LoadProfileCoreAsync(Guid publicId, CancellationToken cancellationToken)
     {
-        var generation = _auth.CaptureAccount().generation;
+        var generation = _auth.CaptureAccount().Generation;
         var profile = await _auth.ExecuteAuthorizedAsync(
             (accessToken, token) => _api.GetProfileAsync(publicId, accessToken, token),
             cancellationToken).ConfigureAwait(true);
         cancellationToken.ThrowIfCancellationRequested();
-        if (_disposed || !_auth.IsSignedIn || generation != _auth.CaptureAccount().generation || profile.PublicId != publicId)
+        if (_disposed || !_auth.IsSignedIn || generation != _auth.CaptureAccount().Generation || profile.PublicId != publicId)
             throw new LauncherApiException("auth_session_changed", null, null, null, null);
         SelectedProfile = profile;
         if (IsOwnProfile(profile.PublicId)) ApplyOwnProfile(profile);
@@ -992,7 +992,7 @@ public sealed class SocialVoiceViewModel : ObservableObject, IAsyncDisposable
     private async Task UploadProfileImageAsync(string kind)
     {
         if (!CanEditOwnProfile || _api is not ILauncherSocialProfileMediaApi uploads) return;
-        var generation = _auth.CaptureAccount().generation;
+        var generation = _auth.CaptureAccount().Generation;
         string? path = null;
         try
         {
@@ -1019,7 +1019,7 @@ public sealed class SocialVoiceViewModel : ObservableObject, IAsyncDisposable
         if (path is null) return;
         try
         {
-            if (!IsSignedIn || _auth.CaptureAccount().generation != generation) return;
+            if (!IsSignedIn || _auth.CaptureAccount().Generation != generation) return;
             // This bump makes an own-profile fetch already in flight discard its result, so it
             // cannot overwrite the upload.
             _ownProfileRevision++;
@@ -1029,7 +1029,7 @@ public sealed class SocialVoiceViewModel : ObservableObject, IAsyncDisposable
                 token.ThrowIfCancellationRequested();
                 // The response must belong to the signed-in user on the same account. Otherwise it
                 // is dropped without a message.
-                if (_disposed || !IsSignedIn || generation != _auth.CaptureAccount().generation || !IsOwnProfile(profile.PublicId)) return;
+                if (_disposed || !IsSignedIn || generation != _auth.CaptureAccount().Generation || !IsOwnProfile(profile.PublicId)) return;
                 ApplyOwnProfile(profile);
                 // The revision is bumped again after applying. A manual own-profile refresh
                 // started during the upload is discarded too, because that command ignores IsBusy.
@@ -1074,7 +1074,7 @@ public sealed class SocialVoiceViewModel : ObservableObject, IAsyncDisposable
                 (accessToken, cancellation) => discovery.SearchMembersAsync(query, accessToken, cancellation),
                 token).ConfigureAwait(true);
             token.ThrowIfCancellationRequested();
-            if (_auth.CaptureAccount().generation != account.generation || FriendTarget.Trim() != query) return;
+            if (_auth.CaptureAccount().Generation != account.Generation || FriendTarget.Trim() != query) return;
             FriendSearchResults.Clear();
             foreach (var user in users)
             {
@@ -1442,7 +1442,7 @@ public sealed class SocialVoiceViewModel : ObservableObject, IAsyncDisposable
     {
         void Reset()
         {
-            var generation = _auth.CaptureAccount().generation;
+            var generation = _auth.CaptureAccount().Generation;
             if (generation == _observedAccountGeneration) return;
             _observedAccountGeneration = generation;
             // The order matters: cancel the running refresh, tear down embedded voice, then wipe

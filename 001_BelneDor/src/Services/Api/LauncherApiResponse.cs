@@ -45,13 +45,13 @@ internal static class LauncherApiResponseSafety
         if (string.Equals(mediaType, "text/html", StringComparison.OrdinalIgnoreCase)
             || string.Equals(mediaType, "application/xhtml+xml", StringComparison.OrdinalIgnoreCase))
         {
-            throw new LauncherApiException("api_security_challenge", response.StatusCode, RetryAfter: retryAfter);
+            throw new LauncherApiException("api_security_challenge", response.StatusCode, retryAfter: retryAfter);
         }
         if (!string.Equals(mediaType, "application/json", StringComparison.OrdinalIgnoreCase)
             && (!mediaType.StartsWith("application/", StringComparison.OrdinalIgnoreCase)
                 || !mediaType.EndsWith("+json", StringComparison.OrdinalIgnoreCase)))
         {
-            throw new LauncherApiException("invalid_api_content_type", response.StatusCode, RetryAfter: retryAfter);
+            throw new LauncherApiException("invalid_api_content_type", response.StatusCode, retryAfter: retryAfter);
         }
     }
 
@@ -66,7 +66,7 @@ internal static class LauncherApiResponseSafety
         }
         if (start < body.Length && body[start] == (byte)'<')
         {
-            throw new LauncherApiException("api_security_challenge", status, RetryAfter: retryAfter);
+            throw new LauncherApiException("api_security_challenge", status, retryAfter: retryAfter);
         }
         // Only 401 bodies are parsed; other statuses return after the markup check.
         if (status != HttpStatusCode.Unauthorized)

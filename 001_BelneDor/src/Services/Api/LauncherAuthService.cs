@@ -51,7 +51,7 @@ public sealed class LauncherAuthService : IDisposable
     public LauncherAuthTokens? CurrentSession { get { lock (_sync) return _session; } }
     public bool IsSignedIn => CurrentSession is not null;
 
-    internal (LauncherAuthTokens? Session, long Generation) CaptureAccount()
+    internal (LauncherAuthTokens? Account, long Generation) CaptureAccount()
     {
         lock (_sync)
         {
@@ -123,6 +123,18 @@ public sealed class LauncherAuthService : IDisposable
             session = await EnsureFreshAsync(true, session.AccessToken, cancellationToken).ConfigureAwait(false);
             return await operation(session.AccessToken, cancellationToken).ConfigureAwait(false);
         }
+    }
+
+    /// <summary>
+    /// Refreshes the session before the operation runs, so it carries a token the server has just
+    /// re-issued rather than one that is merely unexpired.
+    /// </summary>
+    public async Task<T> RevalidateAndExecuteAsync<T>(Func<string, CancellationToken, Task<T>> operation, CancellationToken cancellationToken = default)
+    {
+        ThrowIfDisposed();
+        ArgumentNullException.ThrowIfNull(operation);
+        var session = await EnsureFreshAsync(true, null, cancellationToken).ConfigureAwait(false);
+        return await operation(session.AccessToken, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<bool> LogoutAsync(CancellationToken cancellationToken = default)

@@ -98,14 +98,13 @@ public sealed class LauncherBeshkanApi : ILauncherBeshkanApi
  }
  private async Task<JsonDocument> SendAsync(HttpMethod method,string path,object? value,string token,CancellationToken ct)
  {
-  var response=await _transport.SendJsonAsync(method,path,value,token,MaximumBytes,ct).ConfigureAwait(false);
+  var response=await _transport.SendAsync(method,path,value is null?null:new ReadOnlyMemory<byte>(JsonSerializer.SerializeToUtf8Bytes(value)),token,MaximumBytes,ct).ConfigureAwait(false);
   // Only 200 and 201 count as success.
-  if(response.StatusCode is not (System.Net.HttpStatusCode.OK or System.Net.HttpStatusCode.Created)){response.Dispose();throw new LauncherApiException("manager_request_failed");}
+  if(response.StatusCode is not (System.Net.HttpStatusCode.OK or System.Net.HttpStatusCode.Created))throw new LauncherApiException("manager_request_failed");
   // Duplicate property names are rejected explicitly. Names are compared ordinally, so "id" and
   // "ID" count as distinct.
   try{var document=JsonDocument.Parse(response.Body);RejectDuplicates(document.RootElement);return document;}
-  catch(JsonException ex){response.Dispose();throw new LauncherApiException("invalid_beshkan_json",innerException:ex);}
-  finally{response.Dispose();}
+  catch(JsonException ex){throw new LauncherApiException("invalid_beshkan_json",innerException:ex);}
  }
  private static BeshkanSession Session(JsonElement data,bool privateGrant)
  {

@@ -254,7 +254,7 @@ internal sealed class ManagedCredentialProvisioningService
         {
             // Contract codes from the envelope check are surfaced unchanged as launcher error
             // codes.
-            throw new LauncherApiException(exception.Code, inner: exception);
+            throw new LauncherApiException(exception.Code, innerException: exception);
         }
 
         // Size bounds are enforced while decoding, so the later steps can rely on them. The nonce
@@ -334,11 +334,11 @@ internal sealed class ManagedCredentialProvisioningService
             // This catch stays ahead of the CryptographicException catch because the tag-mismatch
             // exception derives from it. Authentication failures are thereby reported apart from
             // other crypto errors.
-            throw new LauncherApiException("managed_credential_authentication_failed", inner: exception);
+            throw new LauncherApiException("managed_credential_authentication_failed", innerException: exception);
         }
         catch (CryptographicException exception)
         {
-            throw new LauncherApiException("managed_credential_decryption_failed", inner: exception);
+            throw new LauncherApiException("managed_credential_decryption_failed", innerException: exception);
         }
         finally
         {
@@ -522,15 +522,15 @@ internal sealed class ManagedCredentialProvisioningService
         }
         catch (JsonException exception)
         {
-            throw new LauncherApiException("invalid_managed_credential_plaintext", inner: exception);
+            throw new LauncherApiException("invalid_managed_credential_plaintext", innerException: exception);
         }
         catch (System.Text.DecoderFallbackException exception)
         {
-            throw new LauncherApiException("invalid_managed_credential_plaintext", inner: exception);
+            throw new LauncherApiException("invalid_managed_credential_plaintext", innerException: exception);
         }
         catch (ManagedTunnelContractException exception)
         {
-            throw new LauncherApiException("invalid_managed_credential_plaintext", inner: exception);
+            throw new LauncherApiException("invalid_managed_credential_plaintext", innerException: exception);
         }
     }
 
@@ -608,7 +608,7 @@ internal sealed class ManagedCredentialProvisioningService
         }
         catch (ManagedTunnelContractException exception)
         {
-            throw new LauncherApiException("invalid_account_identity", inner: exception);
+            throw new LauncherApiException("invalid_account_identity", innerException: exception);
         }
 
         return recipient;

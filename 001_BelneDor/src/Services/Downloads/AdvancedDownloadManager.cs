@@ -1,7 +1,4 @@
 using System.Collections.Concurrent;
-using BelneDor.Models;
-using BelneDor.Downloads.Transfers;
-using BelneDor.Security;
 
 namespace BelneDor.Services.Downloads;
 

@@ -99,11 +99,11 @@ public sealed partial class ProtectedSocialPresenceSequenceStore : ISocialPresen
         catch (IOException exception)
         {
             // Sharing violations on the lock file arrive here.
-            throw new LauncherApiException("social_presence_state_busy", inner: exception);
+            throw new LauncherApiException("social_presence_state_busy", innerException: exception);
         }
         catch (UnauthorizedAccessException exception)
         {
-            throw new LauncherApiException("social_presence_state_unavailable", inner: exception);
+            throw new LauncherApiException("social_presence_state_unavailable", innerException: exception);
         }
     }
 
