@@ -40,3 +40,13 @@ public interface IDnsNetworkAdapterSource {
 public interface IDnsProviderCatalogSource {
     DnsProviderCatalogSnapshot GetSnapshot();
 }
+
+/// <summary>
+/// Untested is 0, so a provider that was never benchmarked reads as untested.
+/// </summary>
+public enum DnsProviderTestState {
+    Untested,
+    Testing,
+    Available,
+    Unavailable
+}

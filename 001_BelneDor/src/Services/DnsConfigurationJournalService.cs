@@ -25,3 +25,21 @@ internal interface IDnsTransactionJournalStore {
     void Save(DnsTransactionJournal journal);
     void Delete();
 }
+
+/// <summary>
+/// Original is the state before the first change, Previous the state before the latest change and
+/// Owned the state this service last wrote.
+/// </summary>
+internal sealed record DnsJournalAdapterEntry(
+    DnsAdapterSnapshot Original,
+    DnsAdapterSnapshot Previous,
+    DnsAdapterSnapshot Owned);
+
+/// <summary>The pending DNS transaction, one entry per changed adapter.</summary>
+internal sealed record DnsTransactionJournal(
+    int SchemaVersion,
+    Guid TransactionId,
+    DnsJournalPhase Phase,
+    DateTimeOffset CreatedAt,
+    DateTimeOffset UpdatedAt,
+    DnsJournalAdapterEntry[] Adapters);

@@ -30,17 +30,17 @@ public sealed record DnsBenchmarkReport(
     IReadOnlyList<DnsBenchmarkResult> Results);
 
 /// <summary>
-/// If TransactionId and ExactPreviousAvailable are omitted, the result has no transaction id and
-/// reports no exact previous state.
+/// If TransactionId and RecoveryRetained are omitted, the result has no transaction id and reports
+/// no retained way back to the previous state.
 /// </summary>
 public sealed record DnsConfigurationResult(
     DnsConfigurationAction Action,
     IReadOnlyList<DnsNetworkAdapter> TargetAdapters,
     IReadOnlyList<DnsServerAddress> Servers,
-    bool CacheFlushed,
-    DateTimeOffset CompletedAt,
+    bool FlushCacheRequested,
+    DateTimeOffset OccurredAt,
     Guid? TransactionId = null,
-    bool ExactPreviousAvailable = false);
+    bool RecoveryRetained = false);
 
 /// <summary>
 /// Code carries an identifier that callers can branch on, separate from the readable message.

@@ -119,3 +119,42 @@ public sealed class DnsProvider
     public IReadOnlyList<DnsServerAddress> Servers { get; }
     public string Description { get; }
 }
+
+/// <summary>
+/// One revision of the DNS provider list, as delivered with the launcher composition.
+/// </summary>
+public sealed record DnsProviderCatalogSnapshot(
+    string Revision,
+    IReadOnlyList<DnsProvider> Providers);
+
+/// <summary>
+/// Source of the providers shown by the DNS tools. Without a snapshot the list is empty.
+/// </summary>
+public sealed class DnsProviderCatalog : IDnsProviderCatalogSource
+{
+    private readonly DnsProviderCatalogSnapshot _snapshot;
+
+    public DnsProviderCatalog(DnsProviderCatalogSnapshot? snapshot = null)
+    {
+        _snapshot = snapshot ?? new DnsProviderCatalogSnapshot(string.Empty, []);
+    }
+
+    public DnsProviderCatalogSnapshot GetSnapshot() => _snapshot;
+
+    /// <summary>
+    /// Keeps each provider's IPv4 servers in order and drops providers without one, so benchmark
+    /// and apply work on IPv4 only.
+    /// </summary>
+    public static IReadOnlyList<DnsProvider> SelectIpv4Providers(IEnumerable<DnsProvider> providers)
+        => providers
+            .Where(provider => provider.Servers.Any(server => server.AddressFamily == AddressFamily.InterNetwork))
+            .Select(provider => provider.Servers.All(server => server.AddressFamily == AddressFamily.InterNetwork)
+                ? provider
+                : new DnsProvider(
+                    provider.Id,
+                    provider.DisplayName,
+                    provider.Category,
+                    provider.Servers.Where(server => server.AddressFamily == AddressFamily.InterNetwork),
+                    provider.Description))
+            .ToArray();
+}

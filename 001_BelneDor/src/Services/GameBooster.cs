@@ -34,7 +34,16 @@ public sealed record GameBoostActionStatus(
     GameBoostActionState State,
     string Code,
     string? Detail = null,
-    bool IsReversible = true);
+    bool IsReversible = true)
+{
+    /// <summary>
+    /// An optional action is one the user asked for only if possible, so its skip is no failure.
+    /// </summary>
+    public GameBoostActionStatus(GameBoostAction action, GameBoostActionState state, string code, bool optional)
+        : this(action, state, code) => IsOptional = optional;
+
+    public bool IsOptional { get; init; }
+}
 
 /// <summary>
 /// Records the game's process start time next to its ID, because Windows can reuse a process ID for

@@ -282,15 +282,15 @@ public sealed class WindowsDnsConfigurationService : IDisposable
             // and restore stay blocked until a later recovery clears it.
             PersistRemainingOrDelete(journal, restored);
             var remaining = journal.Adapters.Length - restored.Count;
-            // Failed wins over everything. Recovered means the journal is gone.
+            // Failed wins over everything. Restored means the journal is gone.
             // NoPendingTransaction is also reported when nothing was restored and nothing
             // conflicted, for example when every adapter is stale.
             var status = !attempt.Succeeded
                 ? DnsRecoveryStatus.Failed
                 : remaining == 0
-                    ? DnsRecoveryStatus.Recovered
+                    ? DnsRecoveryStatus.Restored
                     : restored.Count > 0
-                        ? DnsRecoveryStatus.PartiallyRecovered
+                        ? DnsRecoveryStatus.PartiallyRestored
                         : attempt.Conflicts.Count > 0
                             ? DnsRecoveryStatus.Conflict
                             : DnsRecoveryStatus.NoPendingTransaction;

@@ -695,7 +695,7 @@ public sealed partial class DnsToolsViewModel : ObservableObject, IDisposable
     private void ShowStartupRecoveryStatus()
     {
         var result = _configuration.LastRecoveryResult;
-        if (result is null || result.Status == DnsRecoveryStatus.NotRequired)
+        if (result is null || result.Status == DnsRecoveryStatus.NoPendingTransaction)
             return;
         HasError = result.Status != DnsRecoveryStatus.Restored;
         StatusMessage = _localizer[result.Status switch
@@ -707,6 +707,12 @@ public sealed partial class DnsToolsViewModel : ObservableObject, IDisposable
             _ => "DnsRecoveryFailed"
         }];
     }
+
+    /// <summary>
+    /// Reliable means a measured median and at least 90% of the probes answered.
+    /// </summary>
+    private static bool IsReliableResult(DnsBenchmarkResult result)
+        => result is { SuccessRate: >= 90, MedianLatencyMilliseconds: not null };
 
     private void CancelTest()
     {
