@@ -4,27 +4,24 @@ using Xunit;
 
 namespace DiscordProxyLauncher.Tests
 {
-    [Collection("microsocks")]
     public class UpstreamProxyTesterTests
     {
-        private readonly Microsocks _socks;
-
-        public UpstreamProxyTesterTests(Microsocks socks)
-        {
-            _socks = socks;
-        }
-
-        // Accepted credentials reach the CONNECT, which microsocks refuses here with its SOCKS code
-        // (its outgoing side is bound to loopback); refused ones stop at authentication.
+        // The upstream is a loopback SOCKS5 peer that answers every CONNECT with the given code: accepted
+        // credentials reach a CONNECT per host until one is refused; refused ones stop at authentication.
         [Theory]
-        [InlineData(Microsocks.Password, typeof(ProxyProtocolException), "پراکسی اتصال به discord.com را رد کرد (کد SOCKS ")]
-        [InlineData("wrong", typeof(ProxyAuthenticationException), "نام کاربری یا رمز پراکسی رد شد.")]
-        public async Task TestReportsAuthenticationAndConnectOutcome(string password, Type errorType, string message)
+        [InlineData(Microsocks.Password, 0, null, null, "discord.com:443 updates.discord.com:443")]
+        [InlineData(Microsocks.Password, 5, typeof(ProxyProtocolException), "پراکسی اتصال به discord.com را رد کرد (کد SOCKS 5).", "discord.com:443")]
+        [InlineData("wrong", 0, typeof(ProxyAuthenticationException), "نام کاربری یا رمز پراکسی رد شد.", "")]
+        public async Task TestReportsAuthenticationAndConnectOutcome(string password, byte connectReply, Type errorType, string message, string targets)
         {
-            Exception error = await Record.ExceptionAsync(() => UpstreamProxyTester.TestDiscordConnectionAsync(_socks.Settings(password)));
+            using (var peer = new Socks5Peer(connectReply))
+            {
+                Exception error = await Record.ExceptionAsync(() => UpstreamProxyTester.TestDiscordConnectionAsync(peer.Settings(password)));
 
-            Assert.IsType(errorType, error);
-            Assert.StartsWith(message, error.Message);
+                Assert.Equal(errorType, error == null ? null : error.GetType());
+                Assert.Equal(message, error == null ? null : error.Message);
+                Assert.Equal(targets, string.Join(" ", peer.Targets));
+            }
         }
 
         [Theory]
