@@ -1178,7 +1178,7 @@ public sealed class GameCenterViewModel : ObservableObject, IDisposable
     {
         if (_libraryGameSlugs.Contains(slug)) return true;
         if (_hasRemoteLibrary) return false;
-        try { return _library.Inspect(slug).Health != GameInstallationHealth.NotInstalled; }
+        try { return _library.Inspect(slug).Health != GameInstallHealth.NotInstalled; }
         catch (GameLibraryException) { return false; }
     }
     private bool ToggleLibraryMembership(LauncherManagedApplication application)
@@ -1215,7 +1215,7 @@ public sealed class GameCenterViewModel : ObservableObject, IDisposable
             return false;
         }
         bool hasInstallation;
-        try { hasInstallation = _library.Inspect(slug).Health != GameInstallationHealth.NotInstalled; }
+        try { hasInstallation = _library.Inspect(slug).Health != GameInstallHealth.NotInstalled; }
         catch (GameLibraryException) { hasInstallation = false; }
         bool removed = _libraryGameSlugs.Contains(slug);
         if (removed && hasInstallation) return true;

@@ -197,7 +197,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
                 new Services.Beshkan.BeshkanTunnelHost());
             BeshkanConnection.PropertyChanged += BeshkanConnectionChanged;
         }
-        // The localInventoryInspected callback reads _cloudLibrary, which is assigned further down
+        // The installationCompleted callback reads _cloudLibrary, which is assigned further down
         // and only when gameCommunityApi is given. Until then, and without that API, reports are
         // dropped by the null-conditional.
         GameCenter = new GameCenterViewModel(
@@ -214,16 +214,15 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
             dayZModManager,
             playtimeObserver: playtimeObserver,
             managedApplicationCatalogApi: managedApplicationCatalogApi,
-            managedApplicationMedia: managedApplicationMediaAssets,
-            communityApi: gameCommunityApi,
-            catalogCategoryItems: [],
-            openBeshkanRequested: () => Navigate("ManagedRoutes"),
-            launchPortalGameRequested: slug => portal.OpenGame(slug).Success,
-            connectGameAccountRequested: ConnectGameAccount,
-            localInventoryInspected: inspection =>
+            managedApplicationMediaAssets: managedApplicationMediaAssets,
+            gameCommunityApi: gameCommunityApi,
+            openManagedRoutes: () => Navigate("ManagedRoutes"),
+            openGameCommunity: slug => portal.OpenGame(slug).Success,
+            requestSignIn: ConnectGameAccount,
+            installationCompleted: inspection =>
                 _cloudLibrary?.ReportInstallation(inspection),
             downloadManager: downloadManager,
-            openBrowserGameRequested: slug => portal.OpenBrowserGame(slug).Success);
+            openBrowserGame: slug => portal.OpenBrowserGame(slug).Success);
         GameCenter.CatalogGames.CollectionChanged += CatalogArtworkChanged;
         Beshkan.ArtworkChanged += CatalogArtworkChanged;
         // Seeds the artwork map once at startup. The two subscriptions above only cover later

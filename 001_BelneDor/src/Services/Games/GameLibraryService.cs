@@ -593,6 +593,38 @@ public sealed partial class GameLibraryService : IGameLibraryOperations, IOperat
         finally { _gate.Release(); }
     }
 
+    /// <summary>
+    /// An add-on counts as installed when its folder exists in the ready game and its receipt, if
+    /// any, is for this artifact. A receipt of another artifact means the add-on needs updating.
+    /// </summary>
+    public GameAddonInstallationInspection InspectOperatorTrustedAddon(string gameSlug, OperatorTrustedZipPackage package)
+    {
+        var slug = ValidateSlug(gameSlug);
+        ArgumentNullException.ThrowIfNull(package);
+        if (package.Kind != OperatorTrustedZipKind.GameAddon ||
+            !string.Equals(package.GameSlug, slug, StringComparison.Ordinal) ||
+            !QuickZipRelativePath.IsDirectory(package.AddonTargetRelativePath))
+            throw new GameLibraryException("game_addon_contract_mismatch");
+        var game = Inspect(slug);
+        if (!game.IsReady || game.InstallPath is null)
+            return new(false, null, game.ErrorCode ?? "game_not_installed");
+        try
+        {
+            var addonPath = LibraryPathPolicy.ResolveWithinRoot(game.InstallPath, package.AddonTargetRelativePath!, false);
+            if (!Directory.Exists(addonPath)) return new(false, addonPath, "game_addon_not_installed");
+            LibraryPathPolicy.RejectExistingReparsePoints(addonPath);
+            var receipt = OperatorTrustedAddonOverlay.ReadReceipt(game.InstallPath, addonPath, package, allowLegacy: true);
+            return receipt is null || receipt.ArtifactId == package.ArtifactId
+                ? new(true, addonPath, null)
+                : new(false, addonPath, "game_addon_update_required");
+        }
+        catch (DownloadEngineException exception) { return new(false, null, exception.Code); }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            return new(false, null, "game_addon_receipt_invalid");
+        }
+    }
+
     public async Task<GameAddonUninstallResult> UninstallOperatorTrustedAddonAsync(
         string gameSlug, OperatorTrustedZipPackage package,
         CancellationToken cancellationToken = default)

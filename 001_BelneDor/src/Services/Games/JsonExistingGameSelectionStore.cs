@@ -42,6 +42,25 @@ internal sealed partial class JsonExistingGameSelectionStore : IExistingGameSele
         }
     }
 
+    /// <summary>
+    /// A missing, unreadable or malformed file, or one of another schema, reads as no selection.
+    /// </summary>
+    public string? LoadDayZPath()
+    {
+        try
+        {
+            if (!File.Exists(_path) || new FileInfo(_path).Length > 64 * 1024) return null;
+            var selection = JsonSerializer.Deserialize<ExistingGameSelection>(File.ReadAllBytes(_path));
+            return selection is { Schema: Schema, DayZInstallPath: { Length: > 0 } path } && Path.IsPathFullyQualified(path)
+                ? path
+                : null;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return null;
+        }
+    }
+
     public void ClearDayZPath()
     {
         // Best effort: IO and access errors leave the file in place.

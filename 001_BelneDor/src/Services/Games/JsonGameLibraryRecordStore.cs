@@ -54,6 +54,48 @@ internal sealed partial class JsonGameLibraryRecordStore : IGameLibraryRecordSto
         }
     }
 
+    /// <summary>
+    /// A missing registry is an empty library. An oversized, unreadable or invalid one fails as
+    /// corrupt rather than being taken as empty, so installed games are never silently dropped.
+    /// </summary>
+    private IReadOnlyList<InstalledGameRecord> LoadCore()
+    {
+        if (!File.Exists(_path))
+        {
+            return Array.Empty<InstalledGameRecord>();
+        }
+        RegistryDocument? document;
+        try
+        {
+            using var stream = new FileStream(_path, FileMode.Open, FileAccess.Read, FileShare.Read);
+            if (stream.Length > MaximumBytes)
+            {
+                throw new GameLibraryException("game_registry_corrupt");
+            }
+            document = JsonSerializer.Deserialize<RegistryDocument>(stream);
+        }
+        catch (JsonException exception)
+        {
+            throw new GameLibraryException("game_registry_corrupt", exception);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            throw new GameLibraryException("game_registry_read_failed", exception);
+        }
+        if (document is not { Schema: 1, Games: not null } ||
+            document.Games.Count > 2000 ||
+            document.Games.Any(static record => record is null) ||
+            document.Games.Select(static record => record.GameSlug).Distinct(StringComparer.Ordinal).Count() != document.Games.Count)
+        {
+            throw new GameLibraryException("game_registry_corrupt");
+        }
+        foreach (var record in document.Games)
+        {
+            Validate(record);
+        }
+        return document.Games.AsReadOnly();
+    }
+
     private void SaveCore(IEnumerable<InstalledGameRecord> records)
     {
         // Sorting by slug gives the file a stable order whatever order the caller passes.

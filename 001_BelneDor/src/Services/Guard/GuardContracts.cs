@@ -14,6 +14,7 @@ public enum GuardOwnedProcessState
 {
     Active,
     Exited,
+    Mismatched,
     Unavailable
 }
 

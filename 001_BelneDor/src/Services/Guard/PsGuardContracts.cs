@@ -250,10 +250,10 @@ public sealed partial class PsGuardService : IDisposable
                     prepared.Plan, leases, launched, scope, cancellation,
                     prepared.OperationId));
             }
-            // Only SignedCriticalFiles coverage reports Watching. Any other coverage is reported
-            // as Unprotected.
+            // Only SignedCriticalFiles coverage reports Monitoring. Any other coverage is reported
+            // as Limited.
             Publish(new PsGuardStatus(prepared.Plan.Coverage == PsGuardCoverage.SignedCriticalFiles
-                    ? PsGuardStage.Watching : PsGuardStage.Unprotected,
+                    ? PsGuardStage.Monitoring : PsGuardStage.Limited,
                 prepared.GameSlug, 0, prepared.Plan.Files.Count, 0,
                 0, prepared.Plan.Coverage,
                 prepared.Plan.Coverage == PsGuardCoverage.None ? "psguard_policy_unconfigured" : null,

@@ -29,7 +29,7 @@ public sealed class PsGuardModuleRules
             return "psguard_launch_binding_invalid";
         // An empty snapshot or one over 512 entries counts as unavailable and resets the mismatch
         // streak. Only the third unavailable snapshot in a row is reported.
-        if (snapshot.State != GuardModuleSnapshotState.Ok ||
+        if (snapshot.State != GuardModuleSnapshotState.Available ||
             snapshot.Paths.Count is < 1 or > 512)
         {
             _lastMismatch = null;
