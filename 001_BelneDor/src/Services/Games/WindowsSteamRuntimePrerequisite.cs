@@ -60,7 +60,7 @@ public sealed class WindowsSteamRuntimePrerequisite : ISteamRuntimePrerequisite
                 }
 
                 // Steam is started at most once; if it later disappears again, the loop keeps
-                // waiting and never restarts it. RuntimeNotReady only waits.
+                // waiting and never restarts it. Starting only waits.
                 if (state is SteamRuntimeState.NotRunning && !startAttempted)
                 {
                     var executable = _environment.FindExecutable()
@@ -134,7 +134,7 @@ internal sealed class WindowsSteamRuntimeEnvironment : ISteamRuntimeEnvironment
             var activeProcessId = ReadActiveProcessId();
             return activeProcessId.HasValue && identifiers.Contains(activeProcessId.Value)
                 ? SteamRuntimeState.Ready
-                : SteamRuntimeState.RuntimeNotReady;
+                : SteamRuntimeState.Starting;
         }
         finally
         {
