@@ -172,6 +172,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
             communityLinkLauncher,
             presenceState);
         Support = new SupportCenterViewModel(L, launcherAuth, supportApi, supportFileDialog);
+        Commerce = new CommerceCenterViewModel(L, launcherAuth, commerceApi, commercePaymentBrowser);
         ManagedRoutes = new ManagedRouteRecommendationViewModel(L, launcherAuth, managedRouteApi);
         OpenRoutePlansCommand = new RelayCommand(_ =>
         {
@@ -353,6 +354,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
     public GameBoosterViewModel Booster { get; }
     public SocialVoiceViewModel Voice { get; }
     public SupportCenterViewModel Support { get; }
+    public CommerceCenterViewModel Commerce { get; }
     public ManagedRouteRecommendationViewModel ManagedRoutes { get; }
     public BeshkanCatalogViewModel Beshkan { get; }
     public LauncherBeshkanViewModel? BeshkanConnection { get; }
@@ -1479,6 +1481,8 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         try { Downloads.Dispose(); }
         catch (Exception ex) { cleanupFailures.Add(ex); }
         try { Portal.Dispose(); }
+        catch (Exception ex) { cleanupFailures.Add(ex); }
+        try { Commerce.Dispose(); }
         catch (Exception ex) { cleanupFailures.Add(ex); }
         try
         {

@@ -10,11 +10,23 @@ public static class CommerceUiDisplay
     /// </summary>
     private static readonly TimeZoneInfo TehranTimeZone = ResolveTehranTimeZone();
 
-    public static string FormatDate(DateTimeOffset? value, bool persian, bool includeSeconds = false)
+    /// <summary>
+    /// With relative set, a time still ahead also shows the whole minutes left, rounded up:
+    /// "2024/01/01 03:30 (in 12 min)".
+    /// </summary>
+    public static string FormatDate(DateTimeOffset? value, bool persian, bool includeSeconds = false, bool relative = false)
     {
         if (!value.HasValue)
         {
             return "—";
+        }
+
+        var remaining = value.Value - DateTimeOffset.UtcNow;
+        if (relative && remaining > TimeSpan.Zero)
+        {
+            var minutes = (long)Math.Ceiling(remaining.TotalMinutes);
+            return FormatDate(value, persian, includeSeconds) +
+                (persian ? $" ({minutes} دقیقه دیگر)" : $" (in {minutes} min)");
         }
 
         // Wall-clock time in Tehran: 2024-01-01T00:00Z at +03:30 gives "2024/01/01 03:30" in the

@@ -590,4 +590,24 @@ public sealed record SupportAttachmentSelection(
             [".log"] = "text/plain",
             [".json"] = "application/json"
         };
+
+    /// <summary>
+    /// Reads the file as it is now: full path, name, content type from the extension, size and
+    /// lowercase SHA-256. An unlisted extension or a file over MaximumBytes is refused.
+    /// </summary>
+    public static SupportAttachmentSelection FromPath(string path)
+    {
+        var file = new FileInfo(System.IO.Path.GetFullPath(path));
+        if (!Types.TryGetValue(file.Extension, out var contentType))
+        {
+            throw new SupportDraftException("support_attachment_type");
+        }
+        using var stream = new FileStream(file.FullName, FileMode.Open, FileAccess.Read, FileShare.Read);
+        if (stream.Length > MaximumBytes)
+        {
+            throw new SupportDraftException("support_attachment_size");
+        }
+        var sha256 = Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
+        return new SupportAttachmentSelection(file.FullName, file.Name, contentType, stream.Length, sha256);
+    }
 }
