@@ -19,7 +19,7 @@ public static class CommerceProductImagePolicy
         if (!Uri.TryCreate(
                 value.StartsWith("https://", StringComparison.Ordinal)
                     ? value
-                    : "https://play.brirobex.com/" + value.TrimStart('/'),
+                    : SocialUriPolicy.Origin.AbsoluteUri + value.TrimStart('/'),
                 UriKind.Absolute,
                 out var candidate) || !SocialUriPolicy.IsSameOrigin(candidate) || candidate.Query.Length != 0 || candidate.Fragment.Length != 0
             || !Regex.IsMatch(
