@@ -14,7 +14,7 @@ internal static class GameCenterDeepLinkResolver
     {
         ArgumentNullException.ThrowIfNull(deepLink);
 
-        if (deepLink.Kind == LauncherDeepLinkKind.GameSlug)
+        if (deepLink.Kind == LauncherDeepLinkKind.Game)
         {
             // Slugs must match exactly, including case.
             return gameSlugs.Contains(deepLink.Identifier, StringComparer.Ordinal)
@@ -22,7 +22,7 @@ internal static class GameCenterDeepLinkResolver
                 : null;
         }
 
-        // Any kind other than GameSlug is treated as a server GUID in hyphenated "D" form. Both
+        // Any kind other than Game is treated as a server GUID in hyphenated "D" form. Both
         // sides are compared as parsed GUIDs, so hex letter case may differ. Null or malformed
         // entries are skipped, and the stored string is returned.
         return Guid.TryParseExact(deepLink.Identifier, "D", out Guid requested)

@@ -273,7 +273,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
                 {
                     Navigate("GameCenter");
                     GameCenter.RequestDeepLink(new Core.Games.LauncherDeepLink(
-                        Core.Games.LauncherDeepLinkKind.Library,
+                        Core.Games.LauncherDeepLinkKind.Game,
                         slug));
                 },
                 openConversation: OpenLanChat);
@@ -670,9 +670,9 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
             return;
         }
 
-        // Room links open Servers and all other kinds open GameCenter. Navigation happens before
+        // Server links open Servers and all other kinds open GameCenter. Navigation happens before
         // the link is handed over.
-        Navigate(deepLink.Kind == Core.Games.LauncherDeepLinkKind.Room
+        Navigate(deepLink.Kind == Core.Games.LauncherDeepLinkKind.Server
             ? "Servers"
             : "GameCenter");
         GameCenter.RequestDeepLink(deepLink);
