@@ -139,6 +139,13 @@ public sealed partial class DownloadQueueItemViewModel : ObservableObject
     internal TimeSpan? TransferEta => HasNumericEta ? _snapshot.Telemetry?.EstimatedRemaining : null;
 
     /// <summary>
+    /// A batch (several parts under one row) reports its own progress instead of a byte ratio.
+    /// </summary>
+    public bool HasBatchProgress => _snapshot.Telemetry?.OperationProgress is not null;
+
+    public bool HasNumericEta => IsTransferring && _snapshot.Telemetry?.EstimatedRemaining is { } remaining && remaining > TimeSpan.Zero;
+
+    /// <summary>
     /// Queued rows can be paused as well as running ones.
     /// </summary>
     public bool CanPauseResume => State is DownloadQueueState.Queued or DownloadQueueState.Running or DownloadQueueState.Paused;

@@ -76,6 +76,59 @@ public sealed class DirectCommunityInstallerDownloader : IDisposable
         _ownsHttpClient = ownsHttpClient;
     }
 
+    /// <summary>
+    /// Downloads the release's installer into cacheRoot/direct/{release id:N}/LandeRia-Setup.exe,
+    /// resuming a partial file. Its identity is checked later by its signature, not here.
+    /// </summary>
+    public async Task<DownloadedDirectCommunityInstaller> DownloadAsync(
+        DirectLauncherUpdateRelease release,
+        string cacheRoot,
+        IProgress<PackageTransferProgress>? progress = null,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(release);
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        if (!DirectCommunityUpdateUriPolicy.IsAllowed(release.InstallerUri)
+            || release.InstallerSizeBytes is < 1 or > MaximumInstallerBytes)
+        {
+            throw new DownloadEngineException("direct_update_contract_invalid");
+        }
+
+        string root = LibraryPathPolicy.ValidateRoot(cacheRoot);
+        string directory = LibraryPathPolicy.ResolveWithinRoot(root, $"direct/{release.Id:N}");
+        Directory.CreateDirectory(directory);
+        LibraryPathPolicy.RejectExistingReparsePoints(directory);
+        string installerPath = LibraryPathPolicy.ResolveWithinRoot(directory, "LandeRia-Setup.exe");
+        string partialPath = installerPath + ".partial";
+        DeleteRegular(installerPath);
+        for (int attempt = 1; ; attempt++)
+        {
+            long offset = UsablePartialLength(partialPath, release.InstallerSizeBytes);
+            try
+            {
+                if (offset < release.InstallerSizeBytes)
+                {
+                    PackageFileSafety.EnsureAvailableSpace(_diskSpace, directory,
+                        release.InstallerSizeBytes - offset, _options.DiskReserveBytes);
+                    await TransferAsync(release, partialPath, offset, attempt, progress, cancellationToken)
+                        .ConfigureAwait(false);
+                }
+                break;
+            }
+            catch (Exception error) when (attempt < _options.MaximumAttemptsPerMirror
+                && !cancellationToken.IsCancellationRequested
+                && (error is DownloadEngineException { Retryable: true } or HttpRequestException
+                    || (error is IOException io && !DownloadIoError.IsDiskFull(io))))
+            {
+                await _retryDelay.DelayAsync(attempt, cancellationToken).ConfigureAwait(false);
+            }
+        }
+
+        File.Move(partialPath, installerPath);
+        Report(progress, release, PackageTransferStage.Completed, release.InstallerSizeBytes, 0);
+        return new DownloadedDirectCommunityInstaller(release, directory, installerPath);
+    }
+
     private async Task TransferAsync(
         DirectLauncherUpdateRelease release,
         string partialPath,

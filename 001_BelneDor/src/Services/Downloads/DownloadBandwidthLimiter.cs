@@ -12,6 +12,7 @@ internal sealed class DownloadBandwidthLimiter
     }
 
     public long? BytesPerSecond { get { lock (_sync) return _bytesPerSecond; } }
+    public bool IsEnabled => BytesPerSecond is not null;
 
     public bool SetBytesPerSecond(long? bytesPerSecond)
     {

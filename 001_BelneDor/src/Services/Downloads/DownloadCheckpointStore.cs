@@ -42,7 +42,7 @@ internal sealed partial class DownloadCheckpointStore
         }
         catch (IOException exception) when (DownloadIoError.IsDiskFull(exception))
         {
-            throw new DownloadEngineException("download_disk_full", exception: exception);
+            throw new DownloadEngineException("download_disk_full", innerException: exception);
         }
         finally
         {

@@ -6,7 +6,9 @@ namespace BelneDor.Services.Downloads;
 internal enum DownloadCheckpointMode
 {
     Single,
-    Segmented
+    Segmented,
+    /// <summary>Same value as Segmented.</summary>
+    Ranged = Segmented
 }
 
 internal enum DownloadCheckpointReadState
@@ -41,6 +43,8 @@ public enum DownloadQueueState
 public enum OperatorTrustedZipKind
 {
     GamePackage,
+    /// <summary>Same value as GamePackage.</summary>
+    Game = GamePackage,
     ServerMod,
     GameAddon
 }
@@ -128,5 +132,5 @@ public interface ISignedDownloadUrlRefresher
     /// <summary>
     /// This returns a new Uri built from the refresh request when a signed link has to be replaced.
     /// </summary>
-    Task<Uri> RefreshAsync(DownloadUrlRefreshRequest request, CancellationToken cancellationToken);
+    Task<Uri?> RefreshAsync(DownloadUrlRefreshRequest request, CancellationToken cancellationToken);
 }

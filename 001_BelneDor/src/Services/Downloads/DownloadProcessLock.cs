@@ -34,14 +34,14 @@ internal sealed class DownloadProcessLock : IDisposable
             // report a full disk as already active.
             throw new DownloadEngineException(
                 "download_disk_full",
-                storageCreated: false,
+                retryable: false,
                 exception);
         }
         catch (IOException exception)
         {
             // Any other IOException, such as a sharing violation from another holder, means a
             // download is already running.
-            throw new DownloadEngineException("download_already_active", exception: exception);
+            throw new DownloadEngineException("download_already_active", innerException: exception);
         }
     }
 

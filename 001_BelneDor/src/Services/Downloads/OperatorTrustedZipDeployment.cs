@@ -127,7 +127,7 @@ public sealed class OperatorTrustedZipDeploymentService : IOperatorTrustedZipDep
         {
             // The mod-manager error code is kept, so callers see one exception type with the same
             // code.
-            throw new DownloadEngineException(exception.Code, inner: exception);
+            throw new DownloadEngineException(exception.Code, innerException: exception);
         }
     }
 
@@ -363,7 +363,7 @@ internal sealed class OperatorTrustedZipInstaller
         stream.Flush(flushToDisk: true);
     }
 
-    private static string? Activate(string root, string stagingPath, string installPath, Guid artifactId)
+    internal static string? Activate(string root, string stagingPath, string installPath, Guid artifactId)
     {
         // The install path may be nested, so its parent is created before the swap.
         var parent = Path.GetDirectoryName(installPath)!;
@@ -404,9 +404,9 @@ internal sealed class OperatorTrustedZipInstaller
             }
             catch (Exception restoreFailure)
             {
-                throw new DownloadEngineException("activation_restore_failed", inner: new AggregateException(activationFailure, restoreFailure));
+                throw new DownloadEngineException("activation_restore_failed", innerException: new AggregateException(activationFailure, restoreFailure));
             }
-            throw new DownloadEngineException("activation_failed", inner: activationFailure);
+            throw new DownloadEngineException("activation_failed", innerException: activationFailure);
         }
     }
 
@@ -452,9 +452,9 @@ internal sealed class OperatorTrustedZipInstaller
             {
                 throw new DownloadEngineException(
                     "addon_activation_restore_failed",
-                    inner: new AggregateException(activationFailure, restoreFailure));
+                    innerException: new AggregateException(activationFailure, restoreFailure));
             }
-            throw new DownloadEngineException("addon_activation_failed", inner: activationFailure);
+            throw new DownloadEngineException("addon_activation_failed", innerException: activationFailure);
         }
     }
 

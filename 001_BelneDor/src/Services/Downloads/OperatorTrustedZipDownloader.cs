@@ -160,3 +160,190 @@ internal static class QuickZipRelativePath
                 || character is ' ' or '.' or '_' or '-'));
     }
 }
+
+/// <summary>
+/// Downloads an operator-trusted package into cacheRoot/{artifact:N}/payload.zip (payload.exe for
+/// installer_exe) with resume from payload.*.partial. The finished file gets a completion record,
+/// payload.*.resume.json, with its size and SHA-256, so a later run reuses it without traffic and
+/// the installer can tell it was not changed in the cache.
+/// </summary>
+public sealed class OperatorTrustedZipDownloader : IDisposable
+{
+    private readonly HttpClient _httpClient;
+    private readonly SafeEndpointPolicy _endpointPolicy;
+    private readonly IDiskSpaceProbe _diskSpace;
+    private readonly IDownloadRetryDelay _retryDelay;
+    private readonly DownloadEngineOptions _options;
+    private readonly bool _ownsHttpClient;
+    private readonly DownloadCheckpointStore _checkpoints = new();
+
+    public OperatorTrustedZipDownloader(
+        SafeEndpointPolicy endpointPolicy, IDiskSpaceProbe? diskSpace = null, IDownloadRetryDelay? retryDelay = null, DownloadEngineOptions? options = null)
+        : this(SafeHttpClientFactory.Create(endpointPolicy), endpointPolicy, diskSpace, retryDelay, options, ownsHttpClient: true) { }
+
+    internal OperatorTrustedZipDownloader(
+        HttpClient httpClient, SafeEndpointPolicy endpointPolicy, IDiskSpaceProbe? diskSpace = null, IDownloadRetryDelay? retryDelay = null,
+        DownloadEngineOptions? options = null, bool ownsHttpClient = false)
+    {
+        _httpClient = httpClient;
+        _endpointPolicy = endpointPolicy;
+        _diskSpace = diskSpace ?? new DriveDiskSpaceProbe();
+        _retryDelay = retryDelay ?? new ExponentialDownloadRetryDelay();
+        _options = options ?? new DownloadEngineOptions();
+        _options.Validate();
+        _ownsHttpClient = ownsHttpClient;
+    }
+
+    public async Task<DownloadedOperatorTrustedZip> DownloadAsync(
+        OperatorTrustedZipPackage package, string cacheRoot, IProgress<PackageTransferProgress>? progress = null, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(package);
+        package.Validate(new BriroBexQuickZipHostPolicy());
+        var root = LibraryPathPolicy.ValidateRoot(cacheRoot);
+        var directory = LibraryPathPolicy.ResolveWithinRoot(root, package.ArtifactId.ToString("N"));
+        Directory.CreateDirectory(directory);
+        LibraryPathPolicy.RejectExistingReparsePoints(directory);
+        var name = package.InstallMode == "installer_exe" ? "payload.exe" : "payload.zip";
+        var completed = LibraryPathPolicy.ResolveWithinRoot(directory, name);
+        var partial = completed + ".partial";
+        var mark = completed + ".resume.json";
+        using var processLock = DownloadProcessLock.Acquire(completed + ".lock");
+        if (await MatchesMarkAsync(package, completed, mark, cancellationToken).ConfigureAwait(false) is { } reused)
+        {
+            Report(progress, package, name, PackageTransferStage.Completed, reused, reused, 0);
+            return new DownloadedOperatorTrustedZip(package, completed, reused);
+        }
+        PackageFileSafety.DeleteRegularFile(completed);
+        _checkpoints.Delete(mark);
+
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                await TransferAsync(package, name, partial, attempt, progress, cancellationToken).ConfigureAwait(false);
+                break;
+            }
+            catch (Exception error) when (attempt < _options.MaximumAttemptsPerMirror && !cancellationToken.IsCancellationRequested &&
+                (error is DownloadEngineException { Retryable: true } or HttpRequestException || error is IOException io && !DownloadIoError.IsDiskFull(io)))
+            {
+                await _retryDelay.DelayAsync(attempt, cancellationToken).ConfigureAwait(false);
+            }
+        }
+
+        var size = new FileInfo(partial).Length;
+        Report(progress, package, name, PackageTransferStage.Verifying, size, size, 0);
+        string sha256;
+        await using (var stream = new FileStream(partial, FileMode.Open, FileAccess.Read, FileShare.Read, 128 * 1024, FileOptions.Asynchronous))
+            sha256 = Convert.ToHexStringLower(await System.Security.Cryptography.SHA256.HashDataAsync(stream, cancellationToken).ConfigureAwait(false));
+        File.Move(partial, completed);
+        _checkpoints.Save(mark, new DownloadCheckpoint(3, package.ArtifactId, string.Empty, name, sha256, size, string.Empty, null,
+            DownloadCheckpointMode.Single, [new DownloadSegmentCheckpoint(0, size - 1, size, sha256)], DateTimeOffset.UtcNow));
+        Report(progress, package, name, PackageTransferStage.Completed, size, size, 0);
+        return new DownloadedOperatorTrustedZip(package, completed, size);
+    }
+
+    /// <summary>
+    /// The finished file's size when it still matches its completion record (and the package's
+    /// expected size), otherwise null.
+    /// </summary>
+    private static async Task<long?> MatchesMarkAsync(OperatorTrustedZipPackage package, string completed, string mark, CancellationToken cancellationToken)
+    {
+        if (!File.Exists(completed) || !File.Exists(mark)) return null;
+        LibraryPathPolicy.RejectExistingReparsePoints(completed);
+        LibraryPathPolicy.RejectExistingReparsePoints(mark);
+        DownloadCheckpoint? checkpoint;
+        try
+        {
+            checkpoint = System.Text.Json.JsonSerializer.Deserialize<DownloadCheckpoint>(await File.ReadAllBytesAsync(mark, cancellationToken).ConfigureAwait(false),
+                new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web));
+        }
+        catch (System.Text.Json.JsonException) { return null; }
+        var length = new FileInfo(completed).Length;
+        if (checkpoint is null || checkpoint.ArtifactId != package.ArtifactId || checkpoint.SizeBytes != length ||
+            package.ExpectedSizeBytes is { } expected && expected != length) return null;
+        await using var stream = new FileStream(completed, FileMode.Open, FileAccess.Read, FileShare.Read, 128 * 1024, FileOptions.Asynchronous);
+        var sha256 = Convert.ToHexStringLower(await System.Security.Cryptography.SHA256.HashDataAsync(stream, cancellationToken).ConfigureAwait(false));
+        return string.Equals(sha256, checkpoint.FileSha256, StringComparison.Ordinal) ? length : null;
+    }
+
+    private async Task TransferAsync(
+        OperatorTrustedZipPackage package, string name, string partial, int attempt, IProgress<PackageTransferProgress>? progress, CancellationToken cancellationToken)
+    {
+        // A partial resumes only against a known size; without one every attempt starts over.
+        var offset = File.Exists(partial) && package.ExpectedSizeBytes is { } known && new FileInfo(partial).Length <= known
+            ? new FileInfo(partial).Length : 0;
+        if (offset == 0) PackageFileSafety.DeleteRegularFile(partial);
+        await _endpointPolicy.ResolvePublicAddressesAsync(package.DownloadUri, cancellationToken).ConfigureAwait(false);
+        using var request = new HttpRequestMessage(HttpMethod.Get, package.DownloadUri);
+        request.Headers.AcceptEncoding.ParseAdd("identity");
+        if (offset > 0) request.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(offset, null);
+        using var headers = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        headers.CancelAfter(_options.ResponseHeaderTimeout);
+        HttpResponseMessage sent;
+        try { sent = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, headers.Token).ConfigureAwait(false); }
+        catch (OperationCanceledException error) when (!cancellationToken.IsCancellationRequested)
+        { throw new DownloadEngineException("response_header_timeout", retryable: true, error); }
+        using var response = sent;
+        // No redirect is followed: the operator link must serve the file itself.
+        var responseUri = response.RequestMessage?.RequestUri ?? package.DownloadUri;
+        SafeEndpointPolicy.ValidateHttpsUri(responseUri);
+        if (Uri.Compare(responseUri, package.DownloadUri, UriComponents.HttpRequestUrl, UriFormat.SafeUnescaped, StringComparison.OrdinalIgnoreCase) != 0 ||
+            (int)response.StatusCode is >= 300 and < 400)
+            throw new DownloadEngineException("automatic_redirect_rejected");
+        if (!response.IsSuccessStatusCode) throw new DownloadEngineException("download_http_status",
+            retryable: response.StatusCode is System.Net.HttpStatusCode.RequestTimeout or System.Net.HttpStatusCode.TooManyRequests or >= System.Net.HttpStatusCode.InternalServerError);
+        if (response.Content.Headers.ContentEncoding.Count > 0) throw new DownloadEngineException("encoded_response_rejected");
+        var resuming = offset > 0 && response.StatusCode == System.Net.HttpStatusCode.PartialContent;
+        if (resuming && (response.Content.Headers.ContentRange is not { HasRange: true } range || range.From != offset || range.Length != package.ExpectedSizeBytes))
+            throw new DownloadEngineException("invalid_content_range", retryable: true);
+        if (!resuming && response.StatusCode != System.Net.HttpStatusCode.OK) throw new DownloadEngineException("unexpected_download_status");
+        var start = resuming ? offset : 0;
+        // Without an expected size the response's own length is the size; either way it stays
+        // within the 100 GiB a package may have.
+        var size = package.ExpectedSizeBytes ?? response.Content.Headers.ContentLength ?? throw new DownloadEngineException("download_size_unknown");
+        if (size is < 1 or > 107374182400L || response.Content.Headers.ContentLength is { } length && length != size - start)
+            throw new DownloadEngineException("download_size_changed");
+        PackageFileSafety.EnsureAvailableSpace(_diskSpace, Path.GetDirectoryName(partial)!, size - start, _options.DiskReserveBytes);
+
+        await using var content = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+        await using var output = new FileStream(partial, resuming ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None,
+            _options.BufferSize, FileOptions.Asynchronous | FileOptions.SequentialScan);
+        if (output.Length != start) throw new DownloadEngineException("partial_changed_during_download");
+        var buffer = new byte[_options.BufferSize];
+        try
+        {
+            var position = start;
+            while (true)
+            {
+                // Inside the download queue this honours pause and the download schedule.
+                await AdvancedDownloadManager.WaitForCurrentOperationAsync(cancellationToken).ConfigureAwait(false);
+                using var idle = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                idle.CancelAfter(_options.ReadIdleTimeout);
+                int read;
+                try { read = await content.ReadAsync(buffer, idle.Token).ConfigureAwait(false); }
+                catch (OperationCanceledException error) when (!cancellationToken.IsCancellationRequested)
+                { throw new DownloadEngineException("download_idle_timeout", retryable: true, error); }
+                if (read == 0) break;
+                if (position > size - read) throw new DownloadEngineException("response_too_large", retryable: true);
+                try { await output.WriteAsync(buffer.AsMemory(0, read), cancellationToken).ConfigureAwait(false); }
+                catch (IOException error) when (DownloadIoError.IsDiskFull(error))
+                { throw new DownloadEngineException("download_disk_full", false, error); }
+                position += read;
+                Report(progress, package, name, PackageTransferStage.Downloading, position, size, attempt);
+            }
+            await output.FlushAsync(cancellationToken).ConfigureAwait(false);
+            output.Flush(flushToDisk: true);
+            if (position != size) throw new DownloadEngineException("download_truncated", retryable: true);
+        }
+        finally { Array.Clear(buffer); }
+    }
+
+    private static void Report(IProgress<PackageTransferProgress>? progress, OperatorTrustedZipPackage package, string name,
+        PackageTransferStage stage, long bytes, long size, int attempt) =>
+        progress?.Report(new PackageTransferProgress(package.ArtifactId, stage, name, bytes, size, bytes, size, attempt));
+
+    public void Dispose()
+    {
+        if (_ownsHttpClient) _httpClient.Dispose();
+    }
+}

@@ -11,5 +11,5 @@ public sealed record PackageTransferProgress(
     long FileSizeBytes,
     long TotalBytesTransferred,
     long TotalSizeBytes,
-    int Attempt,
+    int Attempt = 0,
     DownloadTransferTelemetry? Telemetry = null);

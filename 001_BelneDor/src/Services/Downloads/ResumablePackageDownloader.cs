@@ -200,7 +200,7 @@ public sealed partial class ResumablePackageDownloader : IDisposable
         // completion list, the lookup and the cleanup, and a lazy Select would enqueue the files
         // again on each pass.
         var operations = manifest.Files.Select(file => (File: file, Operation: _advancedDownloader!.EnqueueVerified(
-            manifest, file, root, new DownloadRequestOptions(connections: _options.ConnectionsPerDownload), aggregate.For(file), transfer.Token))).ToList();
+            manifest, file, root, new DownloadRequestOptions(Connections: _options.ConnectionsPerDownload), aggregate.For(file), transfer.Token))).ToList();
         var downloaded = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var remaining = operations.Select(item => item.Operation.Completion).ToList();
         try
