@@ -1,0 +1,554 @@
+using System.IO.Pipes;
+using System.Security.Principal;
+using System.Text;
+using System.Windows;
+using BelneDor.Core.Games;
+using BelneDor.Services;
+using BelneDor.Services.Api;
+using BelneDor.Services.Beshkan;
+using BelneDor.Services.Commerce;
+using BelneDor.Services.Downloads;
+using BelneDor.Services.Games;
+using BelneDor.Services.Portal;
+using BelneDor.Services.Social;
+using BelneDor.Services.Support;
+using BelneDor.Services.Updates;
+using BelneDor.ViewModels;
+using BelneDor.Views;
+
+namespace BelneDor;
+
+/// <summary>
+/// The entry point. A helper start (the Beshkan or DNS broker, the update guardian) runs before any
+/// window and exits with its code. A launcher start claims the single instance (a second start
+/// hands its deep link to the first and exits), walks the splash through its phases, composes the
+/// services and the main view model, and owns what lives as long as the process: the chat hub, the
+/// game overlay, the notification poller. The window closes to the tray; only an explicit exit ends
+/// the process, after everything created here is disposed.
+/// </summary>
+public partial class App : Application
+{
+    private const string BeshkanBrokerSwitch = "--beshkan-broker";
+    private const string UpdateGuardianSwitch = "--update-guardian";
+    private const int StartupPhaseCount = 6;
+    /// <summary>A deep link is at most 256 characters; the hand-off allows their UTF-8 form.</summary>
+    private const int MaximumForwardedBytes = 1024;
+
+    private readonly CancellationTokenSource _lifetime = new();
+    private readonly CommunityStartupGate _communityStartup = new();
+    private Mutex? _instance;
+    private string _instanceName = string.Empty;
+    private string? _pendingLink;
+    private LocalizationService _localizer = new();
+    private ThemeService _theme = new();
+    private AppSettingsStore _settingsStore = new();
+    private AppSettings _settings = new();
+    private LauncherBuildInfo? _build;
+    private LauncherApiOptions? _apiOptions;
+    private LauncherHttpApiTransport? _transport;
+    private LauncherApiClient? _api;
+    private LauncherAuthService? _auth;
+    private LauncherUpdateRecoveryManager? _recovery;
+    private WindowsDnsConfigurationService? _dns;
+    private GameBoosterService? _booster;
+    private GameBoosterOperationResult? _boosterRecovery;
+    private AdvancedDownloadManager? _downloads;
+    private AuthorizedLauncherSessionAdapter? _session;
+    private ISocialPreferenceState? _socialPreferences;
+    private NativeNotificationCenterViewModel? _notifications;
+    private SocialNotificationPoller? _poller;
+    private MainViewModel? _model;
+    private MainWindow? _window;
+    private GameOverlayWindow? _overlay;
+    private bool _exiting;
+
+    protected override async void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        var args = e.Args;
+        try
+        {
+            // Helper starts: this same executable, started again by the launcher with a switch and
+            // the path of a protected request (or the update transaction id).
+            if (args.Length == 2 && args[0] == BeshkanBrokerSwitch)
+            {
+                Shutdown(await BeshkanBrokerProtocol.ExecuteAsync(args[1]));
+                return;
+            }
+
+            if (args.Length == 2 && args[0] == ElevatedDnsBrokerCommandRunner.BrokerSwitch)
+            {
+                Shutdown(DnsBrokerProtocol.ExecuteProtectedRequest(args[1]));
+                return;
+            }
+
+            if (args.Length == 2 && args[0] == UpdateGuardianSwitch)
+            {
+                Shutdown(Guid.TryParseExact(args[1], "D", out var transaction)
+                    ? await LauncherUpdateRecoveryManager.CreateProduction(LauncherBuildInfo.Current())
+                        .RunGuardianAsync(transaction, CancellationToken.None)
+                    : 30);
+                return;
+            }
+        }
+        catch (Exception)
+        {
+            Shutdown(1);
+            return;
+        }
+
+        // A launcher start takes at most one argument: the deep link the system hands over.
+        var link = args.Length == 1 ? args[0] : null;
+        switch (ClaimSingleInstance(link))
+        {
+            case LauncherSingleInstanceDisposition.Forwarded:
+                Shutdown(0);
+                return;
+            case LauncherSingleInstanceDisposition.Unavailable:
+                Shutdown(1);
+                return;
+        }
+
+        _pendingLink = link;
+        await StartLauncherAsync();
+    }
+
+    /// <summary>
+    /// The first start owns a per-session mutex and listens on a current-user pipe; a later start
+    /// writes its link (or nothing, to bring the window back) to that pipe and ends.
+    /// </summary>
+    private LauncherSingleInstanceDisposition ClaimSingleInstance(string? link)
+    {
+        try
+        {
+            using (var identity = WindowsIdentity.GetCurrent())
+            {
+                _instanceName = "PSPlay.Launcher." + identity.User?.Value;
+            }
+
+            _instance = new Mutex(true, @"Local\" + _instanceName, out var primary);
+            if (primary)
+            {
+                _ = ListenForSecondStartsAsync(_lifetime.Token);
+                return LauncherSingleInstanceDisposition.Primary;
+            }
+
+            _instance.Dispose();
+            _instance = null;
+            var bytes = Encoding.UTF8.GetBytes(link ?? string.Empty);
+            if (bytes.Length > MaximumForwardedBytes) bytes = [];
+            using var pipe = new NamedPipeClientStream(".", _instanceName, PipeDirection.Out, PipeOptions.CurrentUserOnly);
+            pipe.Connect(5000);
+            pipe.Write(bytes);
+            pipe.Flush();
+            return LauncherSingleInstanceDisposition.Forwarded;
+        }
+        catch (Exception exception) when (exception is IOException or TimeoutException or
+            UnauthorizedAccessException or WaitHandleCannotBeOpenedException)
+        {
+            return LauncherSingleInstanceDisposition.Unavailable;
+        }
+    }
+
+    private async Task ListenForSecondStartsAsync(CancellationToken cancellationToken)
+    {
+        var buffer = new byte[MaximumForwardedBytes + 1];
+        while (!cancellationToken.IsCancellationRequested)
+        {
+            try
+            {
+                await using var pipe = new NamedPipeServerStream(_instanceName, PipeDirection.In, 1,
+                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+                await pipe.WaitForConnectionAsync(cancellationToken);
+                var length = 0;
+                int read;
+                while (length < buffer.Length &&
+                       (read = await pipe.ReadAsync(buffer.AsMemory(length), cancellationToken)) > 0)
+                {
+                    length += read;
+                }
+
+                // An over-long hand-off is dropped whole rather than cut into another link.
+                if (length > MaximumForwardedBytes) continue;
+                var text = Encoding.UTF8.GetString(buffer, 0, length);
+                await Dispatcher.InvokeAsync(() => ActivateFromSecondStart(text));
+            }
+            catch (OperationCanceledException)
+            {
+                return;
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+
+    private void ActivateFromSecondStart(string link)
+    {
+        if (_window is null || _model is null)
+        {
+            // Still starting: the latest link is routed once the main window is up.
+            if (link.Length > 0) _pendingLink = link;
+            return;
+        }
+
+        _window.RestoreFromTray();
+        if (link.Length > 0) RouteDeepLink(link);
+    }
+
+    /// <summary>The raw system string is parsed by the core parser; only a parsed link is routed.</summary>
+    private void RouteDeepLink(string value)
+    {
+        if (LauncherDeepLinkParser.TryParse(value, out var deepLink, out var errorCode))
+            _model!.HandleDeepLink(deepLink!);
+        else
+            _model!.HandleInvalidDeepLink(errorCode!);
+    }
+
+    private async Task StartLauncherAsync()
+    {
+        // A theme is in place before the first window, so every brush resolves; the saved one
+        // replaces it once the settings are read.
+        _theme.Apply("Dark");
+        var splash = new SplashWindow();
+        splash.ApplyLocalization(_localizer);
+        splash.Show();
+        var token = _lifetime.Token;
+        var started =
+            await RunPhaseAsync(splash, 1, "StartupPhaseData", () => Task.Run(() =>
+            {
+                ProductDataMigration.MigrateLegacyData();
+                LegacyCustomNetworkDataMigration.Quarantine();
+            }, token)) &&
+            await RunPhaseAsync(splash, 2, "StartupPhaseSettings", () =>
+            {
+                _settings = _settingsStore.Load();
+                _localizer.SetCulture(_settings.Language);
+                _theme.Apply(_settings.Theme);
+                splash.ApplyLocalization(_localizer);
+                splash.SetMotionEnabled(!_settings.ReduceMotion);
+                _build = LauncherBuildInfo.Current();
+                _apiOptions = LauncherApiOptions.CreateProduction();
+                _transport ??= new LauncherHttpApiTransport(_apiOptions);
+                _api = new LauncherApiClient(_transport, _apiOptions);
+                _auth ??= new LauncherAuthService(_api);
+                return Task.CompletedTask;
+            }) &&
+            await RunPhaseAsync(splash, 3, "StartupPhaseUpdates", () => CheckUpdatesAsync(splash, token)) &&
+            await RunPhaseAsync(splash, 4, "StartupPhaseRecovery", async () =>
+            {
+                _dns ??= new WindowsDnsConfigurationService();
+                await _dns.RecoverPendingAsync(token);
+                _booster ??= new GameBoosterService();
+                _boosterRecovery = await _booster.RecoverPendingAsync(token);
+            }) &&
+            await RunPhaseAsync(splash, 5, "StartupPhaseServices", () => ComposeAsync(token)) &&
+            await RunPhaseAsync(splash, 6, "StartupPhaseAccount", () => _model!.InitializeAsync());
+        if (!started || _exiting)
+        {
+            splash.CloseForExit();
+            await ShutdownServicesAsync();
+            Shutdown(_exiting ? 0 : 1);
+            return;
+        }
+
+        _window = new MainWindow { DataContext = _model };
+        MainWindow = _window;
+        _window.Show();
+        splash.CloseForLaunch();
+        _model!.GameOverlayEnabledChanged += GameOverlayEnabledChanged;
+        StartCommunity();
+        if (_pendingLink is { } link)
+        {
+            _pendingLink = null;
+            RouteDeepLink(link);
+        }
+    }
+
+    /// <summary>Runs one phase, offering retry or exit on each failure; false means exit.</summary>
+    private async Task<bool> RunPhaseAsync(SplashWindow splash, int phase, string key, Func<Task> work)
+    {
+        while (true)
+        {
+            splash.ShowPhase(phase, StartupPhaseCount, _localizer[key], _localizer[key + "Detail"]);
+            try
+            {
+                await work();
+                return true;
+            }
+            catch (Exception exception) when (exception is not OutOfMemoryException)
+            {
+                if (!await splash.ShowFailureAsync(_localizer["StartupFailed"], exception.Message))
+                    return false;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The update recovery handshake, then the update gate: a blocking gate shows the update window
+    /// until the policy clears, the installer is handed off or the user exits.
+    /// </summary>
+    private async Task CheckUpdatesAsync(SplashWindow splash, CancellationToken cancellationToken)
+    {
+        _recovery ??= LauncherUpdateRecoveryManager.CreateProduction(_build!);
+        var recovery = await _recovery.InspectStartupAsync(cancellationToken);
+        if (recovery.Disposition != LauncherRecoveryStartupDisposition.Proceed)
+            throw new DownloadEngineException(recovery.Code);
+
+        var policy = new LauncherUpdatePolicyService(
+            _api!,
+            PinnedPublishingTrust.CreateAppReleaseManifestParser(),
+            new DpapiLauncherUpdateCheckpointStore(),
+            _build!,
+            forcedUpdateReadiness: _recovery,
+            directApi: _api,
+            directStore: new DpapiLauncherDirectUpdateCheckpointStore());
+        var gate = await policy.CheckAsync(cancellationToken);
+        if (!gate.BlocksLauncher) return;
+
+        using var downloader = new ResumablePackageDownloader(
+            new SafeEndpointPolicy(new DnsHostAddressResolver(), new DirectCommunityUpdateHostPolicy()));
+        using var coordinator = new LauncherUpdateCoordinator(
+            downloader,
+            _build!,
+            new SecureInstallerHandoff(_build!, new WindowsAuthenticodeInstallerVerifier(),
+                new FixedInnoInstallerProcessLauncher()),
+            _recovery);
+        var window = new UpdateRequiredWindow(_localizer, _build!, gate, coordinator, policy.CheckAsync,
+            !_settings.ReduceMotion);
+        splash.Hide();
+        window.Show();
+        var outcome = await window.WaitForOutcomeAsync();
+        if (outcome != UpdateRequiredWindowOutcome.PolicyCleared)
+        {
+            _exiting = true;
+            return;
+        }
+
+        splash.Show();
+    }
+
+    /// <summary>Creates every service and the main view model with all its arguments.</summary>
+    private async Task ComposeAsync(CancellationToken cancellationToken)
+    {
+        if (_model is not null) return;
+        var options = _apiOptions!;
+        var transport = _transport!;
+        var api = _api!;
+        var auth = _auth!;
+        var build = _build!;
+        ProfileImageSourceConverter.Configure(auth);
+        var portal = new LauncherPortalService(LauncherPortalUriPolicy.CreateProduction());
+        var tunnelProfiles = new DpapiTunnelProfileStore();
+        _downloads ??= new AdvancedDownloadManager();
+        var gameLibrary = CreateGameLibrary(api, auth, build);
+        _session = new AuthorizedLauncherSessionAdapter(auth);
+        _socialPreferences = new LauncherSocialPreferenceState(_session, new LauncherSocialRealtimeApi(transport));
+        _notifications = new NativeNotificationCenterViewModel(_localizer, portal, Dispatcher);
+        var presence = new SocialPresenceStateController();
+        var discord = OfficialDiscordSocialPresence.CreateProduction(
+            await LoadDiscordConfigurationAsync(api, cancellationToken));
+        var playtime = new OverlayOnLaunch(this, new GamePlaytimeObserver(auth, new LauncherPlaytimeApi(transport)));
+
+        _model = new MainViewModel(
+            _localizer,
+            _theme,
+            _settingsStore,
+            tunnelProfiles,
+            new TargetCatalogService(),
+            new TargetActivationService(tunnelProfiles),
+            new DnsProviderCatalog(),
+            new DnsBenchmarkService(),
+            _dns!,
+            _booster!,
+            _boosterRecovery!,
+            new TeamSpeakLauncherService(),
+            auth,
+            new LauncherCompositionService(api, auth),
+            new ManagedCredentialProvisioningService(api, auth, tunnelProfiles: tunnelProfiles),
+            api,
+            api,
+            new LauncherCommerceApi(transport),
+            new CommercePaymentBrowser(),
+            gameLibrary,
+            _downloads,
+            portal,
+            new LauncherSocialApi(transport),
+            new LauncherNativeChatApi(transport),
+            discord,
+            new SafeCommunityLinkLauncher(),
+            new LauncherSupportApi(transport, transport),
+            new WindowsSupportFileDialog(),
+            api,
+            playtimeObserver: playtime,
+            gameServerPreferenceApi: api,
+            dayZModManager: new DayZModManagerOperations(api, auth, _downloads),
+            socialPreferenceState: _socialPreferences,
+            presenceState: presence,
+            nativeNotifications: _notifications,
+            beforeLogout: _ => CommunityHub.ShutdownAsync(),
+            managedApplicationCatalogApi: new LauncherManagedApplicationCatalogApi(api, options),
+            managedApplicationMediaAssets: new ManagedApplicationMediaAssetResolver(transport, auth, options,
+                Path.Combine(ProductPaths.DataDirectory, "Media Cache")),
+            gameCommunityApi: new LauncherGameCommunityApi(transport),
+            beshkanApi: new LauncherBeshkanApi(transport));
+        CommunityHub.Attach(_model.Voice, new ChatHubViewModel(_localizer, auth, new LauncherNativeChatApi(transport)));
+        if (_model.GameOverlayEnabled) CreateOverlay();
+    }
+
+    private IGameLibraryOperations CreateGameLibrary(LauncherApiClient api, LauncherAuthService auth, LauncherBuildInfo build)
+    {
+        var packages = new SafeEndpointPolicy(new DnsHostAddressResolver(), new BriroBexQuickZipHostPolicy());
+        var library = new GameLibraryService(
+            new PackageDeploymentService(
+                new ResumablePackageDownloader(packages, queue: _downloads),
+                new SafePackageInstaller(),
+                build.Version),
+            operatorTrustedDeployment: new OperatorTrustedZipDeploymentService(
+                new OperatorTrustedZipDownloader(packages), build.Version),
+            allowOperatorTrustedZip: build.AllowsOperatorTrustedZip);
+        return new AuthenticatedGameLibraryOperations(
+            library,
+            new LauncherGameAccountAccess(auth),
+            cancellationToken => api.GetDownloadsAsync(cancellationToken),
+            _downloads,
+            new DayzLaunchAdmissionService(auth, api));
+    }
+
+    /// <summary>The presence configuration needs no sign-in; without an answer presence stays off.</summary>
+    private static async Task<LauncherDiscordPresenceConfiguration> LoadDiscordConfigurationAsync(
+        LauncherApiClient api, CancellationToken cancellationToken)
+    {
+        try
+        {
+            return await api.GetDiscordPresenceConfigurationAsync(cancellationToken)
+                ?? LauncherDiscordPresenceConfiguration.Disabled;
+        }
+        catch (Exception exception) when (exception is LauncherApiException or HttpRequestException or
+            IOException or TaskCanceledException)
+        {
+            return LauncherDiscordPresenceConfiguration.Disabled;
+        }
+    }
+
+    /// <summary>
+    /// Starts the notification poller once per start; a second request while it is starting is
+    /// folded into one restart.
+    /// </summary>
+    private void StartCommunity()
+    {
+        if (!_communityStartup.TryBegin())
+        {
+            _communityStartup.RequestRestart();
+            return;
+        }
+
+        try
+        {
+            _poller ??= new SocialNotificationPoller(
+                _session!,
+                new LauncherSocialRealtimeApi(_transport!),
+                _socialPreferences!,
+                NoObservedGameActivityState.Instance,
+                _notifications!,
+                () => _localizer.IsPersian);
+        }
+        finally
+        {
+            if (_communityStartup.Complete() && !_exiting) StartCommunity();
+        }
+    }
+
+    private void GameOverlayEnabledChanged(object? sender, EventArgs e)
+    {
+        if (_model!.GameOverlayEnabled)
+        {
+            CreateOverlay();
+            return;
+        }
+
+        _overlay?.CloseForShutdown();
+        _overlay = null;
+    }
+
+    private void CreateOverlay()
+    {
+        _overlay ??= new GameOverlayWindow(new GameOverlayViewModel(
+            _model!,
+            () => _overlay?.Hide(),
+            section =>
+            {
+                _overlay?.Hide();
+                _window?.RestoreFromTray();
+                _model!.NavigateCommand.Execute(section.ToString());
+            }));
+    }
+
+    private void ShowOverlay()
+    {
+        if (_exiting || _overlay is null) return;
+        _overlay.Show();
+        _overlay.Activate();
+    }
+
+    /// <summary>The tray's and the window's exit: everything created here is disposed, then the process ends.</summary>
+    internal async Task RequestUserExitAsync()
+    {
+        if (_exiting) return;
+        _exiting = true;
+        await ShutdownServicesAsync();
+        Shutdown(0);
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        _lifetime.Cancel();
+        _instance?.Dispose();
+        _instance = null;
+        base.OnExit(e);
+    }
+
+    private async Task ShutdownServicesAsync()
+    {
+        _lifetime.Cancel();
+        if (_model is not null) _model.GameOverlayEnabledChanged -= GameOverlayEnabledChanged;
+        _overlay?.CloseForShutdown();
+        _overlay = null;
+        await CommunityHub.ShutdownAsync();
+        await DisposeQuietlyAsync(_poller);
+        await DisposeQuietlyAsync(_model);
+        _notifications?.Dispose();
+        _session?.Dispose();
+        _dns?.Dispose();
+        await DisposeQuietlyAsync(_booster);
+        await DisposeQuietlyAsync(_downloads);
+        ProfileImageSourceConverter.Shutdown();
+        _auth?.Dispose();
+        _transport?.Dispose();
+    }
+
+    private static async Task DisposeQuietlyAsync(IAsyncDisposable? disposable)
+    {
+        if (disposable is null) return;
+        try
+        {
+            await disposable.DisposeAsync();
+        }
+        catch (Exception)
+        {
+            // Exit goes on: each part is released even when another fails.
+        }
+    }
+
+    /// <summary>Reports every launch to the play-time observer and brings up the game overlay.</summary>
+    private sealed class OverlayOnLaunch(App app, IGamePlaytimeObserver inner) : IGamePlaytimeObserver
+    {
+        public void ObserveLaunch(string gameSlug, GameLaunchExecutionResult execution)
+        {
+            inner.ObserveLaunch(gameSlug, execution);
+            app.Dispatcher.BeginInvoke(app.ShowOverlay);
+        }
+
+        public ValueTask DisposeAsync() => inner.DisposeAsync();
+    }
+}
