@@ -3,7 +3,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using BelneDor.Core.Models;
-using BelneDor.Core.Services;
+using BelneDor.Services;
 
 namespace BelneDor.Services;
 

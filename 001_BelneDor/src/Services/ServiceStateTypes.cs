@@ -28,5 +28,7 @@ public enum TargetState {
     Starting,
     Active,
     Stopping,
-    Error
+    Error,
+    TunPending,
+    AdapterPending
 }

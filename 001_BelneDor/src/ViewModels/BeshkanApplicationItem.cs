@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Windows;
 using BelneDor.Services;
 using BelneDor.Services.Api;
 
