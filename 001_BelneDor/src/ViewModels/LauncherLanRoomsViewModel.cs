@@ -154,7 +154,7 @@ public sealed class LauncherLanRoomsViewModel : ObservableObject, IAsyncDisposab
         Status = T("به اتاق پیوستی.", "You joined the room.");
     }, T("پیوستن به اتاق نشد؛ رمز را بررسی کن.", "Could not join the room. Check the password."));
 
-    private Task LeaveAsync() => RunAsync(async ct =>
+    public Task LeaveAsync() => RunAsync(async ct =>
     {
         var id = CurrentRoom!.Id;
         await _session.ExecuteAsync(async (token, call) => { await _api.LeaveLanRoomAsync(id, token, call); return true; }, ct);
