@@ -1,7 +1,6 @@
-using BelneDor.Core.Distribution;
+using System.Reflection;
 using BelneDor.Services;
 using BelneDor.Services.Api;
-using BelneDor.Services.Downloads;
 using BelneDor.Services.Games;
 using BelneDor.Tests.Api;
 using BelneDor.ViewModels;
@@ -34,7 +33,7 @@ public sealed class LanRoomsTests
         using var transport = server.CreateTransport();
         var client = new LauncherApiClient(transport, server.Options);
         using var auth = new LauncherAuthService(client, new SignedInStore());
-        var rooms = new LauncherLanRoomsViewModel(new LocalizationService(), auth, client, new NoGames(), _ => { }, _ => { });
+        var rooms = new LauncherLanRoomsViewModel(new LocalizationService(), auth, client, DispatchProxy.Create<IGameLibraryOperations, NoGames>(), _ => { }, _ => { });
         rooms.ApplyGames([new LauncherGameSummary(1, "minecraft", "ماینکرفت", "Minecraft", null, null)]);
 
         await rooms.RefreshAsync();
@@ -83,19 +82,9 @@ public sealed class LanRoomsTests
     }
 
     /// <summary>The rooms only ask whether a game is installed; nothing is here.</summary>
-    private sealed class NoGames : IGameLibraryOperations
+    public class NoGames : DispatchProxy
     {
-        public string LibraryRoot => string.Empty;
-        public IReadOnlyList<GameInstallationInspection> InspectAll() => [];
-        public GameInstallationInspection Inspect(string gameSlug) => throw new DirectoryNotFoundException(gameSlug);
-        public GameServerInstallationInspection InspectServerInstallation(string gameSlug) => throw new DirectoryNotFoundException(gameSlug);
-        public Task<GameInstallationInspection> InstallOrRepairAsync(string gameSlug, VerifiedDownloadManifest manifest,
-            IProgress<PackageTransferProgress>? progress = null, CancellationToken cancellationToken = default) =>
-            throw new InvalidOperationException("lan_rooms_install_nothing");
-        public Task<GameUninstallResult> UninstallAsync(string gameSlug, CancellationToken cancellationToken = default) =>
-            throw new InvalidOperationException("lan_rooms_uninstall_nothing");
-        public GameLaunchExecutionResult LaunchPortable(string gameSlug) => throw new InvalidOperationException("lan_rooms_launch_nothing");
-        public GameLaunchExecutionResult LaunchServer(string gameSlug, GameServerLaunchRequest request) =>
-            throw new InvalidOperationException("lan_rooms_launch_nothing");
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) =>
+            throw new DirectoryNotFoundException(targetMethod?.Name);
     }
 }
