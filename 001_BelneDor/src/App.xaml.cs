@@ -356,7 +356,7 @@ public partial class App : Application
             _settingsStore,
             tunnelProfiles,
             new TargetCatalogService(),
-            new TargetActivationService(tunnelProfiles),
+            new TargetActivationService(),
             new DnsProviderCatalog(),
             new DnsBenchmarkService(),
             _dns!,

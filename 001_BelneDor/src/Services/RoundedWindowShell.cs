@@ -17,7 +17,7 @@ public static class RoundedWindowShell
 {
 	private static readonly ConditionalWeakTable<Window, WorkAreaHook> NativeHooks = new();
 	public static readonly DependencyProperty IsEnabledProperty =
-		DependencyProperty.RegisterAttached(nameof(IsEnabled), typeof(bool), typeof(RoundedWindowShell),
+		DependencyProperty.RegisterAttached("IsEnabled", typeof(bool), typeof(RoundedWindowShell),
 			new PropertyMetadata(false, Changed));
 	public static bool GetIsEnabled(DependencyObject value) => (bool)value.GetValue(IsEnabledProperty);
 	public static void SetIsEnabled(DependencyObject value, bool enabled) => value.SetValue(IsEnabledProperty, enabled);
