@@ -124,9 +124,9 @@ public partial class UpdateRequiredWindow : Window
         try
         {
             var gate = await _recheck(request.Token);
-            // Clear or Suppressed ends the window. Any other disposition re-renders, which moves
-            // to Ready if a release is now present.
-            if (gate.Disposition is LauncherUpdateGateDisposition.Clear or LauncherUpdateGateDisposition.Suppressed)
+            // Proceed ends the window. Any other disposition re-renders, which moves to Ready if a
+            // release is now present.
+            if (gate.Disposition is LauncherUpdateGateDisposition.Proceed)
             {
                 Complete(UpdateRequiredWindowOutcome.PolicyCleared);
                 return;

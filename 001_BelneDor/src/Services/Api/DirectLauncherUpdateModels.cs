@@ -24,4 +24,7 @@ public sealed record DirectLauncherUpdateRelease(
 
 public sealed record DirectLauncherUpdateCheckResult(
     bool UpdateAvailable,
-    DirectLauncherUpdateRelease Release);
+    DirectLauncherUpdateRelease? Release)
+{
+    public static DirectLauncherUpdateCheckResult None { get; } = new(false, null);
+}

@@ -910,57 +910,38 @@ public sealed class LauncherApiClient : ILauncherAccountApi, ILauncherIdentityAp
             return DirectLauncherUpdateCheckResult.None;
         }
         // With duplicate names already rejected, these two checks fix the exact shape of the
-        // object. The 21 release fields read below all throw when absent, and so does
-        // is_update_available. Requiring exactly 22 properties therefore leaves no room for an
-        // unknown extra field.
-        if (data.EnumerateObject().Count() != 22)
+        // object. The 11 release fields read below all throw when absent, and so does
+        // is_update_available. Requiring exactly 12 properties therefore leaves no room for an
+        // unknown extra field. Platform, channel, versions and the installer host are checked by
+        // the update policy.
+        if (data.EnumerateObject().Count() != 12)
         {
             throw InvalidContract();
         }
-        string? optionalTitleEn = DirectOptionalString(data, "release_title_en", 160);
-        DirectReleaseContracts.ValidateOptionalTitle(optionalTitleEn);
         long byteSize = DirectRequiredInt64(data, "byte_size");
         // byte_size must be from 1 byte up to 4 GiB (4,294,967,296 bytes) inclusive.
-        if (byteSize is < 1 or > 4L * 1024 * 1024 * 1024)
+        if (byteSize is < 1 or > 4L * 1024 * 1024 * 1024 ||
+            !Uri.TryCreate(DirectRequiredString(data, "installer_url", 2048), UriKind.Absolute, out Uri? installerUri) ||
+            !DateTimeOffset.TryParse(DirectRequiredString(data, "published_at", 40), CultureInfo.InvariantCulture,
+                DateTimeStyles.None, out DateTimeOffset publishedAt))
         {
             throw InvalidContract();
         }
-        string? documentationUrl = DirectOptionalString(data, "documentation_url", 2048);
-        DirectReleaseContracts.ValidateHttpsUrl(documentationUrl, 2048);
-        // Fields read through RequiredString fail with invalid_api_contract. Only the checks in
-        // this method that call InvalidContract use invalid_direct_update_response.
-        var update = new DirectLauncherUpdate(
-            RequiredString(data, "release_id", 80),
+        // Fields read through the shared Required helpers fail with invalid_api_contract. Only the
+        // checks in this method that call InvalidContract use invalid_direct_update_response.
+        var release = new DirectLauncherUpdateRelease(
+            RequiredGuid(data, "release_id"),
+            RequiredString(data, "platform", 32),
             RequiredString(data, "channel", 16),
             RequiredString(data, "version", 80),
-            RequiredString(data, "platform", 32),
-            RequiredString(data, "architecture", 16),
-            RequiredString(data, "release_notes_fa", 12000),
-            optionalTitleEn,
-            RequiredString(data, "sha256", 64),
-            RequiredString(data, "file_name", 160),
+            RequiredString(data, "minimum_supported_version", 80),
+            RequiredBoolean(data, "force_update"),
+            installerUri,
             byteSize,
-            RequiredString(data, "download_ticket", 6000),
-            RequiredString(data, "download_ticket_expires_at", 64),
-            RequiredString(data, "download_source", 32),
-            RequiredString(data, "download_checksum_endpoint", 2048),
-            DirectOptionalString(data, "mirror_download_url", 2048),
-            DirectOptionalString(data, "mirror_checksum_url", 2048),
-            documentationUrl,
-            RequiredString(data, "minimum_supported_fingerprint", 64),
-            RequiredString(data, "updater_contract_version", 16),
-            RequiredInt32(data, "policy_sequence", 0, 2147483646),
-            RequiredString(data, "published_at", 40));
-        DirectReleaseContracts.ValidateOpaqueTicket(update.DownloadTicket);
-        // The ticket expiry is parsed in one of two exact shapes, with or without up to 7 fraction
-        // digits. It must be after now and at most 2 hours ahead.
-        if (!DateTimeOffset.TryParseExact(update.DownloadTicketExpiresAt, ["yyyy-MM-dd'T'HH:mm:ss.FFFFFFFK", "yyyy-MM-dd'T'HH:mm:ssK"],
-                CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTimeOffset ticketExpiresAt) ||
-            ticketExpiresAt <= _clock() || ticketExpiresAt > _clock().AddHours(2))
-        {
-            throw InvalidContract();
-        }
-        return new DirectLauncherUpdateCheckResult(update);
+            RequiredString(data, "release_notes_fa", 12000),
+            RequiredString(data, "release_notes_en", 12000),
+            publishedAt);
+        return new DirectLauncherUpdateCheckResult(true, release);
     }
 
     private static string DirectRequiredString(JsonElement parent, string name, int maximumLength)

@@ -4,21 +4,22 @@ namespace BelneDor.Services.Updates;
 
 public enum LauncherUpdateGateDisposition
 {
-    Ready,
-    Available,
-    Required,
-    Unsupported
+    Proceed,
+    OptionalUpdate,
+    RequiredUpdate,
+    RequiredPolicyUnavailable
 }
 
 public sealed record LauncherUpdateGateResult(
     LauncherUpdateGateDisposition Disposition,
     ILauncherUpdateRelease? Release,
     string Code,
-    bool PreviewWarning)
+    bool CanBrowserRecover)
 {
     /// <summary>
-    /// Required and Unsupported stop the launcher; Ready and Available let it continue.
+    /// RequiredUpdate and RequiredPolicyUnavailable stop the launcher; Proceed and OptionalUpdate
+    /// let it continue.
     /// </summary>
     public bool BlocksLauncher =>
-        Disposition is LauncherUpdateGateDisposition.Required or LauncherUpdateGateDisposition.Unsupported;
+        Disposition is LauncherUpdateGateDisposition.RequiredUpdate or LauncherUpdateGateDisposition.RequiredPolicyUnavailable;
 }
