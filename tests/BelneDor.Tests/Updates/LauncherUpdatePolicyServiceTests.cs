@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text;
 using BelneDor.Core.Distribution;
 using BelneDor.Services.Api;
@@ -58,22 +57,8 @@ public sealed class LauncherUpdatePolicyServiceTests
         LoopbackHttpsServer server, LauncherHttpApiTransport transport, Ed25519TestKey key, MemoryCheckpointStore store) =>
         new(new LauncherApiClient(transport, server.Options), new AppReleaseManifestParser(key.Verifier, "release-2026"), store, Build);
 
-    /// <summary>The API's data object holding the release envelope, signed over signedBytes when given.</summary>
-    private static string Response(Ed25519TestKey key, string minimum, bool force, byte[]? signedBytes = null)
-    {
-        var payload = Ed25519TestKey.Json(new
-        {
-            schema = "ps-play-app-release/v2", id = Guid.NewGuid().ToString("D"), platform = "windows-x64",
-            channel = "stable", version = "2.1.0", minimum_supported_version = minimum, force_update = force,
-            rollout_percentage = 100, signing_key_id = "release-2026",
-            installer = new { url = "https://updates.example/downloads/Setup-2.1.0.exe", size_bytes = 4096, sha256 = new string('b', 64) },
-            release_notes_fa = (string?)null, release_notes_en = "Fixes",
-            published_at = DateTimeOffset.UtcNow.AddDays(-1).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture),
-        });
-        var envelope = key.Envelope(payload, signedBytes);
-        envelope["update_available"] = true;
-        return "{\"data\":" + Encoding.UTF8.GetString(Ed25519TestKey.Json(envelope)) + "}";
-    }
+    private static string Response(Ed25519TestKey key, string minimum, bool force, byte[]? signedBytes = null) =>
+        "{\"data\":" + Encoding.UTF8.GetString(SignedReleaseEnvelope.Create(key, new byte[4096], minimum, force, signedBytes)) + "}";
 
     private sealed class MemoryCheckpointStore : ILauncherUpdateCheckpointStore
     {
