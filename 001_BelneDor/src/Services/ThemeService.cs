@@ -45,7 +45,7 @@ public sealed class ThemeService : INotifyPropertyChanged
 
         var newDict = new ResourceDictionary
         {
-            Source = new Uri($"/LandeRia;component/Resources/Themes/{normalized}.xaml", UriKind.Relative)
+            Source = new Uri($"/PSPlay;component/Resources/Themes/{normalized}.xaml", UriKind.Relative)
         };
 
         if (themeIndex >= 0)

@@ -32,8 +32,8 @@ public sealed class LauncherUpdateRecoveryManagerTests
         var platform = new RecordingPlatform();
         var executable = Path.Combine(workspace.Root, "app", "PSPlay.exe");
         var releaseId = Guid.NewGuid();
-        var target = new VerifiedLocalUpdateArtifact(Target, Path.Combine(workspace.Root, "target", "LandeRia-Setup.exe"), 10, new string('a', 64), Publisher, releaseId, new string('b', 64));
-        var prior = new VerifiedLocalUpdateArtifact(From, Path.Combine(workspace.Root, "prior", "LandeRia-Setup.exe"), 10, new string('d', 64), Publisher, null, null);
+        var target = new VerifiedLocalUpdateArtifact(Target, Path.Combine(workspace.Root, "target", "PSPlay-Setup.exe"), 10, new string('a', 64), Publisher, releaseId, new string('b', 64));
+        var prior = new VerifiedLocalUpdateArtifact(From, Path.Combine(workspace.Root, "prior", "PSPlay-Setup.exe"), 10, new string('d', 64), Publisher, null, null);
         var transaction = new LauncherUpdateTransaction(Guid.NewGuid(), 1, releaseId, From, Target, "stable", executable,
             Path.Combine(workspace.Root, "agent", "app", "PSPlay.exe"), target, prior, phase, 41, 42, Now, Now.AddMinutes(8),
             rollbackAttempted, null);

@@ -77,7 +77,7 @@ public sealed class DirectCommunityInstallerDownloader : IDisposable
     }
 
     /// <summary>
-    /// Downloads the release's installer into cacheRoot/direct/{release id:N}/LandeRia-Setup.exe,
+    /// Downloads the release's installer into cacheRoot/direct/{release id:N}/PSPlay-Setup.exe,
     /// resuming a partial file. Its identity is checked later by its signature, not here.
     /// </summary>
     public async Task<DownloadedDirectCommunityInstaller> DownloadAsync(
@@ -98,7 +98,7 @@ public sealed class DirectCommunityInstallerDownloader : IDisposable
         string directory = LibraryPathPolicy.ResolveWithinRoot(root, $"direct/{release.Id:N}");
         Directory.CreateDirectory(directory);
         LibraryPathPolicy.RejectExistingReparsePoints(directory);
-        string installerPath = LibraryPathPolicy.ResolveWithinRoot(directory, "LandeRia-Setup.exe");
+        string installerPath = LibraryPathPolicy.ResolveWithinRoot(directory, "PSPlay-Setup.exe");
         string partialPath = installerPath + ".partial";
         DeleteRegular(installerPath);
         for (int attempt = 1; ; attempt++)
@@ -358,7 +358,7 @@ public sealed class DirectCommunityInstallerDownloader : IDisposable
         progress?.Report(new PackageTransferProgress(
             release.Id,
             stage,
-            "LandeRia-Setup.exe",
+            "PSPlay-Setup.exe",
             transferred,
             release.InstallerSizeBytes,
             transferred,

@@ -53,7 +53,7 @@ public sealed class FixedInnoInstallerProcessLauncher : ITransactionalInstallerP
     {
         var fullPath = Path.GetFullPath(installerPath);
         LibraryPathPolicy.RejectExistingReparsePoints(fullPath);
-        if (!string.Equals(Path.GetFileName(fullPath), "LandeRia-Setup.exe", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(Path.GetFileName(fullPath), "PSPlay-Setup.exe", StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidOperationException("installer_name_rejected");
         }
@@ -169,7 +169,7 @@ public sealed class SecureInstallerHandoff
         }
         var fullPath = Path.GetFullPath(installerPath);
         LibraryPathPolicy.RejectExistingReparsePoints(fullPath);
-        if (!string.Equals(Path.GetFileName(fullPath), "LandeRia-Setup.exe", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(Path.GetFileName(fullPath), "PSPlay-Setup.exe", StringComparison.OrdinalIgnoreCase))
         {
             throw new DownloadEngineException("direct_update_installer_changed", false);
         }

@@ -65,7 +65,7 @@ internal sealed class WindowsLauncherUpdateTrust : ILauncherUpdateTrust
         // This runs after CreateDirectory so that the check covers the folder that will receive
         // the file.
         LibraryPathPolicy.RejectExistingReparsePoints(directory);
-        var destination = Path.Combine(directory, "LandeRia-Setup.exe");
+        var destination = Path.Combine(directory, "PSPlay-Setup.exe");
         // The random suffix keeps concurrent stagings apart, and CreateNew below fails rather than
         // reuse a stray file. The finally block removes it after a failure or cancellation.
         var temporary = destination + "." + Guid.NewGuid().ToString("N") + ".tmp";
