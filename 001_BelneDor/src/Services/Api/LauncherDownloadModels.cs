@@ -31,7 +31,8 @@ public enum LauncherDownloadTrustState
     TrustAnchorUnavailable,
     InvalidManifest,
     Available,
-    LocalFallback
+    LocalFallback,
+    NotRequired
 }
 
 /// <summary>

@@ -14,7 +14,10 @@ public sealed record LauncherGameServerPreference(
 public sealed record LauncherGameServerPreferenceChange(
     bool? Favorite = null,
     bool? NotifyOnline = null,
-    bool? NotifySlotAvailable = null);
+    bool? NotifySlotAvailable = null)
+{
+    public bool HasChange => Favorite.HasValue || NotifyOnline.HasValue || NotifySlotAvailable.HasValue;
+}
 
 /// <summary>
 /// Record equality compares the Members list by reference, not by its contents.

@@ -519,7 +519,7 @@ private readonly PsGuardService _guard = guard ?? PsGuardService.Shared;
         }
 
         var eligible = downloads.Where(item =>
-            item.ArtifactKind == LauncherDownloadArtifactKind.Game &&
+            item.ArtifactKind == LauncherDownloadArtifactKind.GamePackage &&
             string.Equals(
                 item.GameSlug,
                 gameSlug,

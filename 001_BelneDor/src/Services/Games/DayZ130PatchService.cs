@@ -32,7 +32,7 @@ internal sealed class DayZ130PatchService : IDayZCoreScriptsRepair
             "a44e5537939ae4eebc69000589aa9b2437a667813a1657cc779198bae9b815a9"),
     ];
 
-    internal DayZ130PatchService(OperatorTrustedZipDownloader downloader, string cache,
+    internal DayZ130PatchService(OperatorTrustedZipDownloader? downloader, string cache,
         IDayZModMutationGuard? guard = null)
     { }
 
@@ -67,7 +67,7 @@ internal sealed class DayZ130PatchService : IDayZCoreScriptsRepair
     {
         token.ThrowIfCancellationRequested();
         // Only that one server needs these files. Every other server is reported not applicable.
-        if (serverId != EmbeddedDayZCoreScriptsRepair.DeadZServerId)
+        if (serverId != EmbeddedDayZCoreScriptsRepair.TorriRenServerId)
             return DayZCoreScriptsHealth.NotApplicable;
         return IsCurrent(gameRoot) ? DayZCoreScriptsHealth.Ready : DayZCoreScriptsHealth.Required;
     }
@@ -76,7 +76,7 @@ internal sealed class DayZ130PatchService : IDayZCoreScriptsRepair
     /// Other servers complete with 0 and their files are not touched.
     /// </summary>
     public Task<int> RepairAsync(Guid serverId, string gameRoot, CancellationToken token) =>
-        serverId == EmbeddedDayZCoreScriptsRepair.DeadZServerId
+        serverId == EmbeddedDayZCoreScriptsRepair.TorriRenServerId
             ? ApplyAsync(gameRoot, null, token) : Task.FromResult(0);
 
     /// <summary>

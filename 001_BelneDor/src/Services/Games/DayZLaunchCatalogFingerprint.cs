@@ -24,7 +24,7 @@ internal static class DayZLaunchCatalogFingerprint
         if (serverId == Guid.Empty
             || descriptor.GameId != "dayz"
             || descriptor.Mods.Count > 128
-            || trustMode is not (DayZModTrustMode.None or DayZModTrustMode.OperatorTrusted))
+            || trustMode is not (DayZModTrustMode.Verified or DayZModTrustMode.OperatorTrusted))
         {
             throw new GameLibraryException("dayz_mod_catalog_changed");
         }
@@ -34,7 +34,7 @@ internal static class DayZLaunchCatalogFingerprint
             throw new GameLibraryException("dayz_mod_catalog_changed");
         }
 
-        // In None mode a download counts only if its artifact id is in the mod list. In
+        // In Verified mode a download counts only if its artifact id is in the mod list. In
         // OperatorTrusted mode it must be a server-mod package bound to this server and to "dayz".
         var signedArtifacts = mods.Select(static mod => mod.ArtifactId).ToHashSet();
         var modDownloads = downloads
@@ -48,13 +48,13 @@ internal static class DayZLaunchCatalogFingerprint
             .OrderBy(static item => item.ArtifactId)
             .ToArray();
         // The selected downloads must cover the mods one-to-one, with no duplicate ids and the
-        // same count. In None mode each must also be verified, carry a manifest and have no error.
+        // same count. In Verified mode each must also be verified, carry a manifest and have no error.
         // The length caps bound the serialized size.
         if (modDownloads.Length > 128 || modDownloads.Select(static item => item.ArtifactId).Distinct().Count() != modDownloads.Length
             || modDownloads.Length != mods.Count
             || descriptor.Host.Length > 255
             || descriptor.ExecutableFileName.Length > 128
-            || (trustMode == DayZModTrustMode.None && modDownloads.Any(static item =>
+            || (trustMode == DayZModTrustMode.Verified && modDownloads.Any(static item =>
                 item.TrustState != LauncherDownloadTrustState.Verified || item.VerifiedManifest is null
                 || item.ErrorCode is not null))
             || descriptor.Mods.Any(static mod => mod.Length > 128)

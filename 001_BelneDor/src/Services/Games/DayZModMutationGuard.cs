@@ -56,6 +56,19 @@ internal sealed class DayZModMutationGuard : IDayZModMutationGuard
             finally { foreach (Process process in processes) process.Dispose(); }
         }
     }
+
+    public Task<(string root, int reconciled)> ActivateAsync(Guid serverId, string gameRoot, CancellationToken token) =>
+        Task.Run(() =>
+        {
+            string root = LibraryPathPolicy.ValidateRoot(gameRoot);
+            EnsureGameStopped(root);
+            token.ThrowIfCancellationRequested();
+            try { return (root, DayZModActivator.Reconcile(root, serverId)); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or DownloadEngineException)
+            {
+                throw new DayZModManagerException("dayz_mod_activation_failed", ex);
+            }
+        }, token);
 }
 
 internal static class DayZModMutationCoordinator

@@ -6,8 +6,6 @@ using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
 using BelneDor.Core.Games;
-using BelneDor.GameData.Local;
-using BelneDor.GameData.Providers;
 using BelneDor.Services.Api;
 using BelneDor.Services.Downloads;
 using Timer = System.Threading.Timer;

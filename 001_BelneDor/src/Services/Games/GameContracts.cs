@@ -176,6 +176,13 @@ internal interface IDayZModMutationGuard
     /// Call this before changing any mod files under gameRoot.
     /// </summary>
     void EnsureGameStopped(string gameRoot);
+
+    /// <summary>
+    /// Readies gameRoot for a change for one server: the game must be stopped, and mod swaps a
+    /// crash left half done for that server are settled first. Returns the validated root and how
+    /// many swaps were settled.
+    /// </summary>
+    Task<(string root, int reconciled)> ActivateAsync(Guid serverId, string gameRoot, CancellationToken token);
 }
 
 public interface IDayZServerLaunchReadiness
@@ -346,7 +353,10 @@ internal interface IMeasuredPlaytimeQueue
 
 public interface INativeServerPasswordService
 {
-    Task<NativeServerPasswordCredential> PrepareAsync(Guid serverId, GameAccountOperation account);
+    /// <summary>
+    /// Null when the server has no native password enabled.
+    /// </summary>
+    Task<NativeServerPasswordCredential?> PrepareAsync(Guid serverId, GameAccountOperation account);
 }
 
 internal interface IObservedGameProcessFactory

@@ -210,7 +210,7 @@ public sealed partial class GameLibraryService : IGameLibraryOperations, IOperat
     {
         var selected = new Dictionary<string, LauncherDownloadSummary>(StringComparer.Ordinal);
         foreach (var download in downloads.Where(item =>
-                     item.ArtifactKind == PackageArtifactKind.Game && item.GameSlug is not null &&
+                     item.ArtifactKind == LauncherDownloadArtifactKind.GamePackage && item.GameSlug is not null &&
                      item.TrustState is LauncherDownloadTrustState.Available
                          or LauncherDownloadTrustState.LocalFallback))
         {
@@ -931,13 +931,12 @@ public sealed partial class GameLibraryService : IGameLibraryOperations, IOperat
     /// </summary>
     internal static void RequireCoreScriptsReady(Guid? serverId, string installPath)
     {
-        if (serverId != EmbeddedDayZCoreScriptsRepair.DeadZServerId) return;
+        if (serverId != EmbeddedDayZCoreScriptsRepair.TorriRenServerId) return;
         try
         {
             var service = new DayZ130PatchService(
-                source: null,
-                transactionRoot: ProductPaths.DataDirectory,
-                patchSource: null);
+                downloader: null,
+                cache: ProductPaths.DataDirectory);
             var health = service.Inspect(serverId.Value, installPath, CancellationToken.None);
             if (health == DayZCoreScriptsHealth.Required)
                 throw new GameLibraryException("dayz_core_patch_required");
@@ -959,7 +958,7 @@ public sealed partial class GameLibraryService : IGameLibraryOperations, IOperat
     /// </summary>
     internal void PrepareDayZServerMaintenance(Guid serverId, CancellationToken token)
     {
-        if (serverId != EmbeddedDayZCoreScriptsRepair.DeadZServerId)
+        if (serverId != EmbeddedDayZCoreScriptsRepair.TorriRenServerId)
             return;
         token.ThrowIfCancellationRequested();
         var server = InspectServerInstallation("dayz");

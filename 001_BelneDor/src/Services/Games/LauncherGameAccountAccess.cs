@@ -13,7 +13,7 @@ public sealed class LauncherGameAccountAccess(LauncherAuthService auth)
     public Func<bool> CaptureSessionCheck()
     {
         var captured = auth.CaptureAccount();
-        return () => captured.Session is not null && auth.IsSignedIn && auth.CaptureAccount().Generation == captured.Generation;
+        return () => captured.Account is not null && auth.IsSignedIn && auth.CaptureAccount().Generation == captured.Generation;
     }
 
     public async Task<GameAccountOperation> BeginAsync(CancellationToken cancellationToken = default)

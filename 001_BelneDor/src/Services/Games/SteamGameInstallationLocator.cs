@@ -209,6 +209,27 @@ internal sealed partial class SteamGameInstallationLocator : ISteamGameInstallat
         }
     }
 
+    /// <summary>
+    /// The text of a regular file of at most MaximumVdfBytes, or null when it is missing, a reparse
+    /// point, too large or unreadable. Steam may hold the file open, so writers are tolerated.
+    /// </summary>
+    private static string? ReadBoundedRegularText(string path)
+    {
+        try
+        {
+            if (!File.Exists(path) || !IsRegularPath(path)) return null;
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            if (stream.Length > MaximumVdfBytes) return null;
+            var bytes = new byte[MaximumVdfBytes + 1];
+            var length = stream.ReadAtLeast(bytes, bytes.Length, throwOnEndOfStream: false);
+            return length > MaximumVdfBytes ? null : System.Text.Encoding.UTF8.GetString(bytes, 0, length);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
+
     private static IEnumerable<string> DefaultSteamRoots()
     {
         var currentUser = TryReadRegistryValue(
