@@ -2,6 +2,7 @@ using System.IO.Pipes;
 using System.Security.Principal;
 using System.Text;
 using System.Windows;
+using BelneDor.Core.Distribution;
 using BelneDor.Core.Games;
 using BelneDor.Services;
 using BelneDor.Services.Api;
@@ -53,6 +54,9 @@ public partial class App : Application
     private GameBoosterService? _booster;
     private GameBoosterOperationResult? _boosterRecovery;
     private AdvancedDownloadManager? _downloads;
+    private ResumablePackageDownloader? _packageDownloader;
+    private OperatorTrustedZipDownloader? _operatorDownloader;
+    private DayZModManager? _dayZMods;
     private AuthorizedLauncherSessionAdapter? _session;
     private ISocialPreferenceState? _socialPreferences;
     private NativeNotificationCenterViewModel? _notifications;
@@ -307,7 +311,7 @@ public partial class App : Application
         if (!gate.BlocksLauncher) return;
 
         using var downloader = new ResumablePackageDownloader(
-            new SafeEndpointPolicy(new DnsHostAddressResolver(), new DirectCommunityUpdateHostPolicy()));
+            new SafeEndpointPolicy(new DnsHostAddressResolver(), new ReleaseInstallerHosts()));
         using var coordinator = new LauncherUpdateCoordinator(
             downloader,
             _build!,
@@ -382,7 +386,7 @@ public partial class App : Application
             api,
             playtimeObserver: playtime,
             gameServerPreferenceApi: api,
-            dayZModManager: new DayZModManagerOperations(api, auth, _downloads),
+            dayZModManager: _dayZMods,
             socialPreferenceState: _socialPreferences,
             presenceState: presence,
             nativeNotifications: _notifications,
@@ -396,23 +400,32 @@ public partial class App : Application
         if (_model.GameOverlayEnabled) CreateOverlay();
     }
 
-    private IGameLibraryOperations CreateGameLibrary(LauncherApiClient api, LauncherAuthService auth, LauncherBuildInfo build)
+    /// <summary>
+    /// The signed install chain and the DayZ mods download from the operator's download host
+    /// through the shared queue; launches pass the account, admission, join and mod checks.
+    /// </summary>
+    private IGameLibraryOperations CreateGameLibrary(LauncherApiClient api, LauncherAuthService auth,
+        LauncherBuildInfo build, Func<CancellationToken, Task<IReadOnlyList<LauncherDownloadSummary>>> releases)
     {
         var packages = new SafeEndpointPolicy(new DnsHostAddressResolver(), new BriroBexQuickZipHostPolicy());
+        _packageDownloader = new ResumablePackageDownloader(packages, queue: _downloads);
+        _operatorDownloader = new OperatorTrustedZipDownloader(packages);
         var library = new GameLibraryService(
-            new PackageDeploymentService(
-                new ResumablePackageDownloader(packages, queue: _downloads),
-                new SafePackageInstaller(),
-                build.Version),
-            operatorTrustedDeployment: new OperatorTrustedZipDeploymentService(
-                new OperatorTrustedZipDownloader(packages), build.Version),
+            new PackageDeploymentService(_packageDownloader, new SafePackageInstaller(), build.Version),
+            operatorTrustedDeployment: new OperatorTrustedZipDeploymentService(_operatorDownloader, build.Version),
             allowOperatorTrustedZip: build.AllowsOperatorTrustedZip);
+        _dayZMods = new DayZModManager(new LauncherServerModManifestApi(api), library, _packageDownloader,
+            _operatorDownloader, _downloads);
+        var joins = new GameServerJoinCredentialService(auth, api);
         return new AuthenticatedGameLibraryOperations(
             library,
             new LauncherGameAccountAccess(auth),
-            cancellationToken => api.GetDownloadsAsync(cancellationToken),
+            releases,
             _downloads,
-            new DayzLaunchAdmissionService(auth, api));
+            new DayzLaunchAdmissionService(auth, api),
+            joins,
+            _dayZMods,
+            joins);
     }
 
     /// <summary>The presence configuration needs no sign-in; without an answer presence stays off.</summary>
@@ -521,6 +534,8 @@ public partial class App : Application
         _session?.Dispose();
         _dns?.Dispose();
         await DisposeQuietlyAsync(_booster);
+        _packageDownloader?.Dispose();
+        _operatorDownloader?.Dispose();
         await DisposeQuietlyAsync(_downloads);
         ProfileImageSourceConverter.Shutdown();
         _auth?.Dispose();
@@ -538,6 +553,12 @@ public partial class App : Application
         {
             // Exit goes on: each part is released even when another fails.
         }
+    }
+
+    /// <summary>The hosts a signed launcher release may name for its installer.</summary>
+    private sealed class ReleaseInstallerHosts : IDownloadHostPolicy
+    {
+        public bool IsAllowed(string idnHost) => AppReleaseManifestParser.IsAllowedInstallerHost(idnHost);
     }
 
     /// <summary>Reports every launch to the play-time observer and brings up the game overlay.</summary>

@@ -241,7 +241,7 @@ public sealed class AppReleaseManifestParser
         return new PackageFile("PSPlay-Setup.exe", sizeBytes, sha256, [url], PackageCompression.None);
     }
 
-    private static bool IsAllowedInstallerHost(string host)
+    public static bool IsAllowedInstallerHost(string host)
     {
         return string.Equals(host, "updates.example", StringComparison.OrdinalIgnoreCase) ||
             string.Equals(host, "downloads.updates.example", StringComparison.OrdinalIgnoreCase);
