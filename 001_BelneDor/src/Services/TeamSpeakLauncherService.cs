@@ -277,7 +277,7 @@ public sealed class TeamSpeakLauncherService
         {
             return Task.FromResult(Publish(new TeamSpeakLaunchResult(
                 false,
-                TeamSpeakOperationCode.DownloadPageFailed,
+                TeamSpeakOperationCode.DownloadPageLaunchFailed,
                 null,
                 CommunityConnectionUri,
                 OfficialDownloadPage,

@@ -1309,8 +1309,8 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         // Friend request and social notifications open Voice. Every other destination opens
         // Account.
         Navigate(
-            e.Destination is NativeNotificationDestination.FriendRequests
-                or NativeNotificationDestination.Social
+            e.Destination is NativeNotificationDestination.Friends
+                or NativeNotificationDestination.Voice or NativeNotificationDestination.GameInvites
                 ? "Voice"
                 : "Account");
         // The window restore is raised after the section change, so the window reappears already

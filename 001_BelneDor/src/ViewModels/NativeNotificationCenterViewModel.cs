@@ -42,6 +42,15 @@ public sealed class NativeNotificationItemViewModel : ObservableObject
     public RelayCommand OpenCommand { get; }
 }
 
+/// <summary>The fixed client place a notification opens.</summary>
+public enum NativeNotificationDestination
+{
+    Notifications,
+    Friends,
+    Voice,
+    GameInvites
+}
+
 /// <summary>View-neutral event requesting trusted native navigation.</summary>
 public sealed class NativeNotificationNavigationEventArgs : EventArgs
 {

@@ -1099,8 +1099,9 @@ public sealed class LauncherApiClient : ILauncherAccountApi, ILauncherIdentityAp
                         DiscordPresenceAssetCatalog.MaximumAssetBytes)));
             }
 
-            return new LauncherDiscordPresenceConfiguration(applicationId, catalogVersion,
-                generatedAt, bundleUrl, assets);
+            return new LauncherDiscordPresenceConfiguration(true,
+                ulong.TryParse(applicationId, NumberStyles.None, CultureInfo.InvariantCulture, out ulong id)
+                    ? id : throw InvalidDiscordConfiguration());
         }
         finally
         {

@@ -8,8 +8,8 @@ public sealed record DiscordPresenceActivity(
     string LargeImageKey,
     string LargeImageText,
     Uri Website,
-    string? GameId,
-    Guid? ServerId)
+    string? GameId = null,
+    Guid? ServerId = null)
 {
     public DiscordPresenceActivity Validate()
     {
@@ -27,6 +27,24 @@ public sealed record DiscordSocialPresenceCapability(
     string ReasonCode,
     ulong? ApplicationId,
     bool OfficialRuntimeLoaded);
+
+public interface IDiscordSocialPresence : IAsyncDisposable
+{
+    DiscordSocialPresenceCapability Capability { get; }
+
+    /// <summary>False when the presence could not be shown.</summary>
+    Task<bool> SetPresenceAsync(DiscordPresenceActivity activity, CancellationToken cancellationToken);
+
+    Task ClearAsync(CancellationToken cancellationToken);
+}
+
+/// <summary>The official Discord Social SDK runtime; CreateProduction passes none.</summary>
+public interface IOfficialDiscordSocialSdkRuntime : IAsyncDisposable
+{
+    Task<bool> SetPresenceAsync(DiscordPresenceActivity activity, CancellationToken cancellationToken);
+
+    Task ClearAsync(CancellationToken cancellationToken);
+}
 
 public sealed class OfficialDiscordSocialPresence : IDiscordSocialPresence
 {

@@ -51,3 +51,14 @@ public sealed record VoiceWebMemberState(
     IReadOnlyList<SocialBadge> Badges,
     bool Speaking,
     int Volume);
+
+/// <summary>The embedded voice page's own state; RoomId is set exactly while connected.</summary>
+public sealed record VoiceWebState(
+    bool Connected,
+    Guid? RoomId,
+    VoiceQualityPreset Quality,
+    string? MicrophoneDeviceId,
+    string? OutputDeviceId,
+    bool Muted,
+    bool Deafened,
+    IReadOnlyList<VoiceWebMemberState> Members);
