@@ -2321,7 +2321,7 @@ public sealed class LauncherApiClient : ILauncherAccountApi, ILauncherIdentityAp
         {
             // The payload's own Validate failure is re-raised under this client's contract code,
             // with the original kept as the inner exception.
-            _ = payload.Validate();
+            payload.Validate();
         }
         catch (ManagedTunnelContractException exception)
         {
