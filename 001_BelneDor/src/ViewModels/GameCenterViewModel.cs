@@ -1519,11 +1519,14 @@ public sealed class GameCenterViewModel : ObservableObject, IDisposable
     /// <summary>
     /// "offline" means neither online nor stale. A ping filter drops servers with unknown latency,
     /// so "100" keeps 80 ms and drops both 120 ms and no reading. "occupied" needs more than zero
-    /// players, and "empty" needs exactly zero.
+    /// players, and "empty" needs exactly zero. A search keeps servers whose SearchText holds it,
+    /// ignoring case.
     /// </summary>
     private bool FilterServer(object candidate)
     {
         if (candidate is not GameServerItemViewModel server) return false;
+        if (ServerSearchText.Trim() is { Length: > 0 } query &&
+            !server.SearchText.Contains(query, StringComparison.CurrentCultureIgnoreCase)) return false;
         if (SelectedGameFilter != "all" && server.GameSlug != SelectedGameFilter) return false;
         if (SelectedRegionFilter != "all" && !string.Equals(server.RegionCode, SelectedRegionFilter, StringComparison.OrdinalIgnoreCase)) return false;
         if (SelectedStatusFilter == "online" && !server.IsOnline ||

@@ -6,8 +6,8 @@ using BelneDor.Services.Api;
 namespace BelneDor.Services.Games;
 
 /// <summary>
-/// A server join is authorized by the server's join-credential endpoint, asked with a freshly
-/// re-issued session: it refuses an account that may not join, and for DayZ it answers with the
+/// A server join is authorized by the server's join-credential endpoint, asked under the signed-in
+/// session: it refuses an account that may not join, and for DayZ it answers with the
 /// server's native password when one is enabled. The answer of an authorization is kept for the
 /// password step of the same launch, so one join makes one request; an expired or missing answer
 /// is asked again.
@@ -34,7 +34,7 @@ public sealed class GameServerJoinCredentialService : IGameServerJoinAuthorizati
         _authorized.TryRemove(serverId, out _);
         try
         {
-            _authorized[serverId] = await _auth.RevalidateAndExecuteAsync(
+            _authorized[serverId] = await _auth.ExecuteAuthorizedAsync(
                 (token, cancellation) => _api.GetNativeServerPasswordAsync(serverId, token, cancellation),
                 cancellationToken).ConfigureAwait(false);
         }
