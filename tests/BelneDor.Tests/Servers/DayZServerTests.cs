@@ -138,6 +138,23 @@ public sealed class DayZServerTests : IDisposable
         }
     }
 
+    [Fact]
+    public void AChosenDayZGameFolderBecomesTheServerInstall_AndAnIncompleteOneIsRefused()
+    {
+        var chosen = _workspace.Path("Games/My DayZ");
+        File.WriteAllBytes(Path.Combine(chosen, "DayZ_x64.exe"), []);
+        _workspace.Path("Games/My DayZ/Addons");
+        var library = Library();
+
+        var incomplete = Assert.Throws<GameLibraryException>(() => library.RegisterExistingDayZ(chosen));
+        _workspace.Path("Games/My DayZ/dta");
+        library.RegisterExistingDayZ(chosen);
+
+        Assert.Equal("dayz_selected_install_invalid", incomplete.Code);
+        var server = library.InspectServerInstallation("dayz");
+        Assert.Equal((GameServerInstallationSource.Portable, chosen), (server.Source, server.InstallPath));
+    }
+
     private static async Task WaitForAsync(Func<bool> condition)
     {
         for (var attempt = 0; attempt < 100 && !condition(); attempt++) await Task.Delay(50);
