@@ -150,12 +150,11 @@ public sealed partial class DayZModManager : IDayZModManagerOperations, IDayZSer
             if (!snapshot.IsReady || snapshot.LaunchDescriptor is null ||
                 !string.Equals(snapshot.Installation.InstallPath, root, StringComparison.OrdinalIgnoreCase))
                 throw new GameLibraryException("dayz_mod_prelaunch_not_ready");
-            var mods = snapshot.Mods.Select(mod =>
-            {
-                var receipt = _receipts.Find(serverId, mod.Mod.Folder);
-                return (DayZResourceLayout.ResolveModReadOnly(root, mod.Mod.Folder),
-                    receipt?.VerifiedFiles ?? (IReadOnlyList<DayZModFileProof>)Array.Empty<DayZModFileProof>());
-            }).ToArray();
+            // The checked mod folders must stay as they are now until the game starts.
+            var mods = snapshot.Mods
+                .Select(mod => DayZResourceLayout.ResolveModReadOnly(root, mod.Mod.Folder))
+                .Select(modRoot => (modRoot, ReadStamps(modRoot)))
+                .ToArray();
             return new DayZServerLaunchReadinessLease(snapshot.LaunchDescriptor, root, mods, launch);
         }
         catch (DayZModManagerException exception)
@@ -320,6 +319,17 @@ public sealed partial class DayZModManager : IDayZModManagerOperations, IDayZSer
         string.Equals(mod.ContentDigestAlgorithm, DayZModContentHasher.Algorithm, StringComparison.Ordinal) &&
         digest.FileCount == mod.ContentFileCount && digest.SizeBytes == mod.ContentSizeBytes &&
         string.Equals(digest.Sha256, mod.ContentSha256, StringComparison.Ordinal);
+
+    /// <summary>Each file of a mod folder with its length and write time, by relative path.</summary>
+    private static IReadOnlyList<DayZModFileProof> ReadStamps(string modRoot)
+    {
+        LibraryPathPolicy.RejectExistingReparsePoints(modRoot);
+        return Directory.EnumerateFiles(modRoot, "*", SearchOption.AllDirectories)
+            .Select(path => new FileInfo(path))
+            .Select(file => new DayZModFileProof(Path.GetRelativePath(modRoot, file.FullName).Replace('\\', '/'),
+                file.Length, file.LastWriteTimeUtc.Ticks))
+            .ToArray();
+    }
 
     /// <summary>
     /// True when the folder holds exactly the recorded files, each with its recorded length and
