@@ -58,11 +58,11 @@ public sealed class LanRoomsTests
         await rooms.DisposeAsync();
     }
 
-    private static string Room(Guid id, bool member) => $$"""
-        {"id":"{{id}}","room_code":"AB12CD34","name":"Friday night","status":"open","max_members":8,
-        "member_count":1,"state_version":1,"viewer_is_member":{{(member ? "true" : "false")}},"viewer_is_host":false,
+    private static string Room(Guid id, bool member) => $$$"""
+        {"id":"{{{id}}}","room_code":"AB12CD34","name":"Friday night","status":"open","max_members":8,
+        "member_count":1,"state_version":1,"viewer_is_member":{{{(member ? "true" : "false")}}},"viewer_is_host":false,
         "password_required":true,"chat_conversation_id":null,"game":{"slug":"minecraft","name":"Minecraft"},
-        "host":{"username":"sara"},"members":[{"public_id":"{{Guid.NewGuid()}}","username":"sara","role":"host","online":true}],
+        "host":{"username":"sara"},"members":[{"public_id":"{{{Guid.NewGuid()}}}","username":"sara","role":"host","online":true}],
         "transport":{"ready":false,"reason":null}}
         """;
 
