@@ -21,14 +21,14 @@ public sealed class LanRoomsTests
         {
             var path = context.Request.Path.Value!["/api/v1/community/lan/rooms".Length..];
             bodies[path] = await new StreamReader(context.Request.Body).ReadToEndAsync();
-            await (context.Request.Method, path) switch
+            await ((context.Request.Method, path) switch
             {
                 ("GET", "") => LoopbackHttpsServer.Json(context, 200, $$"""{"data":[{{Room(Open, member: false)}}]}"""),
                 ("POST", "") => LoopbackHttpsServer.Json(context, 201, $$"""{"data":{{Room(Created, member: true)}}}"""),
                 ("POST", var join) when join == $"/{Open}/join" => LoopbackHttpsServer.Json(context, 200, $$"""{"data":{{Room(Open, member: true)}}}"""),
                 ("POST", var leave) when leave == $"/{Open}/leave" => LoopbackHttpsServer.Json(context, 200, """{"data":{"left":true}}"""),
                 _ => LoopbackHttpsServer.Json(context, 404, "{}")
-            };
+            });
         });
         using var transport = server.CreateTransport();
         var client = new LauncherApiClient(transport, server.Options);
