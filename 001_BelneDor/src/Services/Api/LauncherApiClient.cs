@@ -1080,8 +1080,9 @@ public sealed class LauncherApiClient : ILauncherAccountApi, ILauncherIdentityAp
                         DiscordPresenceAssetCatalog.MaximumAssetBytes)));
             }
 
-            return new LauncherDiscordPresenceConfiguration(applicationId, catalogVersion,
-                generatedAt, bundleUrl, assets);
+            return new LauncherDiscordPresenceConfiguration(true,
+                ulong.TryParse(applicationId, NumberStyles.None, CultureInfo.InvariantCulture, out ulong id)
+                    ? id : throw InvalidDiscordConfiguration());
         }
         finally
         {
@@ -2320,7 +2321,7 @@ public sealed class LauncherApiClient : ILauncherAccountApi, ILauncherIdentityAp
         {
             // The payload's own Validate failure is re-raised under this client's contract code,
             // with the original kept as the inner exception.
-            _ = payload.Validate();
+            payload.Validate();
         }
         catch (ManagedTunnelContractException exception)
         {
