@@ -58,7 +58,8 @@ public partial class App : Application
     private OperatorTrustedZipDownloader? _operatorDownloader;
     private DayZModManager? _dayZMods;
     private AuthorizedLauncherSessionAdapter? _session;
-    private ISocialPreferenceState? _socialPreferences;
+    private SocialPreferenceState? _socialPreferences;
+    private LauncherSocialRealtimeApi? _realtime;
     private NativeNotificationCenterViewModel? _notifications;
     private SocialNotificationPoller? _poller;
     private MainViewModel? _model;
@@ -347,7 +348,8 @@ public partial class App : Application
         _downloads ??= new AdvancedDownloadManager();
         var gameLibrary = CreateGameLibrary(api, auth, build);
         _session = new AuthorizedLauncherSessionAdapter(auth);
-        _socialPreferences = new LauncherSocialPreferenceState(_session, new LauncherSocialRealtimeApi(transport));
+        _realtime = new LauncherSocialRealtimeApi(transport);
+        _socialPreferences = new SocialPreferenceState(_session, _realtime);
         _notifications = new NativeNotificationCenterViewModel(_localizer, portal, Dispatcher);
         var presence = new SocialPresenceStateController();
         var discord = OfficialDiscordSocialPresence.CreateProduction(
@@ -460,7 +462,7 @@ public partial class App : Application
         {
             _poller ??= new SocialNotificationPoller(
                 _session!,
-                new LauncherSocialRealtimeApi(_transport!),
+                _realtime!,
                 _socialPreferences!,
                 NoObservedGameActivityState.Instance,
                 _notifications!,
@@ -531,6 +533,7 @@ public partial class App : Application
         await DisposeQuietlyAsync(_poller);
         await DisposeQuietlyAsync(_model);
         _notifications?.Dispose();
+        _socialPreferences?.Dispose();
         _session?.Dispose();
         _dns?.Dispose();
         await DisposeQuietlyAsync(_booster);
