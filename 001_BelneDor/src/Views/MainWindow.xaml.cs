@@ -75,6 +75,7 @@ public partial class MainWindow : Window
         DetachTray();
         if (DataContext is not MainViewModel model) return;
         _attachedViewModel = model;
+        CommunityHub.Attach(model.Voice);
         model.RestoreWindowRequested += RestoreWindowRequested;
         model.PropertyChanged += ViewModelPropertyChanged;
         try

@@ -3,8 +3,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
-using BelneDor.Services.Core;
-using BelneDor.Services.Networking;
 
 namespace BelneDor.Services.Social;
 
@@ -76,4 +74,17 @@ public interface ILauncherNativeChatApi
     /// <summary>Publishes that the caller started or stopped typing. By default the returned task faults with <see cref="NotSupportedException"/>.</summary>
     Task SetTypingAsync(Guid conversationId, bool typing, string accessToken, CancellationToken cancellationToken) =>
         Task.FromException(new NotSupportedException());
+}
+
+/// <summary>Downloads a message attachment to a local path; LauncherNativeChatApi implements it when its transport can.</summary>
+public interface ILauncherChatAttachmentApi
+{
+    Task DownloadAttachmentAsync(LauncherChatAttachment attachment, string destinationPath, string accessToken, CancellationToken cancellationToken);
+}
+
+/// <summary>Idempotent delivery of outbox requests, offered by servers whose capabilities say so.</summary>
+public interface ILauncherChatDeliveryApi
+{
+    Task<LauncherChatCapabilities> GetCapabilitiesAsync(string accessToken, CancellationToken cancellationToken);
+    Task<LauncherChatMessage> SendOutgoingAsync(ChatOutgoingRequest outgoing, string? materializedPayload, string accessToken, CancellationToken cancellationToken);
 }
