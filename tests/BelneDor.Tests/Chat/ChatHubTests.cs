@@ -36,7 +36,7 @@ public sealed class ChatHubTests
             await ServeAsync(context, Page(false, null));
         });
         using var transport = server.CreateTransport();
-        await using var hub = await OpenChatAsync(transport);
+        await using var hub = await OpenChatAsync(server, transport);
         var tab = Assert.Single(hub.Tabs);
 
         tab.Draft = "  hello there ";
@@ -99,7 +99,7 @@ public sealed class ChatHubTests
             await ServeAsync(context, Page(false, null, document));
         });
         using var transport = server.CreateTransport();
-        await using var hub = await OpenChatAsync(transport);
+        await using var hub = await OpenChatAsync(server, transport);
         var attachment = Assert.Single(hub.Tabs).Messages.Single().DocumentAttachment!;
         var destination = Path.Combine(workspace.Path("saved"), "notes.txt");
 
@@ -123,7 +123,7 @@ public sealed class ChatHubTests
                 : Page(true, "older-1", Message(ids[3], 4, Friend, "four"), Message(ids[2], 3, Owner, "three")));
         });
         using var transport = server.CreateTransport();
-        await using var hub = await OpenChatAsync(transport);
+        await using var hub = await OpenChatAsync(server, transport);
         var tab = Assert.Single(hub.Tabs);
         Assert.True(tab.CanLoadOlder);
 
@@ -135,13 +135,10 @@ public sealed class ChatHubTests
         Assert.False(tab.CanLoadOlder);
     }
 
-    /// <summary>
-    /// Opens the hub on a direct chat with the friend, signed in as the owner. The stored session
-    /// stays fresh, so the identity API is never asked for anything.
-    /// </summary>
-    private static async Task<ChatHubViewModel> OpenChatAsync(LauncherHttpApiTransport transport)
+    /// <summary>Opens the hub on a direct chat with the friend, signed in as the owner.</summary>
+    private static async Task<ChatHubViewModel> OpenChatAsync(LoopbackHttpsServer server, LauncherHttpApiTransport transport)
     {
-        var auth = new LauncherAuthService(null!, new SessionStore());
+        var auth = new LauncherAuthService(new LauncherApiClient(transport, server.Options), new SessionStore());
         var hub = new ChatHubViewModel(new LocalizationService(), auth, new LauncherNativeChatApi(transport));
         await hub.OpenAsync(Friend);
         return hub;
