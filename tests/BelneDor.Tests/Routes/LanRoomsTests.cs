@@ -21,14 +21,14 @@ public sealed class LanRoomsTests
         {
             var path = context.Request.Path.Value!["/api/v1/community/lan/rooms".Length..];
             bodies[path] = await new StreamReader(context.Request.Body).ReadToEndAsync();
-            await (context.Request.Method, path) switch
+            await ((context.Request.Method, path) switch
             {
                 ("GET", "") => LoopbackHttpsServer.Json(context, 200, $$"""{"data":[{{Room(Open, member: false)}}]}"""),
                 ("POST", "") => LoopbackHttpsServer.Json(context, 201, $$"""{"data":{{Room(Created, member: true)}}}"""),
                 ("POST", var join) when join == $"/{Open}/join" => LoopbackHttpsServer.Json(context, 200, $$"""{"data":{{Room(Open, member: true)}}}"""),
                 ("POST", var leave) when leave == $"/{Open}/leave" => LoopbackHttpsServer.Json(context, 200, """{"data":{"left":true}}"""),
                 _ => LoopbackHttpsServer.Json(context, 404, "{}")
-            };
+            });
         });
         using var transport = server.CreateTransport();
         var client = new LauncherApiClient(transport, server.Options);
@@ -58,11 +58,11 @@ public sealed class LanRoomsTests
         await rooms.DisposeAsync();
     }
 
-    private static string Room(Guid id, bool member) => $$"""
-        {"id":"{{id}}","room_code":"AB12CD34","name":"Friday night","status":"open","max_members":8,
-        "member_count":1,"state_version":1,"viewer_is_member":{{(member ? "true" : "false")}},"viewer_is_host":false,
+    private static string Room(Guid id, bool member) => $$$"""
+        {"id":"{{{id}}}","room_code":"AB12CD34","name":"Friday night","status":"open","max_members":8,
+        "member_count":1,"state_version":1,"viewer_is_member":{{{(member ? "true" : "false")}}},"viewer_is_host":false,
         "password_required":true,"chat_conversation_id":null,"game":{"slug":"minecraft","name":"Minecraft"},
-        "host":{"username":"sara"},"members":[{"public_id":"{{Guid.NewGuid()}}","username":"sara","role":"host","online":true}],
+        "host":{"username":"sara"},"members":[{"public_id":"{{{Guid.NewGuid()}}}","username":"sara","role":"host","online":true}],
         "transport":{"ready":false,"reason":null}}
         """;
 
