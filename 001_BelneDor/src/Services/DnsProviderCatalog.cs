@@ -132,7 +132,7 @@ public sealed record DnsProviderCatalogSnapshot(
 /// </summary>
 public sealed class DnsProviderCatalog : IDnsProviderCatalogSource
 {
-    private readonly DnsProviderCatalogSnapshot _snapshot;
+    private volatile DnsProviderCatalogSnapshot _snapshot;
 
     public DnsProviderCatalog(DnsProviderCatalogSnapshot? snapshot = null)
     {
@@ -140,6 +140,12 @@ public sealed class DnsProviderCatalog : IDnsProviderCatalogSource
     }
 
     public DnsProviderCatalogSnapshot GetSnapshot() => _snapshot;
+
+    /// <summary>
+    /// Replaces the list with the revision an account synchronization delivered.
+    /// </summary>
+    public void Apply(DnsProviderCatalogSnapshot snapshot) =>
+        _snapshot = snapshot ?? throw new ArgumentNullException(nameof(snapshot));
 
     /// <summary>
     /// Keeps each provider's IPv4 servers in order and drops providers without one, so benchmark

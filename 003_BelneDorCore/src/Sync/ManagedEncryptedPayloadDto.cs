@@ -141,14 +141,14 @@ public sealed class ManagedEncryptedPayloadDto
         return value.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
     }
 
-    public static byte[] DecodeBase64(string value, int minimumBytes, int maximumBytes, string field)
+    public static byte[] DecodeBase64(string value, int minBytes, int maxBytes, string fieldName)
     {
         // Length is capped before decoding. For 32 bytes: (34/3)*4 = 44 characters, plus 4 of
         // slack, gives 48. Whitespace is refused because FromBase64String would skip it.
-        if (string.IsNullOrWhiteSpace(value) || value.Length > ((maximumBytes + 2) / 3) * 4 + 4 ||
+        if (string.IsNullOrWhiteSpace(value) || value.Length > ((maxBytes + 2) / 3) * 4 + 4 ||
             value.Any(char.IsWhiteSpace))
         {
-            throw Error("invalid_" + field, "An encrypted payload field is invalid.");
+            throw Error("invalid_" + fieldName, "An encrypted payload field is invalid.");
         }
 
         try
@@ -156,18 +156,18 @@ public sealed class ManagedEncryptedPayloadDto
             var bytes = Convert.FromBase64String(value);
             // The round trip rejects padding or trailing-bit variants, so each value has only one
             // accepted string.
-            if (bytes.Length < minimumBytes || bytes.Length > maximumBytes ||
+            if (bytes.Length < minBytes || bytes.Length > maxBytes ||
                 !string.Equals(Convert.ToBase64String(bytes), value, StringComparison.Ordinal))
             {
                 CryptographicOperations.ZeroMemory(bytes);
-                throw Error("invalid_" + field, "An encrypted payload field is invalid.");
+                throw Error("invalid_" + fieldName, "An encrypted payload field is invalid.");
             }
 
             return bytes;
         }
         catch (FormatException exception)
         {
-            throw Error("invalid_" + field, "An encrypted payload field is invalid.");
+            throw Error("invalid_" + fieldName, "An encrypted payload field is invalid.");
         }
     }
 

@@ -273,6 +273,51 @@ internal sealed partial class ManagedDeviceKeyStore
         }
     }
 
+    /// <summary>
+    /// Rewrites the whole store. The protected bytes go to a new file beside the target, which then
+    /// replaces it in one move, so a reader sees either the old store or the new one. Both the
+    /// plaintext and the protected copy are held to the same cap LoadRecords applies.
+    /// </summary>
+    private void SaveRecords(List<StoredDeviceKey> records)
+    {
+        var directory = Path.GetDirectoryName(_path)
+            ?? throw new LauncherApiException("managed_device_key_store_failed");
+        var plaintext = JsonSerializer.SerializeToUtf8Bytes(
+            new StoredDeviceKeyFile { Schema = Schema, Keys = records });
+        byte[] protectedBytes = [];
+        var temporary = _path + "." + Guid.NewGuid().ToString("N") + ".new";
+        try
+        {
+            protectedBytes = _protector.Protect(plaintext);
+            if (plaintext.Length > MaximumProtectedStoreBytes || protectedBytes.Length is 0 or > MaximumProtectedStoreBytes)
+            {
+                throw new LauncherApiException("managed_device_key_store_failed");
+            }
+
+            Directory.CreateDirectory(directory);
+            CurrentUserAcl.ApplyToDirectory(directory);
+            using (var stream = new FileStream(
+                temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None, 16 * 1024, FileOptions.WriteThrough))
+            {
+                stream.Write(protectedBytes);
+                stream.Flush(flushToDisk: true);
+            }
+
+            CurrentUserAcl.ApplyToFile(temporary);
+            File.Move(temporary, _path, overwrite: true);
+            CurrentUserAcl.ApplyToFile(_path);
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(plaintext);
+            CryptographicOperations.ZeroMemory(protectedBytes);
+            if (File.Exists(temporary))
+            {
+                File.Delete(temporary);
+            }
+        }
+    }
+
     private static ManagedDeviceKeyMaterial Materialize(StoredDeviceKey record)
     {
         var privateKey = Convert.FromBase64String(record.PrivateKeyPkcs8);
