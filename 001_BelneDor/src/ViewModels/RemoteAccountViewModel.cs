@@ -230,7 +230,6 @@ public sealed class RemoteAccountViewModel : ObservableObject, IDisposable
         _localizer.PropertyChanged -= LocalizationChanged;
         _connect?.Cancel();
         _lifetime.Cancel();
-        _lifetime.Dispose();
     }
 
     /// <summary>
