@@ -181,7 +181,7 @@ public sealed class RemoteAccountViewModelTests
                 "auth/device/token" => (200, $$"""
                     {"token_type":"Bearer","access_token":"{{Access}}","refresh_token":"{{Refresh}}","expires_in":3600,
                     "session_id":"{{Guid.NewGuid()}}","requires_profile_completion":false,
-                    "user":{"id":1,"public_id":"{{UserId}}","username":"player","name":"Player","locale":"en"}}
+                    "user":{"id":1,"public_id":"{{UserId}}","username":"player","name":"Player","locale":"en"} }
                     """),
                 "auth/logout" => (200, """{"revoked":true}"""),
                 "auth/sessions" => (200, $$"""
@@ -200,7 +200,7 @@ public sealed class RemoteAccountViewModelTests
                     """),
                 "me" => (200, $$"""
                     {"id":1,"public_id":"{{UserId}}","username":"player","display_name":"Player","locale":"en",
-                    "kyc_level":0,"requires_profile_completion":{{(ProfileRequired ? "true" : "false")}}}
+                    "kyc_level":0,"requires_profile_completion":{{(ProfileRequired ? "true" : "false")}} }
                     """),
                 "notifications" => (200, """
                     {"items":[{"id":"9a1d2c3b-4e5f-4a6b-8c7d-0e1f2a3b4c5d","type":"system","title_fa":"خوش آمدید",
