@@ -172,6 +172,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
             communityLinkLauncher,
             presenceState);
         Support = new SupportCenterViewModel(L, launcherAuth, supportApi, supportFileDialog);
+        Commerce = new CommerceCenterViewModel(L, launcherAuth, commerceApi, commercePaymentBrowser);
         ManagedRoutes = new ManagedRouteRecommendationViewModel(L, launcherAuth, managedRouteApi);
         OpenRoutePlansCommand = new RelayCommand(_ =>
         {
@@ -197,7 +198,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
                 new Services.Beshkan.BeshkanTunnelHost());
             BeshkanConnection.PropertyChanged += BeshkanConnectionChanged;
         }
-        // The localInventoryInspected callback reads _cloudLibrary, which is assigned further down
+        // The installationCompleted callback reads _cloudLibrary, which is assigned further down
         // and only when gameCommunityApi is given. Until then, and without that API, reports are
         // dropped by the null-conditional.
         GameCenter = new GameCenterViewModel(
@@ -214,16 +215,15 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
             dayZModManager,
             playtimeObserver: playtimeObserver,
             managedApplicationCatalogApi: managedApplicationCatalogApi,
-            managedApplicationMedia: managedApplicationMediaAssets,
-            communityApi: gameCommunityApi,
-            catalogCategoryItems: [],
-            openBeshkanRequested: () => Navigate("ManagedRoutes"),
-            launchPortalGameRequested: slug => portal.OpenGame(slug).Success,
-            connectGameAccountRequested: ConnectGameAccount,
-            localInventoryInspected: inspection =>
+            managedApplicationMediaAssets: managedApplicationMediaAssets,
+            gameCommunityApi: gameCommunityApi,
+            openManagedRoutes: () => Navigate("ManagedRoutes"),
+            openGameCommunity: slug => portal.OpenGame(slug).Success,
+            requestSignIn: ConnectGameAccount,
+            installationCompleted: inspection =>
                 _cloudLibrary?.ReportInstallation(inspection),
             downloadManager: downloadManager,
-            openBrowserGameRequested: slug => portal.OpenBrowserGame(slug).Success);
+            openBrowserGame: slug => portal.OpenBrowserGame(slug).Success);
         GameCenter.CatalogGames.CollectionChanged += CatalogArtworkChanged;
         Beshkan.ArtworkChanged += CatalogArtworkChanged;
         // Seeds the artwork map once at startup. The two subscriptions above only cover later
@@ -353,6 +353,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
     public GameBoosterViewModel Booster { get; }
     public SocialVoiceViewModel Voice { get; }
     public SupportCenterViewModel Support { get; }
+    public CommerceCenterViewModel Commerce { get; }
     public ManagedRouteRecommendationViewModel ManagedRoutes { get; }
     public BeshkanCatalogViewModel Beshkan { get; }
     public LauncherBeshkanViewModel? BeshkanConnection { get; }
@@ -1479,6 +1480,8 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         try { Downloads.Dispose(); }
         catch (Exception ex) { cleanupFailures.Add(ex); }
         try { Portal.Dispose(); }
+        catch (Exception ex) { cleanupFailures.Add(ex); }
+        try { Commerce.Dispose(); }
         catch (Exception ex) { cleanupFailures.Add(ex); }
         try
         {
