@@ -238,7 +238,7 @@ public sealed class AppReleaseManifestParser
         }
         var sha256 = RequiredLowerSha256(installer, "sha256");
         // The local file name is fixed and does not depend on the URL's file name.
-        return new PackageFile("LandeRia-Setup.exe", sizeBytes, sha256, [url], PackageCompression.None);
+        return new PackageFile("PSPlay-Setup.exe", sizeBytes, sha256, [url], PackageCompression.None);
     }
 
     private static bool IsAllowedInstallerHost(string host)
