@@ -83,4 +83,9 @@ public static class SocialPresenceDisplay
             _ => fa ? "آفلاین" : "Offline"
         };
     }
+
+    /// <summary>A game slug as the site writes it: 2 to 100 lowercase ASCII letters, digits or hyphens, not starting with a hyphen.</summary>
+    public static bool IsSafeGameSlug(string? value) =>
+        value is { Length: >= 2 and <= 100 } && value[0] is >= 'a' and <= 'z' or >= '0' and <= '9' &&
+        value.All(character => character is >= 'a' and <= 'z' or >= '0' and <= '9' or '-');
 }
