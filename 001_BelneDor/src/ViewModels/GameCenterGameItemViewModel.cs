@@ -96,7 +96,7 @@ public sealed class GameCenterGameItemViewModel : ObservableObject, IDisposable,
     private bool _isDeepLinkTarget;
     private double _progressPercent;
     private BelneDor.Services.Games.GameAddonInstallationInspection _addonInspection =
-        new(false);
+        new(false, null, null);
     private string? _uninstallFeedbackKey;
     private readonly LocalizationService _localizer;
     private readonly IGameLibraryOperations _library;
@@ -614,7 +614,7 @@ public sealed class GameCenterGameItemViewModel : ObservableObject, IDisposable,
         _addonInspection = _addonDownload?.OperatorTrustedPackage is { } package
             && _library is IOperatorTrustedGameAddonOperations addons
             ? addons.InspectOperatorTrustedAddon(Slug, package)
-            : new BelneDor.Services.Games.GameAddonInstallationInspection(false);
+            : new BelneDor.Services.Games.GameAddonInstallationInspection(false, null, null);
     }
 
     internal void RefreshLocalization()
