@@ -346,7 +346,15 @@ public partial class App : Application
         var portal = new LauncherPortalService(LauncherPortalUriPolicy.CreateProduction());
         var tunnelProfiles = new DpapiTunnelProfileStore();
         _downloads ??= new AdvancedDownloadManager();
-        var gameLibrary = CreateGameLibrary(api, auth, build);
+        var composition = new LauncherCompositionService(auth, api);
+        var gameLibrary = CreateGameLibrary(api, auth, build, async token =>
+        {
+            // Launches rest on a fresh release catalog: a cached (stale) one does not count.
+            var result = await composition.SynchronizeAsync(token);
+            return result.ErrorCode is null && result.Snapshot is { } snapshot
+                ? snapshot.Downloads
+                : throw new LauncherApiException(result.ErrorCode ?? "release_catalog_unavailable");
+        });
         _session = new AuthorizedLauncherSessionAdapter(auth);
         _realtime = new LauncherSocialRealtimeApi(transport);
         _socialPreferences = new SocialPreferenceState(_session, _realtime);
@@ -370,7 +378,7 @@ public partial class App : Application
             _boosterRecovery!,
             new TeamSpeakLauncherService(),
             auth,
-            new LauncherCompositionService(api, auth),
+            composition,
             new ManagedCredentialProvisioningService(api, auth, tunnelProfiles: tunnelProfiles),
             api,
             api,
@@ -392,13 +400,13 @@ public partial class App : Application
             socialPreferenceState: _socialPreferences,
             presenceState: presence,
             nativeNotifications: _notifications,
-            beforeLogout: _ => CommunityHub.ShutdownAsync(),
+            beforeLogout: CloseAccountWindowsAsync,
             managedApplicationCatalogApi: new LauncherManagedApplicationCatalogApi(api, options),
             managedApplicationMediaAssets: new ManagedApplicationMediaAssetResolver(transport, auth, options,
                 Path.Combine(ProductPaths.DataDirectory, "Media Cache")),
             gameCommunityApi: new LauncherGameCommunityApi(transport),
             beshkanApi: new LauncherBeshkanApi(transport));
-        CommunityHub.Attach(_model.Voice, new ChatHubViewModel(_localizer, auth, new LauncherNativeChatApi(transport)));
+        CommunityHub.Attach(_model.Voice);
         if (_model.GameOverlayEnabled) CreateOverlay();
     }
 
@@ -472,6 +480,17 @@ public partial class App : Application
         {
             if (_communityStartup.Complete() && !_exiting) StartCommunity();
         }
+    }
+
+    /// <summary>
+    /// Before a sign-out the windows this App owns stop showing the account: the chat hub closes
+    /// (and opens again on the next chat request) and the overlay hides.
+    /// </summary>
+    private async Task CloseAccountWindowsAsync(CancellationToken cancellationToken)
+    {
+        await CommunityHub.ShutdownAsync();
+        if (_model is not null && !_exiting) CommunityHub.Attach(_model.Voice);
+        _overlay?.Hide();
     }
 
     private void GameOverlayEnabledChanged(object? sender, EventArgs e)

@@ -722,7 +722,7 @@ public sealed class GameCenterViewModel : ObservableObject, IDisposable
     internal void RefreshLaunchState()
     {
         foreach (GameCenterGameItemViewModel item in Games)
-            if (!item.IsBusy) item.RefreshInstallation(applyOperationError: false);
+            if (!item.IsBusy) item.RefreshInstallation(clearOperationError: false);
         foreach (GameCatalogCardViewModel item in CatalogGames) item.RefreshInstallation();
         foreach (GameServerItemViewModel server in Servers)
             server.RefreshState();
@@ -879,7 +879,7 @@ public sealed class GameCenterViewModel : ObservableObject, IDisposable
                 existing.MatchesDefinition(apiGame, download, LatestAddonFor(slug), managedApplication))
             {
                 existing.ApplyOnlinePlayers(apiGame?.OnlinePlayers, apiGame?.OnlinePlayersComplete ?? false);
-                existing.RefreshInstallation(applyOperationError: false);
+                existing.RefreshInstallation(clearOperationError: false);
                 nextGames.Add(existing);
                 continue;
             }

@@ -1390,7 +1390,7 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
         // slug.
         foreach (var application in Beshkan.Applications)
         {
-            if (application.CardIconSource is { } cardIconSource)
+            if (application.CardImage is { } cardIconSource)
             {
                 artwork[application.Slug] = cardIconSource;
             }

@@ -112,5 +112,5 @@ public sealed record GameReleaseCatalogRefresh(
 
 public sealed record GameAddonInstallationInspection(
     bool IsInstalled,
-    string? AddonPath,
-    string? ErrorCode);
+    string? AddonPath = null,
+    string? ErrorCode = null);
