@@ -36,7 +36,6 @@ public partial class App : Application
     private const int MaximumForwardedBytes = 1024;
 
     private readonly CancellationTokenSource _lifetime = new();
-    private readonly CommunityStartupGate _communityStartup = new();
     private Mutex? _instance;
     private string _instanceName = string.Empty;
     private string? _pendingLink;
@@ -259,6 +258,8 @@ public partial class App : Application
 
         _window = new MainWindow { DataContext = _model };
         MainWindow = _window;
+        // Without a tray icon the window really closes: the process then ends like a tray exit.
+        _window.Closed += async (_, _) => await RequestUserExitAsync();
         _window.Show();
         splash.CloseForLaunch();
         _model!.GameOverlayEnabledChanged += GameOverlayEnabledChanged;
@@ -279,7 +280,8 @@ public partial class App : Application
             try
             {
                 await work();
-                return true;
+                // A phase may end the start on purpose (the update window's exit or hand-off).
+                return !_exiting;
             }
             catch (Exception exception) when (exception is not OutOfMemoryException)
             {
@@ -297,8 +299,9 @@ public partial class App : Application
     {
         _recovery ??= LauncherUpdateRecoveryManager.CreateProduction(_build!);
         var recovery = await _recovery.InspectStartupAsync(cancellationToken);
+        // An update still being installed or a failed handshake stops the start; retry inspects again.
         if (recovery.Disposition != LauncherRecoveryStartupDisposition.Proceed)
-            throw new DownloadEngineException(recovery.Code);
+            throw new InvalidOperationException(_localizer["UpdateRecoveryUnavailable"] + " [" + recovery.Code + "]");
 
         var policy = new LauncherUpdatePolicyService(
             _api!,
@@ -324,6 +327,7 @@ public partial class App : Application
         splash.Hide();
         window.Show();
         var outcome = await window.WaitForOutcomeAsync();
+        window.Close();
         if (outcome != UpdateRequiredWindowOutcome.PolicyCleared)
         {
             _exiting = true;
@@ -406,7 +410,6 @@ public partial class App : Application
                 Path.Combine(ProductPaths.DataDirectory, "Media Cache")),
             gameCommunityApi: new LauncherGameCommunityApi(transport),
             beshkanApi: new LauncherBeshkanApi(transport));
-        CommunityHub.Attach(_model.Voice);
         if (_model.GameOverlayEnabled) CreateOverlay();
     }
 
@@ -455,31 +458,19 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// Starts the notification poller once per start; a second request while it is starting is
-    /// folded into one restart.
+    /// The community parts that live with the main window: the chat hub follows the voice view
+    /// model's chat requests, and the notification poller feeds the notification centre.
     /// </summary>
     private void StartCommunity()
     {
-        if (!_communityStartup.TryBegin())
-        {
-            _communityStartup.RequestRestart();
-            return;
-        }
-
-        try
-        {
-            _poller ??= new SocialNotificationPoller(
-                _session!,
-                _realtime!,
-                _socialPreferences!,
-                NoObservedGameActivityState.Instance,
-                _notifications!,
-                () => _localizer.IsPersian);
-        }
-        finally
-        {
-            if (_communityStartup.Complete() && !_exiting) StartCommunity();
-        }
+        CommunityHub.Attach(_model!.Voice);
+        _poller = new SocialNotificationPoller(
+            _session!,
+            _realtime!,
+            _socialPreferences!,
+            NoObservedGameActivityState.Instance,
+            _notifications!,
+            () => _localizer.IsPersian);
     }
 
     /// <summary>
@@ -550,12 +541,20 @@ public partial class App : Application
         _overlay = null;
         await CommunityHub.ShutdownAsync();
         await DisposeQuietlyAsync(_poller);
-        await DisposeQuietlyAsync(_model);
+        // The main view model disposes the booster and DNS services it was handed.
+        if (_model is not null)
+        {
+            await DisposeQuietlyAsync(_model);
+        }
+        else
+        {
+            _dns?.Dispose();
+            await DisposeQuietlyAsync(_booster);
+        }
+
         _notifications?.Dispose();
         _socialPreferences?.Dispose();
         _session?.Dispose();
-        _dns?.Dispose();
-        await DisposeQuietlyAsync(_booster);
         _packageDownloader?.Dispose();
         _operatorDownloader?.Dispose();
         await DisposeQuietlyAsync(_downloads);
