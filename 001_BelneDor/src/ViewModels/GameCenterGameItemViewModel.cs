@@ -96,7 +96,7 @@ public sealed class GameCenterGameItemViewModel : ObservableObject, IDisposable,
     private bool _isDeepLinkTarget;
     private double _progressPercent;
     private BelneDor.Services.Games.GameAddonInstallationInspection _addonInspection =
-        new(false, null, null);
+        new(false);
     private string? _uninstallFeedbackKey;
     private readonly LocalizationService _localizer;
     private readonly IGameLibraryOperations _library;
@@ -614,7 +614,7 @@ public sealed class GameCenterGameItemViewModel : ObservableObject, IDisposable,
         _addonInspection = _addonDownload?.OperatorTrustedPackage is { } package
             && _library is IOperatorTrustedGameAddonOperations addons
             ? addons.InspectOperatorTrustedAddon(Slug, package)
-            : new BelneDor.Services.Games.GameAddonInstallationInspection(false, null, null);
+            : new BelneDor.Services.Games.GameAddonInstallationInspection(false);
     }
 
     internal void RefreshLocalization()

@@ -69,7 +69,7 @@ public sealed class ManagedApplicationGalleryViewModel : ObservableObject
     public RelayCommand ToggleLibraryCommand { get; }
 
     /// <summary>The first image resolved for the card, the icon or cover when there is one.</summary>
-    public Uri? CardIconSource => MediaItems.Where(item => item.IsImage && item.HasPreview)
+    public Uri? CardImage => MediaItems.Where(item => item.IsImage && item.HasPreview)
         .OrderByDescending(item => item.Role is "icon" or "cover").Select(item => item.PreviewSource).FirstOrDefault();
 
     public ManagedApplicationMediaItemViewModel? SelectedMedia
@@ -117,7 +117,7 @@ public sealed class ManagedApplicationGalleryViewModel : ObservableObject
     {
         foreach (var item in MediaItems.Where(item => item.IsImage && item.Role is "icon" or "cover").Take(1))
             await ResolveAsync(item, cancellationToken);
-        OnPropertyChanged(nameof(CardIconSource));
+        OnPropertyChanged(nameof(CardImage));
     }
 
     /// <summary>Resolves the selected item's preview: an image itself, or a video's poster.</summary>
@@ -128,7 +128,7 @@ public sealed class ManagedApplicationGalleryViewModel : ObservableObject
         if (preview is not null && !preview.HasPreview) await ResolveAsync(preview, cancellationToken);
         SelectedMedia?.RefreshPosterPreview();
         if (preview is not null && !preview.HasPreview) HasPreviewError = true;
-        OnPropertyChanged(nameof(CardIconSource));
+        OnPropertyChanged(nameof(CardImage));
     }
 
     internal async Task PrepareSelectedVideoAsync(CancellationToken cancellationToken)
