@@ -61,6 +61,7 @@ public partial class App : Application
     private LauncherSocialRealtimeApi? _realtime;
     private NativeNotificationCenterViewModel? _notifications;
     private SocialNotificationPoller? _poller;
+    private SocialPresencePublisher? _presencePublisher;
     private MainViewModel? _model;
     private MainWindow? _window;
     private GameOverlayWindow? _overlay;
@@ -364,6 +365,7 @@ public partial class App : Application
         _socialPreferences = new SocialPreferenceState(_session, _realtime);
         _notifications = new NativeNotificationCenterViewModel(_localizer, portal, Dispatcher);
         var presence = new SocialPresenceStateController();
+        _presencePublisher = new SocialPresencePublisher(_session, presence, new ProtectedSocialPresenceSequenceStore(), _realtime);
         var discord = OfficialDiscordSocialPresence.CreateProduction(
             await LoadDiscordConfigurationAsync(api, cancellationToken));
         var playtime = new OverlayOnLaunch(this, new GamePlaytimeObserver(auth, new LauncherPlaytimeApi(transport)));
@@ -541,6 +543,7 @@ public partial class App : Application
         _overlay = null;
         await CommunityHub.ShutdownAsync();
         await DisposeQuietlyAsync(_poller);
+        await DisposeQuietlyAsync(_presencePublisher);
         // The main view model disposes the booster and DNS services it was handed.
         if (_model is not null)
         {
