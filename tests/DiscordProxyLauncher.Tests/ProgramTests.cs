@@ -26,10 +26,14 @@ namespace DiscordProxyLauncher.Tests
             using (Process program = Start())
             {
                 var output = new ConcurrentQueue<string>();
+                var errors = new ConcurrentQueue<string>();
                 program.OutputDataReceived += (sender, e) => { if (e.Data != null) output.Enqueue(e.Data); };
+                program.ErrorDataReceived += (sender, e) => { if (e.Data != null) errors.Enqueue(e.Data); };
                 program.BeginOutputReadLine();
+                program.BeginErrorReadLine();
 
-                Assert.True(Loopback.WaitFor(() => ClientInstall.Log(install.App("1.0.0")).Length == 1, 20));
+                Assert.True(Loopback.WaitFor(() => ClientInstall.Log(install.App("1.0.0")).Length == 1, 20),
+                    string.Join("\n", output.Concat(errors)));
                 program.StandardInput.WriteLine();
                 Assert.True(program.WaitForExit(20000));
 
