@@ -61,6 +61,12 @@ namespace DiscordProxyLauncher.Tests
 
         private Process Start()
         {
+            // A stand-in that an earlier test's hand-off started may still be closing; the start
+            // closes every client by name and stops when one survives, so none is left over here.
+            foreach (Process leftover in Process.GetProcessesByName("Discord"))
+            {
+                try { leftover.Kill(); leftover.WaitForExit(5000); } catch (Exception) { }
+            }
             var start = new ProcessStartInfo("mono", "DiscordProxyLauncher.exe 127.0.0.1 " + _socks.Port + " " + Microsocks.User + " " + Microsocks.Password)
             {
                 WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
