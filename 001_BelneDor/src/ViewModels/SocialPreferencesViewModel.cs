@@ -15,6 +15,7 @@ public sealed class SocialPreferencesViewModel : ObservableObject, IDisposable
 {
     private readonly ISocialPreferenceState _state;
     private readonly CancellationTokenSource _lifetime = new();
+    private readonly SynchronizationContext? _context = SynchronizationContext.Current;
     private SocialPreferences? _saved;
     private SocialPreferences? _draft;
     private bool _isBusy;
@@ -150,7 +151,17 @@ public sealed class SocialPreferencesViewModel : ObservableObject, IDisposable
         SaveCommand.RaiseCanExecuteChanged();
     }
 
-    private void PreferencesChanged(object? sender, EventArgs eventArgs) => _ = InitializeAsync();
+    /// <summary>Sign-in and token refresh raise the change off the UI thread; the reload runs on the view's own.</summary>
+    private void PreferencesChanged(object? sender, EventArgs eventArgs)
+    {
+        if (_context is not null && SynchronizationContext.Current != _context)
+        {
+            _context.Post(_ => PreferencesChanged(sender, eventArgs), null);
+            return;
+        }
+
+        _ = InitializeAsync();
+    }
 
     private void LocalizationChanged(object? sender, PropertyChangedEventArgs eventArgs) => BuildVisibilityOptions();
 

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using BelneDor.Services;
 using BelneDor.Services.Social;
@@ -53,5 +54,43 @@ public sealed class SocialPreferencesViewModelTests
         Assert.Equal("private", saved["presence_visibility"]!.GetValue<string>());
         Assert.True(state.TryGetCurrent(session.SessionId!.Value, out var current));
         Assert.False(current.Notifications.FriendOnline);
+    }
+
+    [Fact]
+    public async Task AChangeRaisedOnAnotherThreadReloadsOnTheViewModelsContext()
+    {
+        await using var server = await LoopbackHttpsServer.StartAsync(context =>
+            LoopbackHttpsServer.Json(context, 200, SignedInSession.PreferencesJson("friends", context.Request.Method == "GET")));
+        using var transport = server.CreateTransport();
+        var session = new SignedInSession();
+        using var state = new SocialPreferenceState(session, new LauncherSocialRealtimeApi(transport));
+        var uiContext = new QueuedContext();
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(uiContext);
+        using var viewModel = new SocialPreferencesViewModel(new LocalizationService(), state);
+        SynchronizationContext.SetSynchronizationContext(previous);
+        await viewModel.InitializeAsync();
+        var threads = new ConcurrentBag<int>();
+        viewModel.PropertyChanged += (_, _) => threads.Add(Environment.CurrentManagedThreadId);
+
+        // The save completes, and raises the change, on a worker thread.
+        var loaded = await state.EnsureCurrentAsync(CancellationToken.None);
+        var silenced = loaded with { Notifications = new(false, false, false, false, false, false, false, false, false, false, false, false) };
+        await Task.Run(() => state.UpdateAsync(silenced, CancellationToken.None));
+        Assert.Empty(threads);
+
+        var (callback, argument) = Assert.Single(uiContext.Posted);
+        SynchronizationContext.SetSynchronizationContext(uiContext);
+        try { callback(argument); }
+        finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        Assert.False(viewModel.FriendOnline);
+        Assert.All(threads, id => Assert.Equal(Environment.CurrentManagedThreadId, id));
+    }
+
+    private sealed class QueuedContext : SynchronizationContext
+    {
+        public ConcurrentQueue<(SendOrPostCallback Callback, object? State)> Posted { get; } = new();
+
+        public override void Post(SendOrPostCallback d, object? state) => Posted.Enqueue((d, state));
     }
 }
