@@ -3,6 +3,7 @@ using System.Net;
 using System.Security.Cryptography;
 using BelneDor.Core.Distribution;
 using BelneDor.Services.Downloads;
+using BelneDor.Services.Updates;
 using BelneDor.Tests.Core;
 
 namespace BelneDor.Tests.Downloads;
@@ -72,7 +73,8 @@ public sealed class PackageDeploymentTests : IDisposable
     {
         await using var queue = new AdvancedDownloadManager(Options);
         using var downloader = Downloader(queue);
-        var deployment = new PackageDeploymentService(downloader, new SafePackageInstaller(new PlentyOfSpace(), Options), "1.0.0");
+        var deployment = new PackageDeploymentService(downloader, new SafePackageInstaller(new PlentyOfSpace(), Options),
+            LauncherBuildInfo.Current().Version);
         return await deployment.DeployAsync(manifest, Path.Combine(_root, "cache"), Path.Combine(_root, "library"), "games/dayz");
     }
 

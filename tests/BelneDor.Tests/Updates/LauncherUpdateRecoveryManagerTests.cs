@@ -50,6 +50,24 @@ public sealed class LauncherUpdateRecoveryManagerTests
         Assert.Equal(disposition == LauncherRecoveryStartupDisposition.UpdateInProgress ? 1 : 0, platform.GuardiansLaunched);
     }
 
+    [Theory]
+    [InlineData(AuthenticodeInstallerStatus.NotSigned, LauncherRecoveryStartupDisposition.Proceed, "update_recovery_clear")]
+    [InlineData(AuthenticodeInstallerStatus.Invalid, LauncherRecoveryStartupDisposition.RecoveryRequired, "update_health_signature_invalid")]
+    public async Task CommunityBuildStartsUnsignedButNotWithABrokenSignature(
+        AuthenticodeInstallerStatus signature, LauncherRecoveryStartupDisposition disposition, string code)
+    {
+        using var workspace = WorkspaceDirectory.Create();
+        // As the App composes it, over this build's metadata and the running (unsigned) executable;
+        // only DPAPI and Windows' Authenticode verdict stand in.
+        var manager = new LauncherUpdateRecoveryManager(LauncherBuildInfo.Current(),
+            new DpapiLauncherUpdateRecoveryStateStore(Path.Combine(workspace.Root, "recovery.bin"), new PlainProtector()),
+            new WindowsLauncherUpdateTrust(new LauncherUpdateCoordinatorTests.Verdict(signature)), new WindowsLauncherUpdateRecoveryPlatform());
+
+        var result = await manager.InspectStartupAsync(CancellationToken.None);
+
+        Assert.Equal((disposition, code), (result.Disposition, result.Code));
+    }
+
     [Fact]
     public async Task UnreadableRecordRequiresRecovery()
     {
