@@ -27,7 +27,7 @@ public sealed partial class DayZModManager
         await _guard.ActivateAsync(serverId, installation.InstallPath!, cancellationToken).ConfigureAwait(false);
         if (_queue is null)
             return await InstallCatalogAsync(catalog, installation, downloads, repairAll, progress, cancellationToken).ConfigureAwait(false);
-        return await _queue.ExecuteAsync(serverId, "DayZ mods", new DownloadRequestOptions(DownloadPriority.Normal),
+        return await _queue.ExecuteAsync(serverId, "DayZ · Online setup", new DownloadRequestOptions(DownloadPriority.Normal),
             async (context, token) =>
             {
                 using var batch = context.BeginBatchPresentation();
