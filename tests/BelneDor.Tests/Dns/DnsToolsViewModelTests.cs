@@ -7,6 +7,9 @@ namespace BelneDor.Tests.Dns;
 [Collection(LoopbackDnsResponder.Port53)]
 public sealed class DnsToolsViewModelTests
 {
+    internal static DnsProvider Provider(string id, string address)
+        => new(id, id, DnsProviderCategory.Standard, [DnsServerAddress.Parse(address)]);
+
     [Fact]
     public async Task QuickTestMarksAndSelectsTheAnsweringProviderAsFastest()
     {
@@ -15,7 +18,7 @@ public sealed class DnsToolsViewModelTests
         var dns = new FakeWindowsDns();
         var catalog = new DnsProviderCatalog(new DnsProviderCatalogSnapshot(
             "r1",
-            [DnsBenchmarkServiceTests.Provider("silent", "127.0.0.2"), DnsBenchmarkServiceTests.Provider("answering", "127.0.0.1")]));
+            [Provider("silent", "127.0.0.2"), Provider("answering", "127.0.0.1")]));
         using var tools = new DnsToolsViewModel(
             new LocalizationService(),
             catalog,

@@ -5,7 +5,7 @@ namespace BelneDor.Tests.Dns;
 
 public sealed class DnsTransactionJournalTests
 {
-    private static readonly DnsProvider Provider = DnsBenchmarkServiceTests.Provider("documentation", "192.0.2.53");
+    private static readonly DnsProvider Provider = DnsToolsViewModelTests.Provider("documentation", "192.0.2.53");
 
     [Fact]
     public async Task AppliedProviderIsJournaledAndRecoveredAtTheNextStart()

@@ -66,21 +66,6 @@ public sealed class LanRoomsTests
         "transport":{"ready":false,"reason":null}}
         """;
 
-    private sealed class SignedInStore : ILauncherSessionStore
-    {
-        private LauncherAuthTokens? _session = new("psp_at_" + new string('a', 32), "psp_rt_" + new string('a', 32),
-            DateTimeOffset.UtcNow.AddHours(1), Guid.NewGuid(), false, null!);
-
-        public Task<IDisposable> AcquireRefreshLeaseAsync(CancellationToken cancellationToken) =>
-            Task.FromResult<IDisposable>(new MemoryStream());
-
-        public LauncherAuthTokens? Load() => _session;
-
-        public void Save(LauncherAuthTokens session) => _session = session;
-
-        public void Delete() => _session = null;
-    }
-
     /// <summary>The rooms only ask whether a game is installed; nothing is here.</summary>
     public class NoGames : DispatchProxy
     {
