@@ -15,6 +15,10 @@ public sealed class RemoteAccountViewModelTests
 {
     private const string UserId = "0b6f5a36-3a8b-4d3e-9f55-1a2b3c4d5e6f";
     private const string OtherSession = "11111111-2222-4333-8444-555555555555";
+    private const string NotificationId = "9a1d2c3b-4e5f-4a6b-8c7d-0e1f2a3b4c5d";
+    private const string ServiceId = "5e7d1a2b-3c4d-4e5f-8a9b-0c1d2e3f4a5b";
+    private const string CredentialId = "6f8e2b3c-4d5e-4f60-9b0c-1d2e3f4a5b6c";
+    private const string ZoneId = "7a9f3c4d-5e6f-4071-8c1d-2e3f4a5b6c7d";
     private static readonly string Access = "psp_at_" + new string('a', 32);
     private static readonly string Refresh = "psp_rt_" + new string('a', 32);
     private static readonly string DeviceCode = "psp_dc_" + new string('d', 32);
@@ -99,6 +103,44 @@ public sealed class RemoteAccountViewModelTests
         Assert.False(other.CanConfirm);
     }
 
+    [Fact]
+    public async Task InboxNotification_IsMarkedReadAndOpensTheWebsiteInbox()
+    {
+        await using var service = await Service.StartAsync(signedIn: true);
+        await service.Account.InitializeAsync();
+        var notification = Assert.Single(service.Account.Notifications);
+
+        notification.MarkReadCommand.Execute(null);
+        await Until(() => notification.IsRead);
+        notification.OpenCommand.Execute(null);
+
+        Assert.Contains($"PUT notifications/{NotificationId}/read", service.Requests);
+        Assert.Equal("https://play.brirobex.com/account/notifications", Assert.Single(service.Opened).AbsoluteUri);
+    }
+
+    [Fact]
+    public async Task ManagedService_AddsAndRemovesAMemberAndPreparesTheLanZone()
+    {
+        await using var service = await Service.StartAsync(signedIn: true);
+        service.WithService = true;
+        await service.Account.InitializeAsync();
+        var instance = Assert.Single(service.Account.ServiceInstances);
+        var member = Assert.Single(instance.Members, item => item.CanRemove);
+
+        instance.NewFriendId = "3456789012";
+        instance.IsAddConfirmed = true;
+        instance.AddMemberCommand.Execute(null);
+        member.IsRemovalConfirmed = true;
+        member.RemoveCommand.Execute(null);
+        instance.PrepareLanCommand.Execute(null);
+        await Until(() => !instance.IsMembershipBusy && !member.IsBusy && !instance.IsLanBusy);
+
+        Assert.False(instance.HasMembershipError || member.HasError);
+        Assert.Contains($"POST service-instances/{ServiceId}/members", service.Requests);
+        Assert.Contains($"DELETE service-instances/{ServiceId}/members/2345678901", service.Requests);
+        Assert.Equal(Guid.Parse(CredentialId), Assert.Single(service.Imported).Id);
+    }
+
     private static async Task Until(Func<bool> condition)
     {
         var deadline = DateTime.UtcNow.AddSeconds(20);
@@ -113,6 +155,8 @@ public sealed class RemoteAccountViewModelTests
         private int _polls;
 
         public bool ProfileRequired { get; set; }
+        public bool WithService { get; set; }
+        public List<LauncherManagedCredentialReference> Imported { get; } = [];
         public bool ShellCleared { get; private set; }
         public List<string> Requests { get; } = [];
         public List<Uri> Opened { get; } = [];
@@ -144,7 +188,12 @@ public sealed class RemoteAccountViewModelTests
                 client,
                 service.Dns,
                 () => { },
-                (_, _, _) => Task.CompletedTask,
+                // Stands in for the main view model's import (WPF dispatcher, DPAPI-sealed key and tunnel stores).
+                (_, credential, _) =>
+                {
+                    service.Imported.Add(credential);
+                    return Task.CompletedTask;
+                },
                 _ =>
                 {
                     service.ShellCleared = true;
@@ -202,13 +251,16 @@ public sealed class RemoteAccountViewModelTests
                     {"id":1,"public_id":"{{UserId}}","username":"player","display_name":"Player","locale":"en",
                     "kyc_level":0,"requires_profile_completion":{{(ProfileRequired ? "true" : "false")}} }
                     """),
-                "notifications" => (200, """
-                    {"items":[{"id":"9a1d2c3b-4e5f-4a6b-8c7d-0e1f2a3b4c5d","type":"system","title_fa":"خوش آمدید",
+                "notifications/" + NotificationId + "/read" => (200, $$"""{"id":"{{NotificationId}}","is_read":true}"""),
+                "notifications" => (200, $$"""
+                    {"items":[{"id":"{{NotificationId}}","type":"system","title_fa":"خوش آمدید",
                     "title_en":"Welcome","body_fa":"","body_en":"","action_uri":"https://localhost/",
                     "published_at":null,"is_read":false}],"unread":1}
                     """),
                 "feature-flags" => (200, "{}"),
-                "launcher/sync" => (200, """{"entitlements":[],"service_instances":[]}"""),
+                "launcher/sync" => (200, $$"""{"entitlements":[],"service_instances":[{{(WithService ? ServiceJson : "")}}]}"""),
+                "service-instances/" + ServiceId + "/members" => (200, """{"friend_id":3456789012}"""),
+                "service-instances/" + ServiceId + "/members/2345678901" => (200, """{"friend_id":2345678901}"""),
                 "games" or "game-servers" or "downloads" or "downloads/authorized" or "news" or "community/links" =>
                     (200, "[]"),
                 _ => (404, "null")
@@ -216,6 +268,23 @@ public sealed class RemoteAccountViewModelTests
             return LoopbackHttpsServer.Json(context, status, "{\"data\":" + data + "}");
         }
     }
+
+    private const string ServiceJson = $$"""
+        {"id":"{{ServiceId}}","status":"active","seats":4,"active_seats":2,"expires_at":null,"product_slug":"lan",
+        "display_name_fa":"سرویس","display_name_en":"Service",
+        "usage":{"quota_bytes":null,"used_bytes":0,"remaining_bytes":null,"viewer_usage_bytes":0,"quota_status":"ok"},
+        "owner":{"friend_id":1234567890,"name":"Player"},"server":{"display_name":"Frankfurt","region":"eu"},
+        "membership":{"role":"owner","status":"active","joined_at":null},
+        "members":[{"friend_id":1234567890,"name":"Player","role":"owner","status":"active","joined_at":null,"usage_bytes":0},
+        {"friend_id":2345678901,"name":"Sara","role":"member","status":"active","joined_at":null,"usage_bytes":0}],
+        "credential_references":[{"id":"{{CredentialId}}","status":"active","enforcement_state":"active","version":1,
+        "expires_at":null,"zone_id":"{{ZoneId}}"}],
+        "lan":{"display_name":"LAN","region":"eu","state":"ready","can_request_session":true,"reason":"","maximum_peers":8,
+        "games":["minecraft"],"broadcast_capable":true,"internet_forwarding":false,
+        "session":{"id":"8b0a4d5e-6f70-4182-9d2e-3f4a5b6c7d8e","state":"idle","desired_state":"disconnected",
+        "expires_at":null,"last_heartbeat_at":null,"reason":""},
+        "zones":[{"id":"{{ZoneId}}","label":"Zone A","region":"eu","state":"ready","reason":""}]} }
+        """;
 
     private sealed class MemorySessionStore : ILauncherSessionStore
     {
