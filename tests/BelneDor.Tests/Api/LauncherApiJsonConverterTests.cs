@@ -8,7 +8,7 @@ public sealed class LauncherApiJsonConverterTests
     [Theory]
     [InlineData(LauncherDevicePollStatus.Authorized, "authorized")]
     [InlineData(LauncherDownloadAccess.MemberOrEntitled, "member_or_entitled")]
-    [InlineData(LauncherDownloadArtifactKind.BaseInstallation, "base_installation")]
+    [InlineData(LauncherDownloadArtifactKind.GamePackage, "game_package")]
     [InlineData(LauncherDownloadTrustState.LocalFallback, "local_fallback")]
     [InlineData(LauncherRemoteState.ActionRequired, "action_required")]
     public void EnumsTravelUnderTheirSnakeCaseWireNames(object value, string wire)

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using BelneDor.Services.Api;
+using BelneDor.Services.Downloads;
 using BelneDor.Services.Games;
 
 namespace BelneDor.Tests.Games;
@@ -47,6 +48,35 @@ public sealed class PortableGameLaunchTests
         Assert.False(tracker.QueryStatus(install, executable, "stand-in").IsActive);
         Assert.Equal("play-sessions", transport.Paths[0]);
         Assert.Equal($"play-sessions/{PlaySessionTransport.SessionId:D}/end", transport.Paths[^1]);
+    }
+
+    [Fact]
+    public void A_game_the_Game_Center_offers_for_install_passes_the_launch_release_check()
+    {
+        using var workspace = WorkspaceDirectory.Create();
+        // The Game Center offers installs for the downloads of this kind, as the service lists them.
+        IReadOnlyList<LauncherDownloadSummary> downloads =
+        [
+            new(Guid.NewGuid(), "stand-in", "Stand-in", "Stand-in", "stable", "1.0.0", LauncherDownloadAccess.Public,
+                LauncherDownloadTrustState.NotRequired, null, null,
+                JsonSerializer.Deserialize<LauncherDownloadArtifactKind>("\"base_installation\"")),
+        ];
+        using var auth = new LauncherAuthService(DispatchProxy.Create<ILauncherIdentityApi, UnusedIdentityApi>(),
+            new SignedInStore());
+        var library = new GameLibraryService(DispatchProxy.Create<IGamePackageDeployment, UnusedIdentityApi>(),
+            new JsonGameLibraryRecordStore(Path.Combine(workspace.Root, "library.json")), workspace.Path("library"),
+            workspace.Path("cache"), new SafePortableGameLaunchExecutor(), new SafeGameLaunchExecutor(),
+            new SteamGameInstallationLocator([]));
+        var operations = new AuthenticatedGameLibraryOperations(library, new LauncherGameAccountAccess(auth),
+            _ => Task.FromResult(downloads));
+        GameReleaseCatalogRefresh? checkedCatalog = null;
+        operations.ReleaseCatalogRefreshed += refresh => checkedCatalog = refresh;
+
+        // Past the release check the launch stops at the next step: nothing is installed yet.
+        var stopped = Assert.Throws<GameLibraryException>(() => operations.LaunchPortable("stand-in"));
+
+        Assert.Equal("game_executable_missing", stopped.Code);
+        Assert.Same(downloads, checkedCatalog?.Downloads);
     }
 
     private sealed class PlaySessionTransport : ILauncherApiTransport

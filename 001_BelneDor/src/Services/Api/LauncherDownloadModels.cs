@@ -20,7 +20,8 @@ public enum LauncherDownloadArtifactKind
     GamePackage,
     ServerMod,
     GameAddon,
-    BaseInstallation
+    /// <summary>Same value as GamePackage.</summary>
+    BaseInstallation = GamePackage
 }
 
 [JsonConverter(typeof(LauncherDownloadTrustStateJsonConverter))]
