@@ -152,6 +152,8 @@ public partial class ManagedApplicationGalleryView : UserControl
         // Stops the current video before switching items; _previewsLoaded is left as it is.
         ReleaseVideoPlayer();
         if (DataContext is not ManagedApplicationGalleryViewModel model) return;
+        // The clicked thumbnail is selected first, so the previews loaded below are its own.
+        model.SelectMediaCommand.Execute((sender as FrameworkElement)?.DataContext);
         var lifetime = EnsureLifetime();
         try
         {
