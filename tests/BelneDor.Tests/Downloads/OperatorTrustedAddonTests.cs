@@ -18,12 +18,11 @@ public sealed class OperatorTrustedAddonTests : IDisposable
     private const string Slug = "meccha-chameleon";
     private readonly WorkspaceDirectory _workspace = WorkspaceDirectory.Create();
     private readonly RangeFileServer _server = new();
+    private readonly List<IDisposable> _owned = [];
 
     [Fact]
     public async Task AnAddonIsDownloadedLaidOverTheGameAndRemovedLeavingTheGameAsItWas()
     {
-        var build = LauncherBuildInfo.Current();
-        var library = _workspace.Path("library");
         var game = _workspace.Path($"library/games/{Slug}");
         var paks = _workspace.Path($"library/games/{Slug}/Chameleon/Content/Paks");
         File.WriteAllText(Path.Combine(game, "Chameleon.exe"), "game");
@@ -31,30 +30,9 @@ public sealed class OperatorTrustedAddonTests : IDisposable
             "PenguinHotel-Win64-Shipping.exe"), "shipping");
         File.WriteAllText(Path.Combine(paks, "base.pak"), "base");
         File.WriteAllText(Path.Combine(paks, "keep.pak"), "keep");
-        var store = new JsonGameLibraryRecordStore(Path.Combine(_workspace.Root, "library.json"));
-        store.Save([new InstalledGameRecord(1, Slug, Guid.NewGuid(), string.Empty, "1.0.0", "Chameleon.exe",
-            DateTimeOffset.UtcNow, GamePackageTrustState.OperatorTrusted, ManagedLibraryRoot: library)]);
         var before = Files(game);
         var zip = Zip(("Paks/base.pak", "add-on"), ("Paks/mods/new.pak", "new"));
-        _server.Add("/addons/pack.zip", zip);
-        var package = new OperatorTrustedZipPackage(Guid.NewGuid(), OperatorTrustedZipKind.GameAddon, Slug, null,
-            "افزونه", "Add-on", "preview", "1.0.0", new Uri("https://dl.launcher.example/addons/pack.zip"), zip.Length,
-            null, null, 1, build.Version, AddonTargetRelativePath: "Chameleon/Content/Paks");
-        // As the App joins it; only the transport goes to 127.0.0.1 and the host resolves to a public address.
-        await using var queue = new AdvancedDownloadManager();
-        var packages = new SafeEndpointPolicy(new PublicAddress(), new BriroBexQuickZipHostPolicy());
-        using var signed = new ResumablePackageDownloader(packages, queue: queue);
-        using var operatorDownloader = new OperatorTrustedZipDownloader(
-            new HttpClient(new LoopbackMirrorHandler(_server.Port)), packages, ownsHttpClient: true);
-        using var auth = new LauncherAuthService(
-            DispatchProxy.Create<ILauncherIdentityApi, PortableGameLaunchTests.UnusedIdentityApi>(), new SignedInStore());
-        var operations = new AuthenticatedGameLibraryOperations(
-            new GameLibraryService(new PackageDeploymentService(signed, new SafePackageInstaller(), build.Version), store,
-                library, _workspace.Path("cache"), new SafePortableGameLaunchExecutor(), new SafeGameLaunchExecutor(),
-                new SteamGameInstallationLocator([]), // no Steam registry here
-                new OperatorTrustedZipDeploymentService(operatorDownloader, build.Version),
-                build.AllowsOperatorTrustedZip),
-            new LauncherGameAccountAccess(auth), _ => Task.FromResult<IReadOnlyList<LauncherDownloadSummary>>([]), queue);
+        var (operations, package) = Operations(Slug, "Chameleon.exe", "Chameleon/Content/Paks", zip);
 
         // The game's own folder is not the add-on: the game card offers the install.
         Assert.False(operations.InspectOperatorTrustedAddon(Slug, package).IsInstalled);
@@ -72,6 +50,58 @@ public sealed class OperatorTrustedAddonTests : IDisposable
 
         Assert.Equal(before, Files(game));
         Assert.False(operations.InspectOperatorTrustedAddon(Slug, package).IsInstalled);
+    }
+
+    [Fact]
+    public async Task AnAddonInItsOwnFolderIsNoLongerInstalledOnceRemoved()
+    {
+        File.WriteAllText(Path.Combine(_workspace.Path("library/games/stand-in"), "Game.exe"), "game");
+        var (operations, package) = Operations("stand-in", "Game.exe", "Addons/Pack", Zip(("Pack/maps/one.map", "map")));
+
+        Assert.True((await operations.InstallOrRepairOperatorTrustedAddonAsync("stand-in", package)).IsInstalled);
+        await operations.UninstallOperatorTrustedAddonAsync("stand-in", package);
+
+        // The emptied folder is not taken for an add-on installed without a receipt.
+        Assert.False(operations.InspectOperatorTrustedAddon("stand-in", package).IsInstalled);
+    }
+
+    /// <summary>
+    /// The add-on path as the App joins it over one installed game; only the transport goes to
+    /// 127.0.0.1 and the host resolves to a public address.
+    /// </summary>
+    private (AuthenticatedGameLibraryOperations, OperatorTrustedZipPackage) Operations(
+        string slug, string executable, string addonTarget, byte[] zip)
+    {
+        var build = LauncherBuildInfo.Current();
+        var library = _workspace.Path("library");
+        var store = new JsonGameLibraryRecordStore(Path.Combine(_workspace.Root, "library.json"));
+        store.Save([new InstalledGameRecord(1, slug, Guid.NewGuid(), string.Empty, "1.0.0", executable,
+            DateTimeOffset.UtcNow, GamePackageTrustState.OperatorTrusted, ManagedLibraryRoot: library)]);
+        _server.Add("/addons/pack.zip", zip);
+        var package = new OperatorTrustedZipPackage(Guid.NewGuid(), OperatorTrustedZipKind.GameAddon, slug, null,
+            "افزونه", "Add-on", "preview", "1.0.0", new Uri("https://dl.launcher.example/addons/pack.zip"), zip.Length,
+            null, null, 1, build.Version, AddonTargetRelativePath: addonTarget);
+        var queue = Owned(new AdvancedDownloadManager());
+        var packages = new SafeEndpointPolicy(new PublicAddress(), new BriroBexQuickZipHostPolicy());
+        var signed = Owned(new ResumablePackageDownloader(packages, queue: queue));
+        var operatorDownloader = Owned(new OperatorTrustedZipDownloader(
+            new HttpClient(new LoopbackMirrorHandler(_server.Port)), packages, ownsHttpClient: true));
+        var auth = Owned(new LauncherAuthService(
+            DispatchProxy.Create<ILauncherIdentityApi, PortableGameLaunchTests.UnusedIdentityApi>(), new SignedInStore()));
+        var operations = new AuthenticatedGameLibraryOperations(
+            new GameLibraryService(new PackageDeploymentService(signed, new SafePackageInstaller(), build.Version), store,
+                library, _workspace.Path("cache"), new SafePortableGameLaunchExecutor(), new SafeGameLaunchExecutor(),
+                new SteamGameInstallationLocator([]), // no Steam registry here
+                new OperatorTrustedZipDeploymentService(operatorDownloader, build.Version),
+                build.AllowsOperatorTrustedZip),
+            new LauncherGameAccountAccess(auth), _ => Task.FromResult<IReadOnlyList<LauncherDownloadSummary>>([]), queue);
+        return (operations, package);
+    }
+
+    private T Owned<T>(T disposable) where T : IDisposable
+    {
+        _owned.Add(disposable);
+        return disposable;
     }
 
     /// <summary>The game's files and contents, leaving out the launcher's own ".psplay-" folders.</summary>
@@ -101,6 +131,7 @@ public sealed class OperatorTrustedAddonTests : IDisposable
 
     public void Dispose()
     {
+        foreach (var owned in Enumerable.Reverse(_owned)) owned.Dispose();
         _server.Dispose();
         _workspace.Dispose();
     }

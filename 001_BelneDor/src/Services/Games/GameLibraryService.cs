@@ -596,7 +596,8 @@ public sealed partial class GameLibraryService : IGameLibraryOperations, IOperat
     /// <summary>
     /// An add-on counts as installed when its folder exists in the ready game and its receipt, if
     /// any, is for this artifact. A receipt of another artifact means the add-on needs updating.
-    /// meccha-chameleon's add-on folder belongs to the game itself, so there only a receipt counts.
+    /// meccha-chameleon's add-on folder belongs to the game itself, so there only a receipt counts;
+    /// a folder without files (what a removal leaves) is no add-on either.
     /// </summary>
     public GameAddonInstallationInspection InspectOperatorTrustedAddon(string gameSlug, OperatorTrustedZipPackage package)
     {
@@ -615,7 +616,8 @@ public sealed partial class GameLibraryService : IGameLibraryOperations, IOperat
             if (!Directory.Exists(addonPath)) return new(false, addonPath, "game_addon_not_installed");
             LibraryPathPolicy.RejectExistingReparsePoints(addonPath);
             var receipt = OperatorTrustedAddonOverlay.ReadReceipt(game.InstallPath, addonPath, package, allowLegacy: true);
-            if (receipt is null && slug == "meccha-chameleon") return new(false, addonPath, "game_addon_not_installed");
+            if (receipt is null && (slug == "meccha-chameleon" || !Directory.EnumerateFiles(addonPath, "*", SearchOption.AllDirectories).Any()))
+                return new(false, addonPath, "game_addon_not_installed");
             return receipt is null || receipt.ArtifactId == package.ArtifactId
                 ? new(true, addonPath, null)
                 : new(false, addonPath, "game_addon_update_required");
