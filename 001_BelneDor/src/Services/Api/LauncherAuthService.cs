@@ -180,7 +180,10 @@ public sealed class LauncherAuthService : IDisposable
             }
             // The generation is captured here so the refresh can tell whether the session changed
             // while it ran.
-            _refreshTask ??= RefreshCoreAsync(current, _generation);
+            if (_refreshTask is null || _refreshTask.IsCompleted)
+            {
+                _refreshTask = RefreshCoreAsync(current, _generation);
+            }
             refresh = _refreshTask;
         }
 
