@@ -621,9 +621,9 @@ public sealed class LauncherCommerceApi : ILauncherCommerceApi
     /// <summary>
     /// A fractional value such as 1.5 fails, as does one outside the Int64 range.
     /// </summary>
-    private static long RequiredInt64(JsonElement value, string name, long minimum) { if (!value.TryGetProperty(name, out var child) || !child.TryGetInt64(out var result) || result < minimum) throw new LauncherApiException("invalid_commerce_contract"); return result; }
-    private static long? OptionalInt64(JsonElement value, string name, long minimum) { if (!value.TryGetProperty(name, out var child) || child.ValueKind == JsonValueKind.Null) return null; if (!child.TryGetInt64(out var result) || result < minimum) throw new LauncherApiException("invalid_commerce_contract"); return result; }
-    private static int RequiredInt32(JsonElement value, string name, int minimum, int maximum) { if (!value.TryGetProperty(name, out var child) || !child.TryGetInt32(out var result) || result < minimum || result > maximum) throw new LauncherApiException("invalid_commerce_contract"); return result; }
+    private static long RequiredInt64(JsonElement value, string name, long minimum) { if (!value.TryGetProperty(name, out var child) || child.ValueKind != JsonValueKind.Number || !child.TryGetInt64(out var result) || result < minimum) throw new LauncherApiException("invalid_commerce_contract"); return result; }
+    private static long? OptionalInt64(JsonElement value, string name, long minimum) { if (!value.TryGetProperty(name, out var child) || child.ValueKind == JsonValueKind.Null) return null; if (child.ValueKind != JsonValueKind.Number || !child.TryGetInt64(out var result) || result < minimum) throw new LauncherApiException("invalid_commerce_contract"); return result; }
+    private static int RequiredInt32(JsonElement value, string name, int minimum, int maximum) { if (!value.TryGetProperty(name, out var child) || child.ValueKind != JsonValueKind.Number || !child.TryGetInt32(out var result) || result < minimum || result > maximum) throw new LauncherApiException("invalid_commerce_contract"); return result; }
     /// <summary>
     /// The GUID must use the hyphenated "D" form (8-4-4-4-12), and the all-zero GUID is rejected.
     /// </summary>
