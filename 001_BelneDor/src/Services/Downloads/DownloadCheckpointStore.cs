@@ -174,10 +174,10 @@ internal sealed partial class DownloadCheckpointStore
             }
             expected = segment.End + 1;
         }
-        // The last End must be sizeBytes - 1, and several segments are allowed only in Ranged
+        // The last End must be sizeBytes - 1, and several segments are allowed only in Segmented
         // mode. A zero-byte file never validates, since no segment can satisfy End < 0.
         return expected == sizeBytes &&
-            (checkpoint.Mode is DownloadCheckpointMode.Ranged || checkpoint.Segments.Count == 1);
+            (checkpoint.Mode is DownloadCheckpointMode.Segmented || checkpoint.Segments.Count == 1);
     }
 
     /// <summary>
