@@ -104,7 +104,7 @@ internal sealed class EmbeddedDayZCoreScriptsRepair : IDayZCoreScriptsRepair
                 EnsureUnchanged(dta, before, token);
                 // The index runs downward, so the signature is moved before the script file.
                 for (int index = _files.Length - 1; index >= 0; index--)
-                    File.Move(Path.Combine(stage, _files[index].Name), Target(dta, _files[index]), false);
+                    File.Move(Path.Combine(stage, _files[index].Name), Target(dta, _files[index]), true);
                 foreach (var file in _files)
                     if (!Matches(Identity(Target(dta, file), token), file))
                         throw new DayZModManagerException("dayz_core_patch_activation_failed");
