@@ -162,10 +162,9 @@ internal sealed class SystemExternalPortalLauncher : IExternalPortalLauncher
 {
     public void Open(Uri uri)
     {
-        // Shell execution hands the address to the default https handler. A null process counts as
-        // a failure, which OpenUri reports as portal_browser_failed.
+        // Shell execution hands the address to the default https handler. A null process means an
+        // already running handler took the address, which still counts as opened.
         using var process = Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
-        if (process is null) throw new InvalidOperationException("The system browser did not return a process handle.");
     }
 }
 
