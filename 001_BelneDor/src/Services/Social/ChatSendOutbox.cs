@@ -383,7 +383,20 @@ internal sealed class ChatSendOutbox
 		{
 			CheckFile(path);
 		}
-		var stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+		FileStream stream;
+		while (true)
+		{
+			try
+			{
+				stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+				break;
+			}
+			catch (IOException ex) when ((ex.HResult & 0xFFFF) == 32)
+			{
+				// Another holder has the lock file open; wait until it is released.
+				Thread.Sleep(50);
+			}
+		}
 		CurrentUserAcl.ApplyToFile(path);
 		return stream;
 	}
