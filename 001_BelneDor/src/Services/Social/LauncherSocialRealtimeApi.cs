@@ -124,15 +124,19 @@ public sealed class LauncherSocialRealtimeApi : ILauncherSocialRealtimeApi, ILau
         // The token is checked before any network call is made.
         LauncherAuthTokens.ValidateToken(accessToken, "psp_at_", "access");
         var response = await _transport.SendAsync(method, path, body, accessToken, MaximumResponseBytes, cancellationToken).ConfigureAwait(false);
-        // The body is parsed before the status check so an error reply can supply its code. A
-        // malformed error body therefore surfaces as a contract error, not as the HTTP failure.
-        var document = Parse(response.Body);
+        // An error reply may supply its code in the body. A malformed or empty error body leaves
+        // the code unset, so the HTTP failure still surfaces.
         int status = (int)response.StatusCode;
-        if (status is >= 200 and <= 299) return document;
-        string? code = ErrorCode(document.RootElement);
-        // On failure the document is disposed here. On success the caller owns it and disposes it
-        // with using.
-        document.Dispose();
+        if (status is >= 200 and <= 299) return Parse(response.Body);
+        string? code = null;
+        try
+        {
+            // On failure the document is disposed here. On success the caller owns it and disposes it
+            // with using.
+            using var document = Parse(response.Body);
+            code = ErrorCode(document.RootElement);
+        }
+        catch (LauncherApiException) { }
         // 409 maps to the stale-sequence error only when the server code matches. Any other
         // conflict falls through to the generic rejection.
         throw new LauncherApiException(response.StatusCode switch
