@@ -869,7 +869,7 @@ public sealed class ChatHubViewModel : ObservableObject, IAsyncDisposable
         try { await operation(_lifetime.Token); }
         catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
         catch (LauncherApiException ex) { StatusMessage = _localizer["ChatUnavailable"] + " (" + ex.Code + ")"; }
-        finally { IsBusy = false; _operationGate.Release(); }
+        finally { IsBusy = false; if (!_disposed) _operationGate.Release(); }
     }
 
     private void RaiseCommands() { RefreshCommand.RaiseCanExecuteChanged(); SearchCommand.RaiseCanExecuteChanged(); }
