@@ -718,7 +718,9 @@ public sealed partial class CommerceCenterViewModel : ObservableObject, IDisposa
                 // session.
                 if (_auth.CurrentSession is not null)
                 {
-                    throw new LauncherApiException("commerce_auth_state_changed");
+                    IsBusy = false;
+                    await RefreshAsync();
+                    return;
                 }
                 // A language switch during the request would otherwise show products in the old
                 // locale.
