@@ -1082,7 +1082,7 @@ public sealed class GameCenterViewModel : ObservableObject, IDisposable
             RebuildManagedCatalog();
             Rebuild();
             // Card assets load one application at a time, after the lists have been rebuilt.
-            foreach (ManagedApplicationGalleryViewModel item in ManagedApplications)
+            foreach (ManagedApplicationGalleryViewModel item in ManagedApplications.ToArray())
                 await item.LoadCardAssetsAsync(cancellation.Token);
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
