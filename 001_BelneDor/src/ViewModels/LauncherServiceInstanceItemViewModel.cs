@@ -24,6 +24,7 @@ public sealed class LauncherServiceInstanceItemViewModel : ObservableObject
     private bool _isMembershipBusy;
     private bool _isLanBusy;
     private string _lanMessage = string.Empty;
+    private string _lanMessageKey = string.Empty;
 
     public LauncherServiceInstanceItemViewModel(
         LauncherServiceInstanceSummary model,
@@ -250,7 +251,7 @@ public sealed class LauncherServiceInstanceItemViewModel : ObservableObject
         OnPropertyChanged(nameof(LanConnectorLabel));
         if (HasLanMessage)
         {
-            LanMessage = _localizer["ManagedLanPreparedBrokerRequired"];
+            LanMessage = _localizer[_lanMessageKey];
         }
         foreach (var credential in Credentials)
         {
@@ -311,22 +312,22 @@ public sealed class LauncherServiceInstanceItemViewModel : ObservableObject
             reference.ZoneId == SelectedLanZone?.Id && reference.IsAvailableAt(DateTimeOffset.UtcNow));
         if (Model.Lan?.IsReady != true || SelectedLanZone?.IsReady != true || credential is null)
         {
-            LanMessage = _localizer["ManagedLanControlPlaneUnavailable"];
+            LanMessage = _localizer[_lanMessageKey = "ManagedLanControlPlaneUnavailable"];
             return;
         }
 
         IsLanBusy = true;
-        LanMessage = _localizer["ManagedLanPreparing"];
+        LanMessage = _localizer[_lanMessageKey = "ManagedLanPreparing"];
         try
         {
             // LAN preparation only imports the zone's credential, through the same callback as the
             // credential rows.
             await _import(Model, credential, CancellationToken.None);
-            LanMessage = _localizer["ManagedLanPreparedBrokerRequired"];
+            LanMessage = _localizer[_lanMessageKey = "ManagedLanPreparedBrokerRequired"];
         }
         catch
         {
-            LanMessage = _localizer["ManagedLanPrepareFailed"];
+            LanMessage = _localizer[_lanMessageKey = "ManagedLanPrepareFailed"];
         }
         finally
         {
