@@ -1047,7 +1047,8 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
     private async Task StopAllAsync()
     {
         // Only targets that were active are marked as stopping before the single stop-all call.
-        foreach (var target in Targets.Where(target => target.IsActive))
+        var stopping = Targets.Where(target => target.IsActive).ToList();
+        foreach (var target in stopping)
         {
             target.SetStopping();
         }
@@ -1059,9 +1060,9 @@ public sealed class MainViewModel : ObservableObject, IAsyncDisposable
             {
                 foreach (var target in Targets)
                 {
-                    // After a successful stop-all, Active, Error and both pending states are reset
-                    // to Off. Any other state is left untouched.
-                    if (target.State is TargetState.Active or TargetState.Error or TargetState.TunPending or TargetState.AdapterPending)
+                    // After a successful stop-all, the targets marked stopping above and Active,
+                    // Error and both pending states are reset to Off. Any other state is left untouched.
+                    if (stopping.Contains(target) || target.State is TargetState.Active or TargetState.Error or TargetState.TunPending or TargetState.AdapterPending)
                     {
                         target.SetOff();
                     }
