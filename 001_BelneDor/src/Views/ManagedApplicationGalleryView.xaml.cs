@@ -130,9 +130,11 @@ public partial class ManagedApplicationGalleryView : UserControl
         }
         catch
         {
-            ReleaseVideoPlayer();
-            if (ReferenceEquals(DataContext, model))
+            if (ReferenceEquals(_lifetime, lifetime) &&
+                ReferenceEquals(DataContext, model) &&
+                ReferenceEquals(model.SelectedMedia, selected))
             {
+                ReleaseVideoPlayer();
                 model.ReportPlaybackFailure();
             }
         }
