@@ -106,7 +106,7 @@ public partial class SocialVoiceView : UserControl
         }
         try
         {
-            string json = await core.ExecuteScriptAsync(@"(async () => {
+            string script = @"(async () => {
     if (!navigator.mediaDevices || !navigator.mediaDevices.enumerateDevices)
         throw new Error('media_devices_unavailable');
     const devices = await navigator.mediaDevices.enumerateDevices();
@@ -118,7 +118,11 @@ public partial class SocialVoiceView : UserControl
             label: device.label || (kind === 'audioinput' ? `Microphone ${index + 1}` : `Output ${index + 1}`)
         }));
     return JSON.stringify({ microphones: map('audioinput'), outputs: map('audiooutput') });
-})()").ConfigureAwait(true);
+})()";
+            // Runtime.evaluate waits for the promise and returns its settled value.
+            string response = await core.CallDevToolsProtocolMethodAsync("Runtime.evaluate", JsonSerializer.Serialize(new { expression = script, awaitPromise = true, returnByValue = true })).ConfigureAwait(true);
+            using var evaluation = JsonDocument.Parse(response);
+            string json = evaluation.RootElement.GetProperty("result").GetProperty("value").GetRawText();
             // The result must be a JSON string literal holding the device JSON; anything else
             // throws and is reported as failed discovery.
             using var document = JsonDocument.Parse(JsonSerializer.Deserialize<string>(json) ?? throw new InvalidOperationException("invalid_voice_device_result"), new JsonDocumentOptions
