@@ -116,12 +116,14 @@ public sealed partial class GameLaunchPlanParser(GameLaunchPolicy policy)
             }
             // Every seen name is known, so equal counts mean all six fields are present.
             if (seen.Count != names.Count) throw Error("missing_plan_field");
-            if (!root.GetProperty("schema").TryGetInt32(out var schema) || schema != 1)
+            if (root.GetProperty("schema") is not { ValueKind: JsonValueKind.Number } schemaValue ||
+                !schemaValue.TryGetInt32(out var schema) || schema != 1)
                 throw Error("unsupported_plan_schema");
             var mods = ParseMods(root.GetProperty("mods"));
             // A non-integer or out-of-range port gets the same code as an endpoint that is not
             // allowlisted.
-            if (!root.GetProperty("port").TryGetInt32(out var port)) throw Error("server_not_allowed");
+            if (root.GetProperty("port") is not { ValueKind: JsonValueKind.Number } portValue ||
+                !portValue.TryGetInt32(out var port)) throw Error("server_not_allowed");
             var descriptor = new ManagedGameLaunchDescriptor(
                 RequiredString(root, "game_id", 32), RequiredString(root, "executable_file_name", 255),
                 RequiredString(root, "host", 253), port, mods);
