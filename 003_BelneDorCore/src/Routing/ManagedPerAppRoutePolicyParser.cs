@@ -398,7 +398,8 @@ public sealed partial class ManagedPerAppRoutePolicyParser
 
         byte[] bytes = address.GetAddressBytes();
         int maximumPrefix = bytes.Length * 8;
-        if (prefix is < 0 || prefix > maximumPrefix || !IsPublicAddress(address))
+        if (prefix is < 0 || prefix > maximumPrefix || !IsPublicAddress(address) ||
+            SpansExcludedBlock(address, prefix))
         {
             throw Error("invalid_per_app_public_cidr");
         }
@@ -464,6 +465,53 @@ public sealed partial class ManagedPerAppRoutePolicyParser
             (bytes[0] & 0xE0) == 0x20 &&
             !(bytes[0] == 0x20 && bytes[1] == 0x01 &&
                 bytes[2] == 0x0D && bytes[3] == 0xB8);
+    }
+
+    private static bool SpansExcludedBlock(IPAddress address, int prefix)
+    {
+        // A range is public only if no excluded block overlaps any part of it, not just its
+        // first address. Mapped ranges are checked against the IPv4 blocks.
+        if (address.IsIPv4MappedToIPv6)
+        {
+            if (prefix < 96)
+            {
+                return true;
+            }
+
+            address = address.MapToIPv4();
+            prefix -= 96;
+        }
+
+        byte[] bytes = address.GetAddressBytes();
+        if (bytes.Length == 16)
+        {
+            return prefix < 3 ||
+                SharesPrefix(bytes, new byte[] { 0x20, 0x01, 0x0D, 0xB8 }, Math.Min(prefix, 32));
+        }
+
+        foreach ((byte[] network, int blockPrefix) in ExcludedIPv4Blocks)
+        {
+            if (SharesPrefix(bytes, network, Math.Min(prefix, blockPrefix)))
+            {
+                return true;
+            }
+        }
+
+        return false;
+    }
+
+    private static bool SharesPrefix(byte[] left, byte[] right, int bits)
+    {
+        for (int i = 0; i < bits; i++)
+        {
+            int mask = 0x80 >> (i % 8);
+            if ((left[i / 8] & mask) != (right[i / 8] & mask))
+            {
+                return false;
+            }
+        }
+
+        return true;
     }
 
     /// <summary>
@@ -764,5 +812,23 @@ public sealed partial class ManagedPerAppRoutePolicyParser
     [
         ".localhost", ".local", ".internal", ".home",
         ".lan", ".test", ".invalid", ".example", ".onion"
+    ];
+
+    private static readonly (byte[] Network, int Prefix)[] ExcludedIPv4Blocks =
+    [
+        (new byte[] { 0, 0, 0, 0 }, 8),
+        (new byte[] { 10, 0, 0, 0 }, 8),
+        (new byte[] { 127, 0, 0, 0 }, 8),
+        (new byte[] { 224, 0, 0, 0 }, 3),
+        (new byte[] { 100, 64, 0, 0 }, 10),
+        (new byte[] { 169, 254, 0, 0 }, 16),
+        (new byte[] { 172, 16, 0, 0 }, 12),
+        (new byte[] { 192, 0, 0, 0 }, 16),
+        (new byte[] { 192, 168, 0, 0 }, 16),
+        (new byte[] { 192, 2, 0, 0 }, 16),
+        (new byte[] { 192, 88, 99, 0 }, 24),
+        (new byte[] { 198, 18, 0, 0 }, 15),
+        (new byte[] { 198, 51, 100, 0 }, 24),
+        (new byte[] { 203, 0, 113, 0 }, 24)
     ];
 }
