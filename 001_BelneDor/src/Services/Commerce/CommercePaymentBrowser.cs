@@ -23,10 +23,9 @@ public sealed class CommercePaymentBrowser : ICommercePaymentBrowser
         try
         {
             using var process = Process.Start(startInformation);
-            // A null process counts as failure.
-            return process is null
-                ? new CommerceBrowserResult(false, "payment_browser_failed")
-                : new CommerceBrowserResult(true, "payment_browser_opened");
+            // A null process means an already running browser took the address, which still
+            // counts as opened.
+            return new CommerceBrowserResult(true, "payment_browser_opened");
         }
         catch (Exception exception) when (exception is Win32Exception or IOException or InvalidOperationException or NotSupportedException or SecurityException)
         {
