@@ -14,7 +14,9 @@ public sealed class SafeCommunityLinkLauncher : ICommunityLinkLauncher
                 FileName = uri.AbsoluteUri,
                 UseShellExecute = true
             });
-            return process is not null;
+            // A null process means an already running handler took the link, which still counts
+            // as opened.
+            return true;
         }
         catch
         {
