@@ -49,10 +49,10 @@ namespace BelneDor.Services.Social {
             // characters.
             await using (var stream = new FileStream(file.FullName, FileMode.Open, FileAccess.Read, FileShare.Read)) { digest = Convert.ToHexString(await SHA256.HashDataAsync(stream, cancellationToken).ConfigureAwait(false)).ToLowerInvariant(); }
             var response = await multipart.SendMultipartAsync(HttpMethod.Post, $"social/me/{kind}", new Dictionary<string, string>(), new[] { new LauncherMultipartFile("media", file.Name, mime, file.FullName, file.Length, digest, maximum) }, accessToken, MaximumResponseBytes, cancellationToken).ConfigureAwait(false);
+            // An error reply that is not a JSON object leaves the code unset, so the HTTP status
+            // still surfaces.
+            if ((int)response.StatusCode is < 200 or >= 300) { throw new LauncherApiException(response.StatusCode == HttpStatusCode.Unauthorized ? "auth_required" : "profile_media_rejected", response.StatusCode, TryErrorCode(response.Body)); }
             using var document = Parse(response.Body);
-            // The body is parsed before the status is checked, so an error reply that is not a
-            // JSON object surfaces as invalid_social_contract rather than as the HTTP status.
-            if ((int)response.StatusCode is < 200 or >= 300) { throw new LauncherApiException(response.StatusCode == HttpStatusCode.Unauthorized ? "auth_required" : "profile_media_rejected", response.StatusCode, TryErrorCode(document.RootElement)); }
             return ParseProfile(DataObject(document.RootElement));
         }
 
@@ -220,14 +220,10 @@ namespace BelneDor.Services.Social {
             // The whole path is lowercased, including the search query, so member search always
             // reaches the server in lower case; escaped "%XX" sequences stay equivalent.
             var response = await _transport.SendAsync(method, path.ToLowerInvariant(), body is null ? null : new ReadOnlyMemory<byte>(body), accessToken, MaximumResponseBytes, cancellationToken).ConfigureAwait(false);
-            // Same order as the upload: a non-JSON error body fails as a contract error first. On
-            // success the caller owns the document and must dispose it; on failure it is disposed
-            // here after the code is read.
-            var document = Parse(response.Body);
-            if ((int)response.StatusCode is >= 200 and < 300) return document;
-            var errorCode = TryErrorCode(document.RootElement);
-            document.Dispose();
-            throw new LauncherApiException(response.StatusCode == HttpStatusCode.Unauthorized ? "auth_required" : "social_api_rejected", response.StatusCode, errorCode);
+            // As in the upload, a non-JSON error body leaves the code unset. On success the caller
+            // owns the document and must dispose it.
+            if ((int)response.StatusCode is >= 200 and < 300) return Parse(response.Body);
+            throw new LauncherApiException(response.StatusCode == HttpStatusCode.Unauthorized ? "auth_required" : "social_api_rejected", response.StatusCode, TryErrorCode(response.Body));
         }
 
         private static SocialProfile ParseProfile(JsonElement data) {
@@ -367,6 +363,7 @@ namespace BelneDor.Services.Social {
         /// rejecting the whole reply.
         /// </summary>
         private static Uri? OptionalGameIconUri(JsonElement element, string name) { var value = OptionalString(element, name, 2048); if (value is null) { return null; } return Uri.TryCreate(value, UriKind.Absolute, out var uri) && SocialUriPolicy.IsSafeGameProfileIcon(uri) ? uri : null; }
+        private static string? TryErrorCode(byte[] body) { try { using var document = Parse(body); return TryErrorCode(document.RootElement); } catch (LauncherApiException) { return null; } }
         /// <summary>
         /// A code outside 2 to 80 letters, digits, '-' or '_' is dropped to null; the status still
         /// goes into the exception.
