@@ -607,8 +607,8 @@ public sealed class LauncherNativeChatApi : ILauncherNativeChatApi, ILauncherCha
 
     /// <summary>
     /// The body is parsed as strict JSON before the status is examined. A non-JSON error body
-    /// therefore surfaces as invalid_chat_contract, not chat_api_rejected. On success the caller
-    /// owns and must dispose the returned document; on failure it is disposed here.
+    /// surfaces as chat_api_rejected (auth_required for 401) without a server code. On success the
+    /// caller owns and must dispose the returned document; on failure it is disposed here.
     /// </summary>
     private async Task<JsonDocument> SendAsync(
         HttpMethod method,
@@ -640,7 +640,12 @@ public sealed class LauncherNativeChatApi : ILauncherNativeChatApi, ILauncherCha
         }
         catch (JsonException exception)
         {
-            throw new LauncherApiException("invalid_chat_contract", innerException: exception);
+            // An error reply whose body is not JSON still surfaces as the HTTP failure.
+            throw (int)response.StatusCode is >= 200 and < 300
+                ? new LauncherApiException("invalid_chat_contract", innerException: exception)
+                : new LauncherApiException(
+                    response.StatusCode == HttpStatusCode.Unauthorized ? "auth_required" : "chat_api_rejected",
+                    response.StatusCode);
         }
 
         if ((int)response.StatusCode is >= 200 and < 300)
@@ -1156,7 +1161,12 @@ public sealed class LauncherNativeChatApi : ILauncherNativeChatApi, ILauncherCha
         }
         catch (JsonException exception)
         {
-            throw new LauncherApiException("invalid_chat_contract", innerException: exception);
+            // An error reply whose body is not JSON still surfaces as the HTTP failure.
+            throw (int)response.StatusCode is >= 200 and < 300
+                ? new LauncherApiException("invalid_chat_contract", innerException: exception)
+                : new LauncherApiException(
+                    response.StatusCode == HttpStatusCode.Unauthorized ? "auth_required" : "chat_api_rejected",
+                    response.StatusCode);
         }
 
         if ((int)response.StatusCode is >= 200 and < 300)
