@@ -141,6 +141,24 @@ public sealed class RemoteAccountViewModelTests
         Assert.Equal(Guid.Parse(CredentialId), Assert.Single(service.Imported).Id);
     }
 
+    [Fact]
+    public async Task ManagedService_LanPreparationFailureOutlastsALanguageRefresh()
+    {
+        await using var service = await Service.StartAsync(signedIn: true);
+        service.WithService = true;
+        service.ImportFails = true;
+        await service.Account.InitializeAsync();
+        var instance = Assert.Single(service.Account.ServiceInstances);
+
+        instance.PrepareLanCommand.Execute(null);
+        await Until(() => !instance.IsLanBusy && instance.HasLanMessage);
+        var failure = instance.LanMessage;
+        instance.RefreshLocalization();
+
+        Assert.Equal(new LocalizationService()["ManagedLanPrepareFailed"], failure);
+        Assert.Equal(failure, instance.LanMessage);
+    }
+
     private static async Task Until(Func<bool> condition)
     {
         var deadline = DateTime.UtcNow.AddSeconds(20);
@@ -156,6 +174,7 @@ public sealed class RemoteAccountViewModelTests
 
         public bool ProfileRequired { get; set; }
         public bool WithService { get; set; }
+        public bool ImportFails { get; set; }
         public List<LauncherManagedCredentialReference> Imported { get; } = [];
         public bool ShellCleared { get; private set; }
         public List<string> Requests { get; } = [];
@@ -191,6 +210,7 @@ public sealed class RemoteAccountViewModelTests
                 // Stands in for the main view model's import (WPF dispatcher, DPAPI-sealed key and tunnel stores).
                 (_, credential, _) =>
                 {
+                    if (service.ImportFails) throw new IOException("import failed");
                     service.Imported.Add(credential);
                     return Task.CompletedTask;
                 },

@@ -1,4 +1,6 @@
 using BelneDor.Services.Api;
+using BelneDor.Services.Social;
+using BelneDor.Tests.Social;
 using Microsoft.AspNetCore.Http;
 
 namespace BelneDor.Tests.Api;
@@ -9,6 +11,8 @@ public sealed class LauncherAuthServiceSignInTests
     private static readonly string RefreshA = "psp_rt_" + new string('a', 32);
     private static readonly string AccessB = "psp_at_" + new string('b', 32);
     private static readonly string RefreshB = "psp_rt_" + new string('b', 32);
+    private static readonly string AccessC = "psp_at_" + new string('c', 32);
+    private static readonly string RefreshC = "psp_rt_" + new string('c', 32);
     private static readonly string DeviceCode = "psp_dc_" + new string('d', 32);
 
     [Fact]
@@ -83,6 +87,81 @@ public sealed class LauncherAuthServiceSignInTests
         Assert.Empty(sessions);
         Assert.Equal(["Bearer " + AccessA, "Bearer " + AccessB], bearers);
         Assert.Contains(RefreshA, refreshBody);
+        Assert.Equal(AccessB, store.Session?.AccessToken);
+    }
+
+    [Fact]
+    public async Task AuthorizedCall_RefreshesAgainAfterEveryEarlierWaiterGaveUp()
+    {
+        var firstRefresh = new TaskCompletionSource();
+        var refreshes = 0;
+        await using var server = await LoopbackHttpsServer.StartAsync(async context =>
+        {
+            if (context.Request.Path.Value == "/api/v1/auth/refresh")
+            {
+                if (++refreshes == 1) await firstRefresh.Task;
+                await LoopbackHttpsServer.Json(context, 200, refreshes == 1 ? Tokens(AccessB, RefreshB) : Tokens(AccessC, RefreshC));
+                return;
+            }
+            await (context.Request.Headers.Authorization.ToString() == "Bearer " + AccessC
+                ? LoopbackHttpsServer.Json(context, 200, """{"data":[]}""")
+                : LoopbackHttpsServer.Json(context, 401, """{"code":"AUTH_REQUIRED"}"""));
+        });
+        using var transport = server.CreateTransport();
+        var client = new LauncherApiClient(transport, server.Options);
+        var store = new MemorySessionStore
+        {
+            Session = new LauncherAuthTokens(AccessA, RefreshA, DateTimeOffset.UtcNow.AddSeconds(30), Guid.NewGuid(), false, null!)
+        };
+        using var auth = new LauncherAuthService(client, store);
+
+        // The only caller waiting on the refresh near expiry cancels; the refresh still completes.
+        using var cancelled = new CancellationTokenSource();
+        var abandoned = auth.ExecuteAuthorizedAsync((token, ct) => client.GetSessionsAsync(token, ct), cancelled.Token);
+        cancelled.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => abandoned);
+        firstRefresh.SetResult();
+        for (var wait = 0; auth.CurrentSession?.AccessToken != AccessB && wait < 200; wait++) await Task.Delay(50);
+
+        // The server then rejects that token, so the forced retry needs a new refresh.
+        var sessions = await auth.ExecuteAuthorizedAsync((token, ct) => client.GetSessionsAsync(token, ct));
+
+        Assert.Empty(sessions);
+        Assert.Equal(2, refreshes);
+        Assert.Equal(AccessC, store.Session?.AccessToken);
+    }
+
+    [Theory]
+    [InlineData("social/friends")]
+    [InlineData("social/preferences")]
+    [InlineData("community/chat/conversations")]
+    public async Task SocialCall_RefreshesWhenTheServerRejectsTheTokenWithAnEmptyBody(string path)
+    {
+        await using var server = await LoopbackHttpsServer.StartAsync(context =>
+            context.Request.Path.Value switch
+            {
+                "/api/v1/auth/refresh" => LoopbackHttpsServer.Json(context, 200, Tokens(AccessB, RefreshB)),
+                _ when context.Request.Headers.Authorization.ToString() != "Bearer " + AccessB =>
+                    Task.FromResult(context.Response.StatusCode = 401),
+                "/api/v1/social/preferences" => LoopbackHttpsServer.Json(context, 200, SignedInSession.PreferencesJson("friends", true)),
+                "/api/v1/social/friend-requests" => LoopbackHttpsServer.Json(context, 200, """{"data":{"incoming":[],"outgoing":[]}}"""),
+                _ => LoopbackHttpsServer.Json(context, 200, """{"data":[]}""")
+            });
+        using var transport = server.CreateTransport();
+        var store = new MemorySessionStore
+        {
+            Session = new LauncherAuthTokens(AccessA, RefreshA, DateTimeOffset.UtcNow.AddHours(1), Guid.NewGuid(), false, null!)
+        };
+        using var auth = new LauncherAuthService(new LauncherApiClient(transport, server.Options), store);
+        Func<string, CancellationToken, Task<object>> call = path switch
+        {
+            "social/friends" => async (token, ct) => await new LauncherSocialApi(transport).GetFriendsAsync(token, ct),
+            "social/preferences" => async (token, ct) => await new LauncherSocialRealtimeApi(transport).GetPreferencesAsync(token, ct),
+            _ => async (token, ct) => await new LauncherNativeChatApi(transport).GetConversationsAsync(token, ct)
+        };
+
+        await auth.ExecuteAuthorizedAsync(call);
+
         Assert.Equal(AccessB, store.Session?.AccessToken);
     }
 
