@@ -707,6 +707,7 @@ internal sealed class ManagedCredentialProvisioningService
         // Values outside int range or with a fractional part fail TryGetInt32 and are refused like
         // out-of-range values.
         if (!root.TryGetProperty(name, out var element)
+            || element.ValueKind != JsonValueKind.Number
             || !element.TryGetInt32(out var value)
             || value < minimum
             || value > maximum)
