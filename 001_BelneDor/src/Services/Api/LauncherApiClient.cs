@@ -455,6 +455,7 @@ public sealed class LauncherApiClient : ILauncherAccountApi, ILauncherIdentityAp
     {
         // The echoed friend_id must be a JSON integer equal to the one sent.
         if (!data.TryGetProperty("friend_id", out JsonElement value) ||
+            value.ValueKind != JsonValueKind.Number ||
             !value.TryGetInt64(out long friendId) || friendId != expected)
         {
             throw new LauncherApiException("membership_response_mismatch");
@@ -626,6 +627,7 @@ public sealed class LauncherApiClient : ILauncherAccountApi, ILauncherIdentityAp
     private static LauncherIdentity ParseIdentity(JsonElement user, bool fallbackRequiresProfile)
     {
         long? id = user.TryGetProperty("id", out JsonElement idElement) &&
+            idElement.ValueKind == JsonValueKind.Number &&
             idElement.TryGetInt64(out long parsedId)
             ? parsedId
             : null;
@@ -636,6 +638,7 @@ public sealed class LauncherApiClient : ILauncherAccountApi, ILauncherIdentityAp
         // kyc_level is clamped to 0–10, and a missing or non-integer value becomes 0. For example
         // 15 becomes 10 and -2 becomes 0.
         int kyc = user.TryGetProperty("kyc_level", out JsonElement kycElement) &&
+            kycElement.ValueKind == JsonValueKind.Number &&
             kycElement.TryGetInt32(out int parsedKyc)
             ? Math.Clamp(parsedKyc, 0, 10)
             : 0;
@@ -647,6 +650,7 @@ public sealed class LauncherApiClient : ILauncherAccountApi, ILauncherIdentityAp
         // A friend id outside the 10-digit range 1,000,000,000–9,999,999,999 becomes null instead
         // of failing.
         long? friendId = user.TryGetProperty("friend_id", out JsonElement friendIdElement) &&
+            friendIdElement.ValueKind == JsonValueKind.Number &&
             friendIdElement.TryGetInt64(out long parsedFriendId) &&
             parsedFriendId is >= 1_000_000_000L and <= 9_999_999_999L
             ? parsedFriendId
@@ -748,6 +752,7 @@ public sealed class LauncherApiClient : ILauncherAccountApi, ILauncherIdentityAp
     private static int RequiredInt32(JsonElement element, string name, int minimum, int maximum)
     {
         if (!element.TryGetProperty(name, out JsonElement value) ||
+            value.ValueKind != JsonValueKind.Number ||
             !value.TryGetInt32(out int number) ||
             number < minimum || number > maximum)
         {
@@ -2039,7 +2044,8 @@ public sealed class LauncherApiClient : ILauncherAccountApi, ILauncherIdentityAp
         {
             return null;
         }
-        if (!value.TryGetInt32(out int number) || number < minimum || number > maximum)
+        if (value.ValueKind != JsonValueKind.Number ||
+            !value.TryGetInt32(out int number) || number < minimum || number > maximum)
         {
             throw ManagedRouteContractError();
         }
@@ -2052,6 +2058,7 @@ public sealed class LauncherApiClient : ILauncherAccountApi, ILauncherIdentityAp
         // The bounds are inclusive on both ends, so latency 5000 and loss 100 pass and 5000.1
         // fails.
         if (!element.TryGetProperty(name, out JsonElement value) ||
+            value.ValueKind != JsonValueKind.Number ||
             !value.TryGetDouble(out double number) || double.IsNaN(number) ||
             double.IsInfinity(number) || number < minimum || number > maximum)
         {
