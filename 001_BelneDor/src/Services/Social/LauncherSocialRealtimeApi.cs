@@ -215,7 +215,7 @@ public sealed class LauncherSocialRealtimeApi : ILauncherSocialRealtimeApi, ILau
     /// </summary>
     private static Guid Guid(JsonElement parent, string name) { if (!System.Guid.TryParseExact(String(parent, name, 80), "D", out var value) || value == System.Guid.Empty) { throw ContractError(); } return value; }
     private static int Int32(JsonElement parent, string name, int minimum, int maximum)
-    { if (!parent.TryGetProperty(name, out var value) || !value.TryGetInt32(out int v) || v < minimum || v > maximum) { throw ContractError(); } return v; }
+    { if (!parent.TryGetProperty(name, out var value) || value.ValueKind != JsonValueKind.Number || !value.TryGetInt32(out int v) || v < minimum || v > maximum) { throw ContractError(); } return v; }
     private static bool Boolean(JsonElement parent, string name)
     { if (!parent.TryGetProperty(name, out var value) || value.ValueKind is not (JsonValueKind.True or JsonValueKind.False)) { throw ContractError(); } return value.GetBoolean(); }
     private static bool OptionalBoolean(JsonElement parent, string name)
