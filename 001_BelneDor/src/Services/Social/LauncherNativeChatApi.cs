@@ -892,7 +892,7 @@ public sealed class LauncherNativeChatApi : ILauncherNativeChatApi, ILauncherCha
             }
             foreach (JsonElement sample in waveformValue.EnumerateArray())
             {
-                if (!sample.TryGetInt32(out int value) || value is < 0 or > 100)
+                if (sample.ValueKind != JsonValueKind.Number || !sample.TryGetInt32(out int value) || value is < 0 or > 100)
                 {
                     throw ContractError();
                 }
@@ -1049,8 +1049,8 @@ public sealed class LauncherNativeChatApi : ILauncherNativeChatApi, ILauncherCha
 
     private static long Int64(JsonElement item, string name, long minimum, long maximum)
     {
-        if (!item.TryGetProperty(name, out JsonElement value) || !value.TryGetInt64(out long result)
-            || result < minimum || result > maximum)
+        if (!item.TryGetProperty(name, out JsonElement value) || value.ValueKind != JsonValueKind.Number
+            || !value.TryGetInt64(out long result) || result < minimum || result > maximum)
         {
             throw ContractError();
         }
@@ -1081,7 +1081,8 @@ public sealed class LauncherNativeChatApi : ILauncherNativeChatApi, ILauncherCha
         {
             return null;
         }
-        return value.TryGetInt32(out int result) && result >= minimum && result <= maximum
+        return value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out int result)
+            && result >= minimum && result <= maximum
             ? result
             : throw ContractError();
     }
