@@ -345,8 +345,8 @@ namespace BelneDor.Services.Social {
         /// Only the hyphenated 36-character form is accepted, and the empty GUID is rejected.
         /// </summary>
         private static Guid Guid(JsonElement element, string name) { if (!System.Guid.TryParseExact(String(element, name, 80), "D", out var value) || value == System.Guid.Empty) { throw ContractError(); } return value; }
-        private static int Int32(JsonElement element, string name, int minimum, int maximum) { if (!element.TryGetProperty(name, out var value) || !value.TryGetInt32(out var result) || result < minimum || result > maximum) { throw ContractError(); } return result; }
-        private static long? OptionalInt64(JsonElement element, string name, long minimum, long maximum) { if (!element.TryGetProperty(name, out var value) || value.ValueKind == JsonValueKind.Null) { return null; } if (!value.TryGetInt64(out var result) || result < minimum || result > maximum) { throw ContractError(); } return result; }
+        private static int Int32(JsonElement element, string name, int minimum, int maximum) { if (!element.TryGetProperty(name, out var value) || value.ValueKind != JsonValueKind.Number || !value.TryGetInt32(out var result) || result < minimum || result > maximum) { throw ContractError(); } return result; }
+        private static long? OptionalInt64(JsonElement element, string name, long minimum, long maximum) { if (!element.TryGetProperty(name, out var value) || value.ValueKind == JsonValueKind.Null) { return null; } if (value.ValueKind != JsonValueKind.Number || !value.TryGetInt64(out var result) || result < minimum || result > maximum) { throw ContractError(); } return result; }
         private static bool Boolean(JsonElement element, string name) { if (!element.TryGetProperty(name, out var value) || value.ValueKind is not (JsonValueKind.True or JsonValueKind.False)) { throw ContractError(); } return value.GetBoolean(); }
         private static DateTimeOffset Timestamp(JsonElement element, string name) => OptionalTimestamp(element, name) ?? throw ContractError();
         /// <summary>
