@@ -78,7 +78,8 @@ public sealed partial class PsGuardPolicyParser
     /// TryGetInt32 fails for fractions, values outside the Int32 range and non-numeric kinds.
     /// </summary>
     private static int Integer(JsonElement item, string name) =>
-        Required(item, name).TryGetInt32(out int value) ? value : throw Error("psguard_policy_invalid");
+        Required(item, name) is { ValueKind: JsonValueKind.Number } element && element.TryGetInt32(out int value)
+            ? value : throw Error("psguard_policy_invalid");
 
     private static string Hash(string value)
     {
