@@ -35,7 +35,9 @@ namespace DiscordProxyLauncher.Tests
                 Assert.True(Loopback.WaitFor(() => ClientInstall.Log(install.App("1.0.0")).Length == 1, 20),
                     string.Join("\n", output.Concat(errors)));
                 program.StandardInput.WriteLine();
-                Assert.True(program.WaitForExit(20000));
+                // At exit Mono waits for a parked thread-pool worker, which may sleep up to a minute
+                // before it sees the shutdown, so the exit gets longer than that.
+                Assert.True(program.WaitForExit(70000));
 
                 Assert.Equal(0, program.ExitCode);
                 string bridgePort = Regex.Match(output.First(), "127\\.0\\.0\\.1:([0-9]+)").Groups[1].Value;
