@@ -1,50 +1,28 @@
+using System;
 using System.Collections.Generic;
 
 namespace BelneDor.Services.Api;
 
-public sealed record LauncherManagedApplicationCapabilities(
-    bool Online,
-    bool Lan,
-    bool Offline);
-
-public sealed record LauncherManagedApplicationLicense(
-    string Provenance,
-    string LicenseId,
-    string Attribution);
-
-public sealed record LauncherManagedApplicationArtwork(
-    string Source,
-    string IconKey,
-    string Monogram,
-    int PaletteIndex,
-    LauncherManagedApplicationLicense License);
-
-public sealed record LauncherManagedApplicationProtocolCapability(
-    string Key,
-    string State,
-    string Reason);
-
 /// <summary>
-/// Record equality compares Protocols by list reference, not by its contents.
+/// Names and descriptions come in Fa/En pairs. Artwork, route policy, executables, surfaces,
+/// availability and icon default to null, so consumers must handle their absence.
 /// </summary>
-public sealed record LauncherManagedApplicationRoutePolicy(
-    bool Direct,
-    bool ManagedTunnel,
-    bool ServerDirectory,
-    bool DestinationRequired,
-    bool DestinationConfigured,
-    IReadOnlyList<LauncherManagedApplicationProtocolCapability> Protocols);
-
-public sealed record LauncherLanCreate(
-    string GameSlug,
-    string Name,
-    bool IsPrivate,
-    string Password,
-    int MaxMembers)
-{
-    /// <summary>
-    /// Replaces the record's generated ToString, which would print every property including
-    /// Password; only GameSlug and IsPrivate are shown.
-    /// </summary>
-    public override string ToString() => $"LAN room for {GameSlug}; private={IsPrivate}; password redacted";
-}
+public sealed record LauncherManagedApplication(
+    Guid Id,
+    string Slug,
+    string Type,
+    string NameFa,
+    string NameEn,
+    string ShortDescriptionFa,
+    string ShortDescriptionEn,
+    string LongDescriptionFa,
+    string LongDescriptionEn,
+    LauncherManagedApplicationCapabilities Capabilities,
+    IReadOnlyList<LauncherManagedApplicationMedia> Media,
+    int Revision,
+    LauncherManagedApplicationArtwork Artwork = null,
+    LauncherManagedApplicationRoutePolicy RoutePolicy = null,
+    IReadOnlyList<LauncherManagedApplicationExecutable> Executables = null,
+    LauncherManagedApplicationProductSurfaces ProductSurfaces = null,
+    LauncherManagedApplicationAvailability Availability = null,
+    Uri CatalogIconUri = null);
