@@ -618,46 +618,13 @@ public sealed class LauncherNativeChatApi : ILauncherNativeChatApi, ILauncherCha
         CancellationToken cancellationToken)
     {
         LauncherAuthTokens.ValidateToken(accessToken, "psp_at_", "access");
-        LauncherApiResponse response = await _transport.SendAsync(
+        return ParseResponse(await _transport.SendAsync(
             method,
             path,
             body,
             accessToken,
             MaximumResponseBytes,
-            cancellationToken).ConfigureAwait(false);
-        JsonDocument document;
-        try
-        {
-            document = JsonDocument.Parse(response.Body, new JsonDocumentOptions
-            {
-                AllowTrailingCommas = false,
-                CommentHandling = JsonCommentHandling.Disallow,
-                MaxDepth = 16
-            });
-            // RejectDuplicates throws LauncherApiException, not JsonException, so its error passes
-            // the catch below unchanged with the same invalid_chat_contract code.
-            RejectDuplicates(document.RootElement);
-        }
-        catch (JsonException exception)
-        {
-            // An error reply whose body is not JSON still surfaces as the HTTP failure.
-            throw (int)response.StatusCode is >= 200 and < 300
-                ? new LauncherApiException("invalid_chat_contract", innerException: exception)
-                : new LauncherApiException(
-                    response.StatusCode == HttpStatusCode.Unauthorized ? "auth_required" : "chat_api_rejected",
-                    response.StatusCode);
-        }
-
-        if ((int)response.StatusCode is >= 200 and < 300)
-        {
-            return document;
-        }
-        string? code = TryErrorCode(document.RootElement);
-        document.Dispose();
-        throw new LauncherApiException(
-            response.StatusCode == HttpStatusCode.Unauthorized ? "auth_required" : "chat_api_rejected",
-            response.StatusCode,
-            code);
+            cancellationToken).ConfigureAwait(false));
     }
 
     private static LauncherChatConversation ParseConversation(JsonElement item)
@@ -1145,7 +1112,7 @@ public sealed class LauncherNativeChatApi : ILauncherNativeChatApi, ILauncherCha
     }
 
     /// <summary>
-    /// Parses multipart replies with the same strict rules and status handling as SendAsync.
+    /// Parses every reply, multipart ones included, with the rules SendAsync describes.
     /// </summary>
     private static JsonDocument ParseResponse(LauncherApiResponse response)
     {
@@ -1158,6 +1125,8 @@ public sealed class LauncherNativeChatApi : ILauncherNativeChatApi, ILauncherCha
                 CommentHandling = JsonCommentHandling.Disallow,
                 MaxDepth = 16
             });
+            // RejectDuplicates throws LauncherApiException, not JsonException, so its error passes
+            // the catch below unchanged with the same invalid_chat_contract code.
             RejectDuplicates(document.RootElement);
         }
         catch (JsonException exception)

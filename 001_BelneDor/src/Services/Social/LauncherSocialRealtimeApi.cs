@@ -127,12 +127,11 @@ public sealed class LauncherSocialRealtimeApi : ILauncherSocialRealtimeApi, ILau
         // An error reply may supply its code in the body. A malformed or empty error body leaves
         // the code unset, so the HTTP failure still surfaces.
         int status = (int)response.StatusCode;
+        // On success the caller owns the document and disposes it with using.
         if (status is >= 200 and <= 299) return Parse(response.Body);
         string? code = null;
         try
         {
-            // On failure the document is disposed here. On success the caller owns it and disposes it
-            // with using.
             using var document = Parse(response.Body);
             code = ErrorCode(document.RootElement);
         }
