@@ -186,7 +186,7 @@ public sealed class XrayConfigBuilder
         writer.WritePropertyName("streamSettings");
         writer.WriteStartObject();
         writer.WriteString(
-            "method",
+            "network",
             profile.Transport == TransportKind.WebSocket ? "websocket" : "raw");
         writer.WriteString(
             "security",

@@ -1,5 +1,7 @@
+using System.Text.Json;
 using BelneDor.Core.Models;
 using BelneDor.Core.Parsing;
+using BelneDor.Core.Xray;
 
 namespace BelneDor.Tests.Core;
 
@@ -16,6 +18,19 @@ public sealed class ProxyLinkParserTests
         Assert.Equal((ProxyProtocol.Vless, TransportKind.WebSocket, TransportSecurity.Tls), (profile.Protocol, profile.Transport, profile.Security));
         Assert.Equal(("proxy.example.com", 443, "/ws", "Home"), (profile.Host, profile.Port, profile.WebSocketPath, profile.Name));
         Assert.False(profile.HasSecurityWarning);
+    }
+
+    [Fact]
+    public void WebSocketProfileSelectsItsTransportInTheCoreConfig()
+    {
+        var profile = new ProxyLinkParser().Parse(
+            $"vless://{Id}@proxy.example.com:443?type=ws&security=tls&sni=proxy.example.com&path=%2Fws");
+
+        using var config = JsonDocument.Parse(new XrayConfigBuilder().Build(profile, 1080));
+        var stream = config.RootElement.GetProperty("outbounds")[0].GetProperty("streamSettings");
+
+        Assert.Equal("websocket", stream.GetProperty("network").GetString());
+        Assert.Equal("/ws", stream.GetProperty("wsSettings").GetProperty("path").GetString());
     }
 
     [Theory]
