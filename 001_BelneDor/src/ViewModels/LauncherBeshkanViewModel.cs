@@ -199,6 +199,9 @@ public sealed class LauncherBeshkanViewModel : ObservableObject, IAsyncDisposabl
         var generation = _sessionGeneration;
         _connection?.Dispose();
         _connection = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+        // A report loop that ended on its own has already stopped the previous route; its result
+        // must not stand for this route's stop.
+        _reportTask = null;
         var ct = _connection.Token;
         try
         {
@@ -334,6 +337,9 @@ public sealed class LauncherBeshkanViewModel : ObservableObject, IAsyncDisposabl
     private async Task<bool> ReportLoopAsync(Guid session, long generation, CancellationToken ct)
     {
         var stopped = false;
+        // True while a tick holds the semaphore. A tick that ends the loop keeps it until the route
+        // has stopped below, so a toggle queued behind that tick finds the route already stopped.
+        var holding = false;
         try
         {
             using var timer = new PeriodicTimer(TimeSpan.FromSeconds(1));
@@ -343,6 +349,7 @@ public sealed class LauncherBeshkanViewModel : ObservableObject, IAsyncDisposabl
                 // Each tick takes the same semaphore as connect, toggle and disconnect, so
                 // counters, reports and Renew never interleave with a selection change.
                 await _transition.WaitAsync(ct);
+                holding = true;
                 try
                 {
                     if (!Current(generation)) break;
@@ -351,7 +358,7 @@ public sealed class LauncherBeshkanViewModel : ObservableObject, IAsyncDisposabl
                     var coreStopped = !_host.IsRunning;
                     // The counters refresh every second, but the server is told only every 25
                     // seconds. When the core has stopped, a report is sent at once.
-                    if (!coreStopped && DateTimeOffset.UtcNow - lastReported < TimeSpan.FromSeconds(25)) continue;
+                    if (!coreStopped && DateTimeOffset.UtcNow - lastReported < TimeSpan.FromSeconds(25)) { holding = false; continue; }
                     var response = await _auth.ExecuteAuthorizedAsync((token, tokenCt) =>
                         _api.ReportAsync(session, counters.UploadedBytes, counters.DownloadedBytes, token, tokenCt), ct);
                     if (!Current(generation)) break;
@@ -362,8 +369,9 @@ public sealed class LauncherBeshkanViewModel : ObservableObject, IAsyncDisposabl
                     if (coreStopped) { Status = T("مسیر متوقف شد؛ برای ادامه دوباره متصل شو.", "The route stopped; reconnect to continue."); break; }
                     _host.Renew(response.ExpiresAt, response.RemainingBytes ?? long.MaxValue, counters);
                     lastReported = DateTimeOffset.UtcNow;
+                    holding = false;
                 }
-                finally { _transition.Release(); }
+                finally { if (!holding) _transition.Release(); }
             }
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
@@ -383,6 +391,7 @@ public sealed class LauncherBeshkanViewModel : ObservableObject, IAsyncDisposabl
             }
             finally
             {
+                if (holding) _transition.Release();
                 _reportStopping = false;
                 OnPropertyChanged(nameof(IsBusy));
                 Changed();
@@ -396,7 +405,7 @@ public sealed class LauncherBeshkanViewModel : ObservableObject, IAsyncDisposabl
         var retryPendingStop = _routeStopPending;
         Status = T("در حال قطع مسیر…", "Disconnecting the route…");
         // Cancel before queueing on the semaphore so a toggle or report tick in progress aborts
-        // and releases it.
+        // and releases it (a report tick once its route has stopped).
         _connection?.Cancel();
         await EnterTransitionAsync();
         // The generation captured at connect is used. After an account change, Current fails, so
